@@ -1,0 +1,184 @@
+namespace BelteTra.BossMaker
+{
+    /// <summary>
+    /// Members in all these enums take their values from position. Inserting or reordering changes
+    /// the numbers of later members.
+    /// </summary>
+    public enum BossAbilityGeometryKind
+    {
+        Circle,
+        Ring,
+        Line,
+        Cone
+    }
+
+    public enum BossAbilityTrigger
+    {
+        PhaseEnter,
+        OnSpawn,
+        AfterDelay,
+        Interval,
+        Reactive
+    }
+
+    /// <summary>
+    /// Applied is 0, so an unset status reads as Applied.
+    /// </summary>
+    public enum BossActionExecutionStatus
+    {
+        Applied,
+        Skipped,
+        Failed
+    }
+
+    public enum BossActionKind
+    {
+        StatMultiplier,
+        SpawnMinions,
+        ToggleVisualNode,
+        SetVisualScale,
+        PlayAudio,
+        SpawnVisualEffect,
+        AreaDamage,
+        Force,
+        Dash
+    }
+
+    /// <summary>
+    /// Succeeded is 0, so default(BossActionResultCode) reads as success.
+    /// </summary>
+    public enum BossActionResultCode
+    {
+        Succeeded,
+        IdempotentReplay,
+        NoEligibleTargets,
+        BudgetExceeded,
+        CapabilityUnavailable,
+        PlacementUnavailable,
+        AuthorityRequired,
+        InvalidContext,
+        Cancelled,
+        ExecutionFailed
+    }
+
+    /// <summary>
+    /// NotRequired is 0 and is the value of an unset field.
+    /// </summary>
+    public enum BossAssetVerificationStatus
+    {
+        NotRequired,
+        NotDeclared,
+        NotVerified,
+        Verified,
+        DigestMismatch
+    }
+
+    /// <summary>
+    /// Activated is 0, so an unset result reads as an activation.
+    /// </summary>
+    public enum BossCatchTriggerResultCode
+    {
+        Activated,
+        NotServer,
+        InvalidCatch,
+        TemplateMismatch,
+        RodMismatch,
+        BaitMismatch,
+        ProbabilityMiss,
+        CooldownActive,
+        ActivationLimitReached,
+        SpawnLocationUnavailable,
+        SpawnFailed,
+        DuplicateCatch,
+        CatchReplacementFailed
+    }
+
+    public enum BossConditionKind
+    {
+        Health,
+        DamageTaken,
+        PlayerDistance,
+        MinionCount,
+        MinionDefeated,
+        AbilityCompleted,
+        TimeInPhase,
+        BossHooked,
+        All,
+        Any,
+        Not
+    }
+
+    public enum BossConditionScope
+    {
+        Encounter,
+        ActivePhase,
+        RollingWindow
+    }
+
+    /// <summary>Stable failure categories for despawn requests.</summary>
+    public enum BossDespawnFailureReason
+    {
+        /// <summary>
+        /// None is 0.
+        /// </summary>
+        None,
+        RuntimeUnavailable,
+        InvalidRequest,
+        NotServer,
+        EncounterNotFound,
+        /// <summary>
+        /// Also used by the successful idempotent result from BossDespawnResult.Unchanged.
+        /// </summary>
+        AlreadyDespawned,
+        DespawnFailed
+    }
+
+    public enum BossForceMode
+    {
+        Push,
+        Pull,
+        Directional
+    }
+
+    public enum BossFormationKind
+    {
+        LegacyRandomDisc,
+        Ring,
+        Line,
+        Cone,
+        Sockets
+    }
+
+    public enum BossHookLifecycleState
+    {
+        Unhooked,
+        Hooked,
+        Staggered,
+        Recovering
+    }
+
+    public enum BossHookReportKind
+    {
+        Started,
+        TensionSample,
+        Ended
+    }
+
+    /// <summary>
+    /// Succeeded is 0, so default(BossHookReportResultCode) reads as success.
+    /// </summary>
+    public enum BossHookReportResultCode
+    {
+        Succeeded,
+        IdempotentReplay,
+        RuntimeUnavailable,
+        InvalidRequest,
+        NotServer,
+        EncounterNotFound,
+        HookStaggerDisabled,
+        SequenceOutOfOrder,
+        IdempotencyConflict,
+        HookLimitReached,
+        ReportRejected
+    }
+}
