@@ -132,6 +132,8 @@ namespace BelteTra.BossMaker
     /// <summary>
     /// One independently telegraphed encounter behavior. Its action list is
     /// ordered by finite integer order. Gameplay overlaps are allowed.
+    /// Its Id must be unique across every global and phase ability in one
+    /// definition. Actions may hold at most 32 entries.
     /// </summary>
     public sealed class BossAbilityDefinition
     {
@@ -143,6 +145,10 @@ namespace BelteTra.BossMaker
         public float CooldownSeconds { get; set; }
         public float Probability { get; set; } = 1.0f;
         public int MaxRepeats { get; set; }
+        /// <summary>
+        /// Required when Trigger is Reactive. On other triggers it is optional, but it is validated
+        /// by the same rules when set.
+        /// </summary>
         public BossConditionDefinition Condition { get; set; }
         /// <summary>
         /// Timeline, selector, geometry and telegraph are created for each ability, so changing one

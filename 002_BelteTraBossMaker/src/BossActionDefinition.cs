@@ -133,15 +133,6 @@ namespace BelteTra.BossMaker
         public float VerticalTolerance { get; set; } = 4.0f;
     }
 
-    public enum BossForceMode
-    {
-        /// <summary>
-        /// The only member, and also the zero value, so a Mode that is never set still means
-        /// Impulse.
-        /// </summary>
-        Impulse = 0
-    }
-
     public sealed class ForceAction : BossActionDefinition
     {
         public override BossActionKind Kind => BossActionKind.Force;
@@ -166,34 +157,6 @@ namespace BelteTra.BossMaker
         public float MaximumTravelDistance { get; set; }
         public float StoppingDistance { get; set; }
         public float BrakeDurationSeconds { get; set; }
-    }
-
-    /// <summary>
-    /// Coarse outcome; BossActionResultCode carries the detailed reason. Succeeded looks only at
-    /// this status.
-    /// </summary>
-    public enum BossActionExecutionStatus
-    {
-        Applied = 0,
-        NoValidTarget = 1,
-        PredecessorFailed = 2,
-        Failed = 3
-    }
-
-    /// <summary>
-    /// The constructor validates Code separately from Status and does not check that the two agree.
-    /// </summary>
-    public enum BossActionResultCode
-    {
-        Applied = 0,
-        NoValidTarget = 1,
-        PredecessorFailed = 2,
-        Unsupported = 3,
-        Unavailable = 4,
-        PolicyDenied = 5,
-        Cancelled = 6,
-        DispatchFailed = 7,
-        UnknownExecutorError = 8
     }
 
     /// <summary>
@@ -354,8 +317,7 @@ namespace BelteTra.BossMaker
         public string AbilityId { get; }
         public string Message { get; }
         /// <summary>
-        /// NoValidTarget and PredecessorFailed also count as not succeeded, even though neither is
-        /// Failed.
+        /// Skipped also counts as not succeeded, even though it is not Failed.
         /// </summary>
         public bool Succeeded => Status == BossActionExecutionStatus.Applied;
     }

@@ -17,12 +17,6 @@ namespace BelteTra.BossMaker
         Equal = 4
     }
 
-    public enum BossConditionScope
-    {
-        ActivePhase = 0,
-        CurrentAttempt = 1
-    }
-
     public abstract class BossConditionDefinition
     {
         public abstract BossConditionKind Kind { get; }

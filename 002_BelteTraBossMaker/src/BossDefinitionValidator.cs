@@ -1598,9 +1598,9 @@ namespace BelteTra.BossMaker
                             "Stat modifier Lifetime is not supported.");
                     }
 
-                    // Only Immediate modifiers are one-way. Every other lifetime must be undone
+                    // Only Permanent modifiers are one-way. Every other lifetime must be undone
                     // later, so it needs a ModifierId and counts toward MaximumActiveModifiers.
-                    bool reversible = statAction.Lifetime != BossModifierLifetime.Immediate;
+                    bool reversible = statAction.Lifetime != BossModifierLifetime.Permanent;
                     if (reversible && statAction.DamageMultiplier == null && statAction.MovementSpeedMultiplier == null &&
                         statAction.AttackCooldownMultiplier == null && statAction.DashForceMultiplier == null &&
                         statAction.DashIntervalMultiplier == null)
@@ -1609,7 +1609,7 @@ namespace BelteTra.BossMaker
                             "A reversible stat modifier must change at least one supported multiplier.");
                     }
                     // Branch order matters. A reversible modifier with a bad or missing ID gets
-                    // missing_id. invalid_id can only be reached by an Immediate modifier that
+                    // missing_id. invalid_id can only be reached by a Permanent modifier that
                     // still supplies an ID. The duplicate check runs only once the ID is known to
                     // be valid.
                     if (reversible && !EncounterContractValidation.IsSafeToken(

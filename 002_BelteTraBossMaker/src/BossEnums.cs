@@ -4,14 +4,6 @@ namespace BelteTra.BossMaker
     /// Members in all these enums take their values from position. Inserting or reordering changes
     /// the numbers of later members.
     /// </summary>
-    public enum BossAbilityGeometryKind
-    {
-        Circle,
-        Ring,
-        Line,
-        Cone
-    }
-
     public enum BossAbilityTrigger
     {
         PhaseEnter,
@@ -22,7 +14,8 @@ namespace BelteTra.BossMaker
     }
 
     /// <summary>
-    /// Applied is 0, so an unset status reads as Applied.
+    /// Applied is 0, so an unset status reads as Applied. Coarse outcome; BossActionResultCode
+    /// carries the detailed reason. Succeeded looks only at this status.
     /// </summary>
     public enum BossActionExecutionStatus
     {
@@ -45,7 +38,8 @@ namespace BelteTra.BossMaker
     }
 
     /// <summary>
-    /// Succeeded is 0, so default(BossActionResultCode) reads as success.
+    /// Succeeded is 0, so default(BossActionResultCode) reads as success. The constructor validates
+    /// Code separately from Status and does not check that the two agree.
     /// </summary>
     public enum BossActionResultCode
     {
@@ -58,7 +52,10 @@ namespace BelteTra.BossMaker
         AuthorityRequired,
         InvalidContext,
         Cancelled,
-        ExecutionFailed
+        ExecutionFailed,
+        PhaseSuperseded,
+        PresentationSuppressed,
+        TargetSelectionRejected
     }
 
     /// <summary>
@@ -133,6 +130,9 @@ namespace BelteTra.BossMaker
         DespawnFailed
     }
 
+    /// <summary>
+    /// Push is 0, so a Mode that is never set still means Push.
+    /// </summary>
     public enum BossForceMode
     {
         Push,

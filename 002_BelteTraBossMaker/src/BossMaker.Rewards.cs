@@ -2,6 +2,9 @@ using System.Collections.Generic;
 
 namespace BelteTra.BossMaker
 {
+    /// <summary>
+    /// Only the five sealed reward types are accepted. Any other subclass fails validation.
+    /// </summary>
     public abstract class BossRewardDefinition
     {
         public abstract BossRewardKind Kind { get; }
@@ -43,6 +46,10 @@ namespace BelteTra.BossMaker
         public float Weight { get; set; } = 1f;
     }
 
+    /// <summary>
+    /// For the item budget only the largest entry counts, multiplied by Rolls, which must lie in 1
+    /// to 64.
+    /// </summary>
     public sealed class WeightedReward : BossRewardDefinition
     {
         public override BossRewardKind Kind => BossRewardKind.Weighted;

@@ -105,14 +105,14 @@ namespace BelteTra.BossMaker
     public sealed class EncounterExecutionClaimResult
     {
         internal EncounterExecutionClaimResult(
-            bool isGranted,
-            bool isReplay,
+            bool granted,
+            bool replayed,
             EncounterOperationCode code,
             string message,
             EncounterStateSnapshot snapshot)
         {
-            IsGranted = isGranted;
-            IsReplay = isReplay;
+            IsGranted = granted;
+            IsReplay = replayed;
             Code = code;
             Message = message;
             Snapshot = snapshot;

@@ -220,17 +220,17 @@ namespace BelteTra.BossMaker
                 var l = local.Mappings[index];
                 var r = remote.Mappings[index];
                 var path = "mappings[" + l.BossId + "]";
-                // NotRegistered is treated as unfinished registration. It is reported before any
+                // Pending is treated as unfinished registration. It is reported before any
                 // state mismatch so that a peer still registering is not shown as disagreeing.
-                if (l.RegistrationState == BossRegistrationState.NotRegistered && r.RegistrationState == BossRegistrationState.NotRegistered)
+                if (l.RegistrationState == BossRegistrationState.Pending && r.RegistrationState == BossRegistrationState.Pending)
                 {
                     return Difference(BossManifestDifferenceCode.RegistrationStateNotTerminalOnBothPeers, path + ".registrationState", l.RegistrationState, r.RegistrationState);
                 }
-                if (l.RegistrationState == BossRegistrationState.NotRegistered)
+                if (l.RegistrationState == BossRegistrationState.Pending)
                 {
                     return Difference(BossManifestDifferenceCode.RegistrationStateNotTerminalLocally, path + ".registrationState", l.RegistrationState, r.RegistrationState);
                 }
-                if (r.RegistrationState == BossRegistrationState.NotRegistered)
+                if (r.RegistrationState == BossRegistrationState.Pending)
                 {
                     return Difference(BossManifestDifferenceCode.RegistrationStateNotTerminalRemotely, path + ".registrationState", l.RegistrationState, r.RegistrationState);
                 }

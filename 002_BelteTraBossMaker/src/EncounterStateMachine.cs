@@ -47,7 +47,11 @@ namespace BelteTra.BossMaker
                 activePhaseId: null,
                 activePhaseIndex: -1,
                 enteredPhaseIds: null,
+                exitedPhaseIds: null,
+                activePhaseEnteredServerTime: null,
                 persistentFlags: null,
+                activeModifiers: null,
+                hookState: null,
                 activeAbility: null);
         }
 
@@ -2225,10 +2229,10 @@ namespace BelteTra.BossMaker
         {
             if (current == null)
             {
-                // The first hook state may only be None or Hooked. After that, a hook state can
+                // The first hook state may only be Unhooked or Hooked. After that, a hook state can
                 // never be removed by setting it to null.
                 return next == null ||
-                       next.State == BossHookLifecycleState.None ||
+                       next.State == BossHookLifecycleState.Unhooked ||
                        next.State == BossHookLifecycleState.Hooked;
             }
 

@@ -1,0 +1,11 @@
+namespace BelteTra.BossMaker
+{
+    /// <summary>
+    /// Error is 0. Every other severity is filed as a warning.
+    /// </summary>
+    public enum BossValidationSeverity
+    {
+        Error,
+        Warning
+    }
+}
