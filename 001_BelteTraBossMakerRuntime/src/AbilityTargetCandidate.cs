@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BelteTra.BossMaker.Contracts;
 using UnityEngine;
 
 namespace BelteTra.BossMaker.Runtime;
@@ -126,7 +125,7 @@ internal static class DeterministicAbilityTargetResolver
         if (candidates is null) throw new ArgumentNullException(nameof(candidates));
 
         // Boss-position targeting ignores candidates and range, so it never fails.
-        if (selector.Kind == BossTargetSelectorKind.BossPosition)
+        if (selector.Kind == BossTargetSelectorKind.Self)
         {
             selection = new AbilityTargetSelection(boss, boss.Position);
             return true;
@@ -160,7 +159,7 @@ internal static class DeterministicAbilityTargetResolver
                 .OrderByDescending(value => value.DistanceSquared)
                 .ThenBy(value => value.Candidate.EntityId, StringComparer.Ordinal)
                 .First(),
-            BossTargetSelectorKind.SeededRandomPlayer => ranked[Math.Min(ranked.Length - 1,
+            BossTargetSelectorKind.RandomPlayer => ranked[Math.Min(ranked.Length - 1,
                 (int)(DeterministicAbilityScheduler.DeterministicProbabilitySample(encounterSeed, phaseId, abilityId + ":target", 0, attemptOrdinal) * ranked.Length))],
             _ => throw new ArgumentOutOfRangeException(nameof(selector.Kind)),
         };
@@ -178,7 +177,7 @@ internal static class DeterministicAbilityTargetResolver
         if (selector is null) throw new ArgumentNullException(nameof(selector));
         if (boss is null) throw new ArgumentNullException(nameof(boss));
         if (capture is null) throw new ArgumentNullException(nameof(capture));
-        if (selector.Kind == BossTargetSelectorKind.BossPosition)
+        if (selector.Kind == BossTargetSelectorKind.Self)
         {
             return new AbilityTargetFailureDiagnostic(AbilityTargetFailureKind.None, string.Empty);
         }

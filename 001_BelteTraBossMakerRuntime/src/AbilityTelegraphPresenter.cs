@@ -383,13 +383,13 @@ namespace BelteTra.BossMaker.Runtime
 
             switch (_geometry.Kind)
             {
-                case BossAbilityGeometryKind.Around:
+                case BossAbilityGeometryKind.Circle:
                     DrawRing(_primary, _geometry.Origin, _geometry.Primary, LineHeight);
                     // The inner guide ring sits 0.12 inside the edge and never goes below 0.05:
                     // radius 3 gives 2.88, and radius 0.1 gives 0.05.
                     DrawRing(_secondary, _geometry.Origin, Math.Max(0.05f, _geometry.Primary - 0.12f), 0.02f);
                     break;
-                case BossAbilityGeometryKind.Donut:
+                case BossAbilityGeometryKind.Ring:
                     DrawRing(_primary, _geometry.Origin, _geometry.Primary, LineHeight);
                     DrawRing(_secondary, _geometry.Origin, _geometry.Secondary, 0.02f);
                     break;
@@ -419,11 +419,11 @@ namespace BelteTra.BossMaker.Runtime
             line.loop = false;
             switch (geometry.Kind)
             {
-                case BossAbilityGeometryKind.Around:
-                case BossAbilityGeometryKind.Donut:
+                case BossAbilityGeometryKind.Circle:
+                case BossAbilityGeometryKind.Ring:
                     {
                         float outer = geometry.Primary;
-                        float inner = geometry.Kind == BossAbilityGeometryKind.Donut
+                        float inner = geometry.Kind == BossAbilityGeometryKind.Ring
                             ? geometry.Secondary
                             : geometry.Primary * 0.72f;
                         line.positionCount = SweepSegments;
@@ -433,7 +433,7 @@ namespace BelteTra.BossMaker.Runtime
                             // full turn, so the zigzag covers the whole circle.
                             float angle = index * Mathf.PI * 2f / (SweepSegments - 1);
                             // Even points sit on the inner radius and odd ones on the outer. For
-                            // Around, the inner radius is 72 % of the edge.
+                            // Circle, the inner radius is 72 % of the edge.
                             float radius = index % 2 == 0 ? inner : outer;
                             line.SetPosition(index, geometry.Origin + new Vector3(Mathf.Cos(angle) * radius, 0.015f, Mathf.Sin(angle) * radius));
                         }
@@ -526,12 +526,12 @@ namespace BelteTra.BossMaker.Runtime
             float eased = Smooth(_progress);
             switch (_geometry.Kind)
             {
-                case BossAbilityGeometryKind.Around:
+                case BossAbilityGeometryKind.Circle:
                     // The ring contracts from just outside the edge toward the center: radius 5
                     // runs from 5.2 to 0.5. The 0.08 floor keeps small areas visible.
                     DrawRing(_sweep, _geometry.Origin, Mathf.Lerp(_geometry.Primary * 1.04f, Math.Max(0.08f, _geometry.Primary * 0.1f), eased), 0.022f);
                     break;
-                case BossAbilityGeometryKind.Donut:
+                case BossAbilityGeometryKind.Ring:
                     // The ring moves from the outer edge (Primary) to the inner edge (Secondary).
                     DrawRing(_sweep, _geometry.Origin, Mathf.Lerp(_geometry.Primary, _geometry.Secondary, eased), 0.022f);
                     break;
@@ -622,10 +622,10 @@ namespace BelteTra.BossMaker.Runtime
             expansion = Math.Max(0.01f, expansion);
             switch (geometry.Kind)
             {
-                case BossAbilityGeometryKind.Around:
+                case BossAbilityGeometryKind.Circle:
                     AddDisc(localSpace, geometry.Origin, geometry.Primary * expansion, fraction, height);
                     break;
-                case BossAbilityGeometryKind.Donut:
+                case BossAbilityGeometryKind.Ring:
                     AddAnnulus(localSpace, geometry.Origin, geometry.Secondary * expansion, geometry.Primary * expansion, fraction, height);
                     break;
                 case BossAbilityGeometryKind.Line:
@@ -777,9 +777,9 @@ namespace BelteTra.BossMaker.Runtime
                 return;
             switch (geometry.Kind)
             {
-                case BossAbilityGeometryKind.Around:
+                case BossAbilityGeometryKind.Circle:
                 // A donut's flash outlines only its outer edge.
-                case BossAbilityGeometryKind.Donut:
+                case BossAbilityGeometryKind.Ring:
                     DrawRing(line, geometry.Origin, geometry.Primary * expansion, height);
                     break;
                 case BossAbilityGeometryKind.Line:

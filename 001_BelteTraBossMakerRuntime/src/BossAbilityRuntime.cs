@@ -77,7 +77,7 @@ internal sealed class BossAbilityRuntime : IDisposable
         }
 
         BossAbilityDefinition[] candidates = _controller.Definition.Abilities
-            .Where(ability => ability.Trigger != BossAbilityTrigger.PhaseStart)
+            .Where(ability => ability.Trigger != BossAbilityTrigger.PhaseEnter)
             .ToArray();
         _globalScheduleCount = _services.ReserveAbilitySchedules(this, candidates.Length);
         _scheduler.Initialize(candidates.Take(_globalScheduleCount).ToArray(), serverTime);
@@ -101,7 +101,7 @@ internal sealed class BossAbilityRuntime : IDisposable
 
         if (!_scheduler.TryRestoreCheckpoint(
                 checkpoint,
-                _controller.Definition.Abilities.Where(ability => ability.Trigger != BossAbilityTrigger.PhaseStart).ToArray(),
+                _controller.Definition.Abilities.Where(ability => ability.Trigger != BossAbilityTrigger.PhaseEnter).ToArray(),
                 _controller.Definition.Phases,
                 serverTime,
                 out error))
@@ -169,7 +169,7 @@ internal sealed class BossAbilityRuntime : IDisposable
         }
 
         BossAbilityDefinition[] candidates = phase.Abilities
-            .Where(ability => ability.Trigger != BossAbilityTrigger.EncounterStart)
+            .Where(ability => ability.Trigger != BossAbilityTrigger.OnSpawn)
             .ToArray();
         int desiredGlobalCount = _globalScheduleCount + candidates.Length;
         // The reservation is passed as this runtime's total, global plus phase, not as an

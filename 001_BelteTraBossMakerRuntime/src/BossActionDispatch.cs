@@ -43,7 +43,7 @@ internal readonly struct BossActionRuntimeOutcome
         int spawnedEntities = 0) =>
         new BossActionRuntimeOutcome(
             BossActionExecutionStatus.Applied,
-            BossActionResultCode.Applied,
+            BossActionResultCode.Succeeded,
             message,
             attemptedTargets,
             affectedTargets,

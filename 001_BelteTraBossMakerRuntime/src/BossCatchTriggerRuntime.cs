@@ -128,7 +128,7 @@ namespace BelteTra.BossMaker.Runtime
                 if (!FishNet.InstanceFinder.IsServerStarted)
                 {
                     RaiseForEveryTrigger(definitions, context,
-                        BossCatchTriggerResultCode.ServerAuthorityRequired,
+                        BossCatchTriggerResultCode.NotServer,
                         "Catch triggers are server-authoritative.", isAuthoritative: false);
                     return;
                 }
@@ -239,14 +239,14 @@ namespace BelteTra.BossMaker.Runtime
             // outcome.
             if (StableUnit(rollHash) >= trigger.Probability)
             {
-                Raise(definition, trigger, context, BossCatchTriggerResultCode.ProbabilityRejected,
+                Raise(definition, trigger, context, BossCatchTriggerResultCode.ProbabilityMiss,
                     "Deterministic probability roll did not activate the catch trigger.");
                 return;
             }
 
             if (!TryBuildSpawnRequest(definition, trigger, context, out BossSpawnRequest request, out string requestError))
             {
-                Raise(definition, trigger, context, BossCatchTriggerResultCode.SpawnInvalid, requestError);
+                Raise(definition, trigger, context, BossCatchTriggerResultCode.SpawnLocationUnavailable, requestError);
                 return;
             }
 
@@ -308,7 +308,7 @@ namespace BelteTra.BossMaker.Runtime
                         !runtimeServices.TryPrepareRodReturn(context, out rodReturn, out prepareError))
                     {
                         _log.Warning("Catch '" + context.CatchId + "' preserved: " + prepareError);
-                        Raise(definition, trigger, context, BossCatchTriggerResultCode.ReplacementFailedPreservedCatch,
+                        Raise(definition, trigger, context, BossCatchTriggerResultCode.CatchReplacementFailed,
                             prepareError);
                         return;
                     }

@@ -1,4 +1,3 @@
-using BossMakerAPI.Runtime;
 using System;
 
 namespace BelteTra.BossMaker.Runtime

@@ -1,11 +1,9 @@
-using BossMakerAPI.Contracts;
 using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Object;
 using FishNet.Object.Synchronizing;
 using FishNet.Serializing;
 using FishNet.Transporting;
-using GameNetworking;
 using UnityEngine;
 
 namespace BelteTra.BossMaker.Runtime;

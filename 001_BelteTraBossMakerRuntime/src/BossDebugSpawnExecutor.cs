@@ -47,7 +47,7 @@ internal sealed class BossDebugSpawnExecutor
             || !BossDebugSpawner.IsValidDistance(distance))
         {
             return BossSpawnResult.Failed(
-                BossSpawnFailureReason.UnsupportedRuntimeSurface,
+                BossSpawnFailureReason.InvalidRequest,
                 "Invalid test-spawn boss ID or distance."
             );
         }
@@ -55,7 +55,7 @@ internal sealed class BossDebugSpawnExecutor
         if (!_ready())
         {
             return BossSpawnResult.Failed(
-                BossSpawnFailureReason.SourceNotReady,
+                BossSpawnFailureReason.RuntimeUnavailable,
                 "BossMakerAPI is not ready for testing."
             );
         }

@@ -10,7 +10,7 @@ namespace BelteTra.BossMaker.Runtime
             BossHookStateSnapshot snapshot,
             bool changed,
             bool enteredStaggered,
-            BossHookReportResultCode code = BossHookReportResultCode.Updated,
+            BossHookReportResultCode code = BossHookReportResultCode.Succeeded,
             string message = "Hook state updated.",
             IReadOnlyList<BossHookStateSnapshot> staggerEntries = null)
         {
@@ -32,9 +32,9 @@ namespace BelteTra.BossMaker.Runtime
         {
             get
             {
-                // Noop counts as success, so a report that changed nothing is not a failure.
-                return Code == BossHookReportResultCode.Updated ||
-                    Code == BossHookReportResultCode.Noop;
+                // IdempotentReplay counts as success, so a report that changed nothing is not a failure.
+                return Code == BossHookReportResultCode.Succeeded ||
+                    Code == BossHookReportResultCode.IdempotentReplay;
             }
         }
     }

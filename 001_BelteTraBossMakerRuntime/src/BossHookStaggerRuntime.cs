@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using BossContracts;
 
 namespace BelteTra.BossMaker.Runtime
 {
@@ -57,7 +56,7 @@ namespace BelteTra.BossMaker.Runtime
         internal bool CatchUpPending => _catchUpPending;
 
         /// <summary>
-        /// Converts a saved session's checkpoint into a PreConfigSelection state.  Hook owners and
+        /// Converts a saved session's checkpoint into an Unhooked state.  Hook owners and
         /// report identities are deliberately removed; clients must authenticate new reports in the
         /// restored scene/session.
         /// </summary>
@@ -71,11 +70,11 @@ namespace BelteTra.BossMaker.Runtime
             }
 
             // Only Hooked is rewritten, because its owners belong to the old session. It falls
-            // back to PreConfigSelection starting at the restore time. Staggered and Recovering
+            // back to Unhooked starting at the restore time. Staggered and Recovering
             // keep their saved epoch so a restore can finish them on the original schedule.
             bool wasHooked = snapshot.State == BossHookLifecycleState.Hooked;
             return new BossHookStateSnapshot(
-                wasHooked ? BossHookLifecycleState.PreConfigSelection : snapshot.State,
+                wasHooked ? BossHookLifecycleState.Unhooked : snapshot.State,
                 0.0f,
                 snapshot.StaggerProgress,
                 0,
@@ -181,21 +180,21 @@ namespace BelteTra.BossMaker.Runtime
             // of being applied to a stale state.
             if (_catchUpPending)
             {
-                return Failure(tick, BossHookReportResultCode.InvalidSession, "Hook report was not consumed because bounded state catch-up is still pending.");
+                return Failure(tick, BossHookReportResultCode.ReportRejected, "Hook report was not consumed because bounded state catch-up is still pending.");
             }
             string ownerKey = OwnerKey(request.HookOwner);
             ReportFingerprint fingerprint = new ReportFingerprint(request, ownerKey);
-            // Idempotency is checked before sequence so an exact resend gets AlreadyApplied rather
-            // than SequenceConflict. The same key with any different owner, kind, sequence or
+            // Idempotency is checked before sequence so an exact resend gets IdempotentReplay rather
+            // than SequenceOutOfOrder. The same key with any different owner, kind, sequence or
             // tension is a conflict.
             if (_reports.TryGetValue(request.IdempotencyKey, out ReportFingerprint existing))
             {
                 if (!existing.Equals(fingerprint))
                 {
-                    return Failure(tick, BossHookReportResultCode.DuplicateConflict, "IdempotencyKey was reused with different hook report input.");
+                    return Failure(tick, BossHookReportResultCode.IdempotencyConflict, "IdempotencyKey was reused with different hook report input.");
                 }
                 return new BossHookMachineUpdate(_publishedSnapshot, tick.Changed, tick.EnteredStaggered,
-                    BossHookReportResultCode.AlreadyApplied, "Hook report was already applied.",
+                    BossHookReportResultCode.IdempotentReplay, "Hook report was already applied.",
                     tick.StaggerEntries);
             }
 
@@ -203,14 +202,14 @@ namespace BelteTra.BossMaker.Runtime
             // is rejected.
             if (_ownerSequenceHighWatermarks.TryGetValue(ownerKey, out long highWatermark) && request.Sequence <= highWatermark)
             {
-                return Failure(tick, BossHookReportResultCode.SequenceConflict,
+                return Failure(tick, BossHookReportResultCode.SequenceOutOfOrder,
                     "Hook report sequence must advance monotonically for its owner.");
             }
             // Only a new owner key counts against the capacity.
             if (!_ownerSequenceHighWatermarks.ContainsKey(ownerKey) &&
                 _ownerSequenceHighWatermarks.Count >= MaximumOwnerSequenceRecords)
             {
-                return Failure(tick, BossHookReportResultCode.InvalidSession,
+                return Failure(tick, BossHookReportResultCode.ReportRejected,
                     "Hook owner sequence capacity is exhausted for this encounter.");
             }
 
@@ -218,14 +217,14 @@ namespace BelteTra.BossMaker.Runtime
             string reason;
             switch (request.Kind)
             {
-                case BossHookReportKind.Start:
+                case BossHookReportKind.Started:
                     if (_hooks.ContainsKey(ownerKey))
                     {
-                        return Failure(tick, BossHookReportResultCode.InvalidSession, "Hook owner is already active.");
+                        return Failure(tick, BossHookReportResultCode.ReportRejected, "Hook owner is already active.");
                     }
                     if (_hooks.Count >= _definition.MaximumSimultaneousHooks)
                     {
-                        return Failure(tick, BossHookReportResultCode.LimitReached, "The encounter hook limit is already reached.");
+                        return Failure(tick, BossHookReportResultCode.HookLimitReached, "The encounter hook limit is already reached.");
                     }
                     bool wasEmpty = _hooks.Count == 0;
                     _hooks.Add(ownerKey, new HookOwnerState(request.HookOwner, request.NormalizedTension, serverTime));
@@ -234,7 +233,7 @@ namespace BelteTra.BossMaker.Runtime
                     if (wasEmpty) _continuouslyHookedSince = serverTime;
                     // A start during Staggered or Recovering only adds the owner. The timed epoch
                     // returns to Hooked at its end because owners are present.
-                    if (_state == BossHookLifecycleState.PreConfigSelection)
+                    if (_state == BossHookLifecycleState.Unhooked)
                     {
                         _state = BossHookLifecycleState.Hooked;
                         _stateEnteredServerTime = serverTime;
@@ -246,7 +245,7 @@ namespace BelteTra.BossMaker.Runtime
                 case BossHookReportKind.TensionSample:
                     if (!_hooks.TryGetValue(ownerKey, out HookOwnerState owner))
                     {
-                        return Failure(tick, BossHookReportResultCode.InvalidSession, "Tension sample belongs to an inactive hook owner.");
+                        return Failure(tick, BossHookReportResultCode.ReportRejected, "Tension sample belongs to an inactive hook owner.");
                     }
                     // A sample restarts this owner's 0.5 s freshness window.
                     owner.NormalizedTension = request.NormalizedTension;
@@ -254,19 +253,19 @@ namespace BelteTra.BossMaker.Runtime
                     reason = "Authenticated tension sample accepted.";
                     break;
 
-                case BossHookReportKind.End:
+                case BossHookReportKind.Ended:
                     if (!_hooks.Remove(ownerKey))
                     {
-                        return Failure(tick, BossHookReportResultCode.InvalidSession, "Hook owner is not active.");
+                        return Failure(tick, BossHookReportResultCode.ReportRejected, "Hook owner is not active.");
                     }
                     // Only the last owner leaving clears the hooked-since time and drops Hooked
-                    // back to PreConfigSelection; a running timed epoch continues.
+                    // back to Unhooked; a running timed epoch continues.
                     if (_hooks.Count == 0)
                     {
                         _continuouslyHookedSince = null;
                         if (_state == BossHookLifecycleState.Hooked)
                         {
-                            _state = BossHookLifecycleState.PreConfigSelection;
+                            _state = BossHookLifecycleState.Unhooked;
                             _stateEnteredServerTime = serverTime;
                             _stateEndsServerTime = null;
                         }
@@ -275,7 +274,7 @@ namespace BelteTra.BossMaker.Runtime
                     break;
 
                 default:
-                    return Failure(tick, BossHookReportResultCode.MalformedReport, "Hook report kind is not supported.");
+                    return Failure(tick, BossHookReportResultCode.InvalidRequest, "Hook report kind is not supported.");
             }
 
             // Reached only on success.
@@ -284,7 +283,7 @@ namespace BelteTra.BossMaker.Runtime
             BossHookStateSnapshot after = CreateSnapshot();
             _publishedSnapshot = after;
             return new BossHookMachineUpdate(after, tick.Changed || !SnapshotsEqual(before, after), tick.EnteredStaggered,
-                BossHookReportResultCode.Applied, reason, tick.StaggerEntries);
+                BossHookReportResultCode.Succeeded, reason, tick.StaggerEntries);
         }
 
         /// <summary>
@@ -313,7 +312,7 @@ namespace BelteTra.BossMaker.Runtime
                 _continuouslyHookedSince = null;
                 if (_state == BossHookLifecycleState.Hooked)
                 {
-                    _state = BossHookLifecycleState.PreConfigSelection;
+                    _state = BossHookLifecycleState.Unhooked;
                     _stateEnteredServerTime = serverTime;
                     _stateEndsServerTime = null;
                 }
@@ -321,7 +320,7 @@ namespace BelteTra.BossMaker.Runtime
             _publishedSnapshot = CreateSnapshot();
             BossHookMachineUpdate tick = Tick(serverTime);
             return new BossHookMachineUpdate(tick.Snapshot, !SnapshotsEqual(before, tick.Snapshot), tick.EnteredStaggered,
-                BossHookReportResultCode.Applied, "Hook state updated.", tick.StaggerEntries);
+                BossHookReportResultCode.Succeeded, "Hook state updated.", tick.StaggerEntries);
         }
 
         /// <summary>
@@ -375,7 +374,7 @@ namespace BelteTra.BossMaker.Runtime
             _catchUpPending = cursor + 0.000001d < serverTime || HasImmediateTransition(cursor);
             _publishedSnapshot = CreateSnapshot();
             return new BossHookMachineUpdate(_publishedSnapshot, !SnapshotsEqual(before, _publishedSnapshot), entries.Count != 0,
-                BossHookReportResultCode.Applied, "Hook state updated.", entries.ToArray());
+                BossHookReportResultCode.Succeeded, "Hook state updated.", entries.ToArray());
         }
 
         private bool HasImmediateTransition(double cursor)
@@ -456,7 +455,7 @@ namespace BelteTra.BossMaker.Runtime
                 _progress = 0.0f;
                 // Recovery ends with progress reset; owners still attached go straight back to
                 // Hooked.
-                _state = _hooks.Count == 0 ? BossHookLifecycleState.PreConfigSelection : BossHookLifecycleState.Hooked;
+                _state = _hooks.Count == 0 ? BossHookLifecycleState.Unhooked : BossHookLifecycleState.Hooked;
                 _stateEnteredServerTime = serverTime;
                 _stateEndsServerTime = null;
             }

@@ -107,6 +107,11 @@ namespace BelteTra.BossMaker.Runtime
         /// Decoded on every read, so each caller receives its own marker.
         /// </summary>
         internal BossSavedItemMarker Marker { get { return BossSaveDocumentCodec.DecodeMarker(_marker); } }
+        /// <summary>
+        /// The saved specimen and the scene its restored body belongs to: the active world scene,
+        /// where the restore spawns it.
+        /// </summary>
+        internal (BossSavedItemMarker Marker, int SceneHandle) Trophy => (Marker, UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle);
         internal string NativeSavedItemJson { get; }
         internal int CurrentHealth { get; }
         internal int MaximumHealth { get; }

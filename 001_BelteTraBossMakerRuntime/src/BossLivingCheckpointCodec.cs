@@ -67,7 +67,7 @@ internal static class BossLivingCheckpointCodec
             var ownedValue = BossCheckpointJson.Get(root, "ownedMinions");
             checkpoint = new BossLivingCheckpoint(
                 BossSaveDocumentCodec.DecodeMarker(BossCheckpointJson.Get(root, "marker")),
-                BossCheckpointJson.String(BossCheckpointJson.Get(root, "nativeItem"), maximumBytes: 1024 * 1024),
+                BossCheckpointJson.String(BossCheckpointJson.Get(root, "nativeItem"), maximum: 1024 * 1024),
                 BossCheckpointJson.Int32(BossCheckpointJson.Get(root, "health")),
                 BossCheckpointJson.Int32(BossCheckpointJson.Get(root, "maximumHealth")), position.Value,
                 new UnityEngine.Quaternion(rotation[0], rotation[1], rotation[2], rotation[3]),
@@ -75,9 +75,9 @@ internal static class BossLivingCheckpointCodec
                 DecodeScheduler(BossCheckpointJson.Get(root, "scheduler")),
                 DecodeConditions(BossCheckpointJson.Get(root, "conditions")),
                 BossCheckpointJson.List(BossCheckpointJson.Get(root, "completedActionResults"), 4096,
-                    item => BossCheckpointJson.String(item, maximumBytes: 1024)),
+                    item => BossCheckpointJson.String(item, maximum: 1024)),
                 BossCheckpointJson.List(BossCheckpointJson.Get(root, "completedPhaseAbilities"), 4096,
-                    item => BossCheckpointJson.String(item, maximumBytes: 1024)),
+                    item => BossCheckpointJson.String(item, maximum: 1024)),
                 BossCheckpointJson.NullableDouble(BossCheckpointJson.Get(root, "nativeBossRemaining")),
                 DecodeStats(BossCheckpointJson.Get(root, "stats")),
                 ownedValue is BossSaveJsonNull ? null : BossCheckpointJson.AsObject(ownedValue));
@@ -117,11 +117,11 @@ internal static class BossLivingCheckpointCodec
                 {
                     var entry = BossCheckpointJson.AsObject(item);
                     return new CreatureStatBaselineEntry(
-                        BossCheckpointJson.String(BossCheckpointJson.Get(entry, "targetPath"), maximumBytes: 1024),
-                        BossCheckpointJson.String(BossCheckpointJson.Get(entry, "componentType"), maximumBytes: 1024),
+                        BossCheckpointJson.String(BossCheckpointJson.Get(entry, "targetPath"), maximum: 1024),
+                        BossCheckpointJson.String(BossCheckpointJson.Get(entry, "componentType"), maximum: 1024),
                         BossCheckpointJson.Int32(BossCheckpointJson.Get(entry, "componentOrdinal")),
-                        BossCheckpointJson.String(BossCheckpointJson.Get(entry, "declaringType"), maximumBytes: 1024),
-                        BossCheckpointJson.String(BossCheckpointJson.Get(entry, "field"), maximumBytes: 1024),
+                        BossCheckpointJson.String(BossCheckpointJson.Get(entry, "declaringType"), maximum: 1024),
+                        BossCheckpointJson.String(BossCheckpointJson.Get(entry, "field"), maximum: 1024),
                         BossCheckpointJson.EnumValue<CreatureStatNumericKind>(BossCheckpointJson.Get(entry, "kind")),
                         BossCheckpointJson.Int32(BossCheckpointJson.Get(entry, "integer")),
                         BossCheckpointJson.Single(BossCheckpointJson.Get(entry, "x")),
@@ -250,13 +250,13 @@ internal static class BossLivingCheckpointCodec
         // EncodeScheduler.
         return new AbilitySchedulerCheckpoint(BossCheckpointJson.Double(BossCheckpointJson.Get(root, "captured")),
             BossCheckpointJson.Int32(BossCheckpointJson.Get(root, "seed")),
-            BossCheckpointJson.String(BossCheckpointJson.Get(root, "phase"), maximumBytes: 1024),
+            BossCheckpointJson.String(BossCheckpointJson.Get(root, "phase"), maximum: 1024),
             BossCheckpointJson.Integer(BossCheckpointJson.Get(root, "phaseActivationOrdinal")),
             BossCheckpointJson.List(BossCheckpointJson.Get(root, "slots"), 4096, item =>
             {
                 var slot = BossCheckpointJson.AsObject(item);
                 return new AbilitySlotCheckpoint(BossCheckpointJson.String(BossCheckpointJson.Get(slot, "id"),
-                    maximumBytes: 1024), BossCheckpointJson.Int32(BossCheckpointJson.Get(slot, "ordinal")),
+                    maximum: 1024), BossCheckpointJson.Int32(BossCheckpointJson.Get(slot, "ordinal")),
                     BossCheckpointJson.Bool(BossCheckpointJson.Get(slot, "global")),
                     BossCheckpointJson.Double(BossCheckpointJson.Get(slot, "due")),
                     BossCheckpointJson.Int32(BossCheckpointJson.Get(slot, "attempts")),
@@ -295,7 +295,7 @@ internal static class BossLivingCheckpointCodec
         var root = BossCheckpointJson.AsObject(value);
         var checkpoint = new ReactiveConditionCheckpoint(BossCheckpointJson.Double(
             BossCheckpointJson.Get(root, "captured")), BossCheckpointJson.String(
-            BossCheckpointJson.Get(root, "phase"), maximumBytes: 1024),
+            BossCheckpointJson.Get(root, "phase"), maximum: 1024),
             BossCheckpointJson.NullableDouble(BossCheckpointJson.Get(root, "phaseEntered")),
             BossCheckpointJson.Integer(BossCheckpointJson.Get(root, "encounterDamage")),
             BossCheckpointJson.Integer(BossCheckpointJson.Get(root, "phaseDamage")),
@@ -363,7 +363,7 @@ internal static class BossLivingCheckpointCodec
             if (pair.Count != 2) throw new System.FormatException(
                 "Checkpoint signal sample must contain a time and key.");
             return new ReactiveSignalSampleCheckpoint(BossCheckpointJson.Double(pair[0]),
-                BossCheckpointJson.String(pair[1], maximumBytes: 1024));
+                BossCheckpointJson.String(pair[1], maximum: 1024));
         });
     }
 }

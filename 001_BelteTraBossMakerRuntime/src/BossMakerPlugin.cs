@@ -4,7 +4,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using FishNet;
 using HarmonyLib;
-using BelteTra.BossMaker.Api;
 using JetBrains.Annotations;
 using UnityEngine;
 

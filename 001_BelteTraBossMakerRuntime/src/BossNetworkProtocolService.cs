@@ -723,6 +723,21 @@ namespace BelteTra.BossMaker.Runtime
             return false;
         }
 
+        /// <summary>
+        /// Rechecks a restored creature before and after its graph is published: it must be the
+        /// object this server spawned under its id, in the scene it was restored into. Throws
+        /// InvalidOperationException otherwise, which fails the whole graph publication.
+        /// </summary>
+        internal static void PublishRestoredCreature(ServerManager serverManager, Creature creature, int sceneHandle)
+        {
+            if (serverManager == null || creature == null) { throw new InvalidOperationException("The restored creature or its server is gone."); }
+            NetworkObject networkObject = creature.NetworkObject;
+            if (networkObject == null || !networkObject.IsSpawned ||
+                !serverManager.Objects.Spawned.TryGetValue(networkObject.ObjectId, out NetworkObject spawned) || !ReferenceEquals(spawned, networkObject))
+            { throw new InvalidOperationException("The restored creature is not spawned by this server."); }
+            if (creature.gameObject.scene.handle != sceneHandle) { throw new InvalidOperationException("The restored creature left its restore scene."); }
+        }
+
         internal static bool IsConnectionVerified(NetworkConnection connection)
         {
             if (connection == null || !connection.IsActive || !connection.IsAuthenticated) { return false; }
@@ -2460,7 +2475,7 @@ namespace BelteTra.BossMaker.Runtime
             bool firstAcknowledgement = peer.SettingsGate.Acknowledged;
             peer.SettingsGate.Acknowledge(acknowledgement, Time.realtimeSinceStartupAsDouble);
             if (firstAcknowledgement) { return; }
-            var verdict = new BossManifestVerdict(true, BossManifestDifferenceCode.MatchingManifest, string.Empty,
+            var verdict = new BossManifestVerdict(true, BossManifestDifferenceCode.None, string.Empty,
                 "Content and effective host settings match.", _manifest.CanonicalDigest, acknowledgement.Digest);
             // The compatible verdict goes out only after the first acknowledgement. This is why
             // the client treats a compatible verdict that arrives with no recorded offer nonce as

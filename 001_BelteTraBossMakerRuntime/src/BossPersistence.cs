@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using FishNet.Managing.Server;
 using FishNet.Object;
 using HarmonyLib;
-using BelteTra.BossMaker.Contracts;
 using UnityEngine;
 
 namespace BelteTra.BossMaker.Runtime;

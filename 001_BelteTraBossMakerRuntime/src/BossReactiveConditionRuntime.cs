@@ -419,9 +419,9 @@ internal sealed class BossReactiveConditionRuntime
                 {
                     if (frame.HookState.State != requiredState)
                         return BossConditionEvaluationState.False;
-                    // A required Idle state passes immediately, without checking the
+                    // A required Unhooked state passes immediately, without checking the
                     // continuous-hook duration.
-                    if (requiredState == BossHookLifecycleState.Idle)
+                    if (requiredState == BossHookLifecycleState.Unhooked)
                         return BossConditionEvaluationState.True;
                 }
                 else if (!frame.HookState.IsHooked)
@@ -496,7 +496,7 @@ internal sealed class BossReactiveConditionRuntime
             case BossConditionScope.Encounter:
                 result = _encounterDamage;
                 return true;
-            case BossConditionScope.CurrentPhase:
+            case BossConditionScope.ActivePhase:
                 // Reports 0 when no phase is active.
                 result = _phaseEnteredServerTime is null ? 0 : _phaseDamage;
                 return true;
@@ -532,7 +532,7 @@ internal sealed class BossReactiveConditionRuntime
             case BossConditionScope.Encounter:
                 result = CountDictionary(encounter, key);
                 return true;
-            case BossConditionScope.CurrentPhase:
+            case BossConditionScope.ActivePhase:
                 result = CountDictionary(phase, key);
                 return true;
             case BossConditionScope.RollingWindow:
@@ -604,29 +604,29 @@ internal sealed class BossReactiveConditionRuntime
     private static bool Compare(long left, long right, BossNumericComparison comparison) =>
         comparison switch
         {
-            BossNumericComparison.Less => left < right,
-            BossNumericComparison.LessOrEqual => left <= right,
+            BossNumericComparison.LessThan => left < right,
+            BossNumericComparison.LessThanOrEqual => left <= right,
             BossNumericComparison.Equal => left == right,
-            BossNumericComparison.GreaterOrEqual => left >= right,
-            BossNumericComparison.Greater => left > right,
+            BossNumericComparison.GreaterThanOrEqual => left >= right,
+            BossNumericComparison.GreaterThan => left > right,
             BossNumericComparison.NotEqual => left != right,
             _ => false
         };
 
     /// <summary>
     /// Values within 0.0001 of each other count as equal for every operator. For example, 0.49995
-    /// against 0.5 is Equal, so Less fails and LessOrEqual passes.
+    /// against 0.5 is Equal, so LessThan fails and LessThanOrEqual passes.
     /// </summary>
     private static bool Compare(double left, double right, BossNumericComparison comparison)
     {
         bool equal = Math.Abs(left - right) <= 0.0001;
         return comparison switch
         {
-            BossNumericComparison.Less => left < right && !equal,
-            BossNumericComparison.LessOrEqual => left < right || equal,
+            BossNumericComparison.LessThan => left < right && !equal,
+            BossNumericComparison.LessThanOrEqual => left < right || equal,
             BossNumericComparison.Equal => equal,
-            BossNumericComparison.GreaterOrEqual => left > right || equal,
-            BossNumericComparison.Greater => left > right && !equal,
+            BossNumericComparison.GreaterThanOrEqual => left > right || equal,
+            BossNumericComparison.GreaterThan => left > right && !equal,
             BossNumericComparison.NotEqual => !equal,
             _ => false
         };

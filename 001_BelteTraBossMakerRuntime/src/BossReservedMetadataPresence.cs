@@ -1,4 +1,3 @@
-using BossMakerAPI.Contracts;
 using FishNet.Serializing;
 
 namespace BelteTra.BossMaker.Runtime;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Globalization;
 using System.Diagnostics;
-using BossMakerAPI.Contracts;
 using FishNet;
 using UnityEngine;
 
@@ -178,7 +177,7 @@ namespace BelteTra.BossMaker.Runtime
             if (IsAquaticRecoveryActive)
             {
                 // Example: with ceiling 9.5 the boss counts as arrived at y ≥ 9.15. If the target
-                // is no longer more than 0.35 above the boss, recovery stops with TargetGapInvalid
+                // is no longer more than 0.35 above the boss, recovery stops with TargetNotAbove
                 // instead.
                 if (currentPosition.y >= ceiling - AquaticArrivalTolerance ||
                     target.y <= currentPosition.y + AquaticArrivalTolerance)
@@ -186,7 +185,7 @@ namespace BelteTra.BossMaker.Runtime
                     CancelAquaticRecovery(true, true,
                         reason: currentPosition.y >= ceiling - AquaticArrivalTolerance
                             ? BossAquaticRecoveryDiagnosticReason.Arrived
-                            : BossAquaticRecoveryDiagnosticReason.TargetGapInvalid);
+                            : BossAquaticRecoveryDiagnosticReason.TargetNotAbove);
                     return;
                 }
                 // The ceiling can fall between probes as the water height or target height
@@ -569,12 +568,7 @@ namespace BelteTra.BossMaker.Runtime
             {
                 var definition = _definition.Encounter.AquaticRecovery;
                 context.Debug(FormattableString.Invariant(
-                    $"Aquatic recovery for '{BossId}': {reason}; " +
-                    $"{BossAquaticRecoveryDiagnosticGate.Describe(reason)} Last probe: depth={BossAquaticRecoveryDiagnosticGate.FormatSample(_lastAquaticDepth, "m")}, targetHeightGap={BossAquaticRecoveryDiagnosticGate.FormatSample(_lastAquaticTargetGap, "m")}; last route query={BossAquaticRecoveryDiagnosticGate.FormatSample(_lastAquaticProbeMilliseconds, "ms")}; " +
-                    $"ignoreHorizontalProgress={definition.IgnoreHorizontalProgress}, " +
-                    $"stall={definition.StallDurationSeconds:0.###}s, " +
-                    $"attemptLimit={definition.MaximumDurationSeconds:0.###}s, " +
-                    $"retryCooldown={definition.RetryCooldownSeconds:0.###}s."));
+                    $"Aquatic recovery for '{BossId}': {reason}; {BossAquaticRecoveryDiagnosticGate.Describe(reason)} Last probe: depth={BossAquaticRecoveryDiagnosticGate.FormatSample(_lastAquaticDepth, "m")}, targetHeightGap={BossAquaticRecoveryDiagnosticGate.FormatSample(_lastAquaticTargetGap, "m")}; last route query={BossAquaticRecoveryDiagnosticGate.FormatSample(_lastAquaticProbeMilliseconds, "ms")}; ignoreHorizontalProgress={definition.IgnoreHorizontalProgress}, stall={definition.StallDurationSeconds:0.###}s, attemptLimit={definition.MaximumDurationSeconds:0.###}s, retryCooldown={definition.RetryCooldownSeconds:0.###}s."));
             }
             catch
             {
@@ -1118,7 +1112,7 @@ namespace BelteTra.BossMaker.Runtime
             var dash = GetComponent<BossDashMotionController>();
             if (dash?.IsActive == true)
             {
-                dash.Cancel(restoreGravity: true);
+                dash.Cancel(removeOwnedHorizontalVelocity: true);
             }
             ReleaseEngagementOwnership();
         }
@@ -1278,7 +1272,7 @@ namespace BelteTra.BossMaker.Runtime
             if (raiseEvent && _spawnEventPublished && _handle != null &&
                 (previous is null || previous.Revision != snapshot.Revision))
             {
-                BossEvents.RaiseEncounterStateChanged(_handle, snapshot, authoritative: true);
+                BossEvents.RaiseEncounterStateChanged(_handle, snapshot, isAuthoritative: true);
             }
             if (_spawnEventPublished)
             {
@@ -1352,7 +1346,7 @@ namespace BelteTra.BossMaker.Runtime
                 RaiseHookEvents(previous?.HookState, snapshot.HookState, authoritative: false);
                 if (_handle != null)
                 {
-                    BossEvents.RaiseEncounterStateChanged(_handle, snapshot, authoritative: false);
+                    BossEvents.RaiseEncounterStateChanged(_handle, snapshot, isAuthoritative: false);
                 }
                 RaiseReplicatedDefeat(snapshot);
             }
@@ -1376,7 +1370,7 @@ namespace BelteTra.BossMaker.Runtime
             RaiseHookEvents(null, snapshot.HookState, authoritative: false);
             if (_handle != null)
             {
-                BossEvents.RaiseEncounterStateChanged(_handle, snapshot, authoritative: false);
+                BossEvents.RaiseEncounterStateChanged(_handle, snapshot, isAuthoritative: false);
             }
             RaiseReplicatedDefeat(snapshot);
         }

@@ -31,7 +31,7 @@ namespace BelteTra.BossMaker.Runtime
             if (request is null)
             {
                 return BossDespawnResult.Failed(
-                    BossDespawnFailureReason.InvalidArgument,
+                    BossDespawnFailureReason.InvalidRequest,
                     "Despawn request cannot be null.",
                     null);
             }
@@ -47,7 +47,7 @@ namespace BelteTra.BossMaker.Runtime
             if (!idValidation.IsValid)
             {
                 return BossDespawnResult.Failed(
-                    BossDespawnFailureReason.InvalidArgument,
+                    BossDespawnFailureReason.InvalidRequest,
                     idValidation.Message,
                     null);
             }
@@ -62,7 +62,7 @@ namespace BelteTra.BossMaker.Runtime
                 return string.Equals(previous.RequestKey, requestKey, StringComparison.Ordinal)
                     ? BossDespawnResult.Unchanged(previous.Handle)
                     : BossDespawnResult.Failed(
-                        BossDespawnFailureReason.InvalidArgument,
+                        BossDespawnFailureReason.InvalidRequest,
                         "The encounter despawn was already claimed with a different idempotency key.",
                         previous.Handle);
             }
@@ -70,7 +70,7 @@ namespace BelteTra.BossMaker.Runtime
                 live.Controller == null)
             {
                 return BossDespawnResult.Failed(
-                    BossDespawnFailureReason.EncounterNotActive,
+                    BossDespawnFailureReason.EncounterNotFound,
                     "The encounter is not active.",
                     null);
             }
@@ -103,7 +103,7 @@ namespace BelteTra.BossMaker.Runtime
                     !ExitActivePhase(controller, live, live.State.Snapshot.ActivePhaseId, false))
                 {
                     return BossDespawnResult.Failed(
-                        BossDespawnFailureReason.TransactionInProgress,
+                        BossDespawnFailureReason.DespawnFailed,
                         "The active phase could not exit safely.",
                         handle);
                 }
@@ -125,7 +125,7 @@ namespace BelteTra.BossMaker.Runtime
                 // A thrown despawn drops the claim, so a later request can try again.
                 _despawnTombstones.Remove(request.EncounterId);
                 return BossDespawnResult.Failed(
-                    BossDespawnFailureReason.TransactionInProgress,
+                    BossDespawnFailureReason.DespawnFailed,
                     "FishNet despawn failed safely: " + ex.GetType().Name + ": " + ex.Message,
                     handle);
             }
@@ -188,18 +188,18 @@ namespace BelteTra.BossMaker.Runtime
                 live.Controller = controller;
                 InitializeHookRuntime(controller, live);
                 restoredSnapshot = live.State.Snapshot;
-                controller.SetAuthoritativeSnapshot(restoredSnapshot, publish: false);
+                controller.SetAuthoritativeSnapshot(restoredSnapshot, raiseEvent: false);
             }
             else if (clientSnapshot is not null)
             {
-                controller.ApplyReplicatedSnapshot(clientSnapshot, publish: false);
+                controller.ApplyReplicatedSnapshot(clientSnapshot, applyPresentationAndEvents: false);
             }
 
             // Configure visuals/audio only after a complete, validated snapshot is
             // available.
             if (restoredSnapshot is null && clientSnapshot is not null)
             {
-                PublishInstanceReady(controller, clientSnapshot, publishSpawnEvent: false);
+                PublishInstanceReady(controller, clientSnapshot, authoritative: false);
             }
         }
 
@@ -417,10 +417,10 @@ namespace BelteTra.BossMaker.Runtime
 
         internal bool IsAbilitySuppressed(BossRuntimeController controller)
         {
-            // Only the Stunned hook state suppresses abilities. An encounter without a hook
+            // Only the Staggered hook state suppresses abilities. An encounter without a hook
             // runtime is never suppressed.
             return _hookRuntimes.TryGetValue(controller.EncounterId, out var entry) &&
-                entry.Machine.Snapshot.State == BossHookLifecycleState.Stunned;
+                entry.Machine.Snapshot.State == BossHookLifecycleState.Staggered;
         }
 
         internal bool CanScheduleAbility(
@@ -433,14 +433,14 @@ namespace BelteTra.BossMaker.Runtime
             {
                 return false;
             }
-            // While stunned, only reactive abilities whose condition depends on the Stunned hook
+            // While stunned, only reactive abilities whose condition depends on the Staggered hook
             // state may still be scheduled.
             return !IsAbilitySuppressed(controller) ||
                 (ability is not null &&
                 ability.Trigger == BossAbilityTrigger.Reactive &&
                 BossReactiveConditionRuntime.RequiresHookState(
                     ability.Condition,
-                    BossHookLifecycleState.Stunned,
+                    BossHookLifecycleState.Staggered,
                     0));
         }
 
@@ -520,7 +520,7 @@ namespace BelteTra.BossMaker.Runtime
         {
             // Aquatic recovery is suspended while the boss is stunned or when this update produced
             // a stagger.
-            if (update.Snapshot.State == BossHookLifecycleState.Stunned ||
+            if (update.Snapshot.State == BossHookLifecycleState.Staggered ||
                 update.StaggerEntries.Count > 0)
             {
                 controller.SuspendAquaticRecoveryForStagger();
@@ -562,7 +562,7 @@ namespace BelteTra.BossMaker.Runtime
                     BossEvents.RaiseBossStaggered(
                         controller.Handle,
                         staggerEntry,
-                        continuousHooked: true);
+                        isAuthoritative: true);
                 }
             }
             // However many new staggers arrive, the active ability is interrupted at most once per
@@ -640,7 +640,7 @@ namespace BelteTra.BossMaker.Runtime
                 error = "HookOwner must include an unambiguous Player NetworkObjectId.";
                 return false;
             }
-            Player player = GameAbilityTargetSource.ResolvePlayer(reference, requireAlive: true);
+            Player player = GameAbilityTargetSource.ResolvePlayer(reference, requireServerEligibility: true);
             if (player == null || player.NetworkObject == null ||
                 player.NetworkObject.ObjectId != reference.NetworkObjectId.Value)
             {
@@ -904,7 +904,7 @@ namespace BelteTra.BossMaker.Runtime
                     action,
                     phase.Id,
                     abilityId: null,
-                    exitActions: exitActions,
+                    exitAction: exitActions,
                     index);
                 // The sequence is captured before the action runs, so the result reports the state
                 // the action started from.
@@ -933,7 +933,7 @@ namespace BelteTra.BossMaker.Runtime
                             // A replayed claim is reported as Replay, and an invalid transition as
                             // PhaseSuperseded. Everything else is reported as Skipped.
                             outcome = BossActionRuntimeOutcome.Skipped(
-                                claim.IsReplay ? BossActionResultCode.Replay : claim.Code == EncounterOperationCode.InvalidEncounterTransition ? BossActionResultCode.PhaseSuperseded : BossActionResultCode.Skipped,
+                                claim.IsReplay ? BossActionResultCode.IdempotentReplay : claim.Code == EncounterOperationCode.InvalidEncounterTransition ? BossActionResultCode.PhaseSuperseded : BossActionResultCode.InvalidContext,
                                 claim.Message);
                             RaiseActionResult(
                                 controller,
@@ -944,7 +944,7 @@ namespace BelteTra.BossMaker.Runtime
                                 phase.Id,
                                 abilityId: null,
                                 outcome,
-                                duplicateSuppressed: true);
+                                authoritative: true);
                             continue;
                         }
                         outcome = ExecuteAuthoritativeAction(
@@ -978,7 +978,7 @@ namespace BelteTra.BossMaker.Runtime
                         ex,
                         $"Action {action.Kind} failed for boss '{controller.BossId}', phase '{phase.Id}'.");
                     outcome = BossActionRuntimeOutcome.Failed(
-                        BossActionResultCode.Exception,
+                        BossActionResultCode.ExecutionFailed,
                         ex.GetType().Name + ": " + ex.Message);
                 }
                 RaiseActionResult(
@@ -990,7 +990,7 @@ namespace BelteTra.BossMaker.Runtime
                     phase.Id,
                     abilityId: null,
                     outcome,
-                    duplicateSuppressed: allowGameplay);
+                    authoritative: allowGameplay);
             }
         }
 
@@ -1024,7 +1024,7 @@ namespace BelteTra.BossMaker.Runtime
                         actionId,
                         actionOrdinal,
                         sourceSequence,
-                        geometry: null,
+                        target: null,
                         exitAction);
                 case ToggleVisualNodeAction _:
                 case SetVisualScaleAction _:
@@ -1040,7 +1040,7 @@ namespace BelteTra.BossMaker.Runtime
                 // level.
                 default:
                     return BossActionRuntimeOutcome.Skipped(
-                        BossActionResultCode.Skipped,
+                        BossActionResultCode.InvalidContext,
                         "This action requires an ability resolution context.");
             }
         }
@@ -1117,7 +1117,7 @@ namespace BelteTra.BossMaker.Runtime
                         "Visual effect presentation was started.");
                 default:
                     return BossActionRuntimeOutcome.Skipped(
-                        BossActionResultCode.Skipped,
+                        BossActionResultCode.InvalidContext,
                         "Action is not presentation-only.");
             }
         }

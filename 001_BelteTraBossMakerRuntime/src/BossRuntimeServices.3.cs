@@ -153,7 +153,7 @@ namespace BelteTra.BossMaker.Runtime
                 // A callback may have advanced the state, and then this snapshot's revision is
                 // stale and is not resent.
                 if (!controller.IsAlive || controller.EncounterState?.Revision != snapshot.Revision) return;
-                BossEvents.RaiseEncounterStateChanged(controller.Handle, snapshot, isResync: true);
+                BossEvents.RaiseEncounterStateChanged(controller.Handle, snapshot, isAuthoritative: true);
                 controller.PublishCurrentHookState(true);
             }
             else controller.ReplayInitialReplicatedPresentation();
@@ -172,7 +172,7 @@ namespace BelteTra.BossMaker.Runtime
             double? serverTime = null)
         {
             return new EncounterAuthorityContext(
-                serverAuthoritative: true,
+                isServer: true,
                 snapshot.EncounterId,
                 snapshot.DeterministicSeed,
                 sequence,
@@ -238,7 +238,7 @@ namespace BelteTra.BossMaker.Runtime
             var remainingFromAction = Math.Max(0, action.MaxAliveFromThisAction - _ownership.CountMinions(controller.EncounterId, actionScope));
             var actualCount = Math.Min(action.Count, remainingFromAction);
             if (actualCount <= 0)
-                return BossActionRuntimeOutcome.Skipped(BossActionResultCode.LimitSaturated, "The minion action's live-scope budget is exhausted.");
+                return BossActionRuntimeOutcome.Skipped(BossActionResultCode.BudgetExceeded, "The minion action's live-scope budget is exhausted.");
             // Ability streams include spawnedSequence, so each cast gets its own seeds. Phase
             // streams repeat for the same phase and ordinal.
             var eventStream = abilityId.Length == 0 ? (exitAction ? phaseId + "/exit/" + actionId : phaseId) : phaseId + "/" + abilityId + "/" + spawnedSequence.ToString();
@@ -274,7 +274,7 @@ namespace BelteTra.BossMaker.Runtime
                 }
                 else if (action.TemplateName != null && _discovery.Templates.TryGetValue(action.TemplateName, out var template))
                 {
-                    if (_spawn.TrySpawn(template.gameObject, pose.Position, pose.Rotation, parent: null, out var instance, out var spawnError) && instance != null)
+                    if (_spawn.TrySpawn(template.gameObject, pose.Position, pose.Rotation, configureBeforeSpawn: null, out var instance, out var spawnError) && instance != null)
                     {
                         spawned = instance.GetComponent<NetworkObject>();
                     }
@@ -315,8 +315,8 @@ namespace BelteTra.BossMaker.Runtime
             if (minionsSpawned > 0)
                 return BossActionRuntimeOutcome.Applied($"Spawned {minionsSpawned} of {actualCount} requested minions.", actualCount, minionsSpawned, minionsSpawned);
             return placementSkipped == actualCount
-                ? BossActionRuntimeOutcome.Skipped(BossActionResultCode.PredicateFalse, "No requested minion placement could be verified.")
-                : BossActionRuntimeOutcome.Failed(BossActionResultCode.Failed, "No minion could be spawned and retained by ownership.");
+                ? BossActionRuntimeOutcome.Skipped(BossActionResultCode.PlacementUnavailable, "No requested minion placement could be verified.")
+                : BossActionRuntimeOutcome.Failed(BossActionResultCode.ExecutionFailed, "No minion could be spawned and retained by ownership.");
         }
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace BelteTra.BossMaker.Runtime
             // already be disposed, while Reset synchronously notifies listeners.
             BossSessionSettings.UpdateRuntime = null;
             if (!InstanceFinder.IsServerStarted)
-                ResetEncounterSession(clearSealedCatalog: false);
+                ResetEncounterSession(releaseAuthoritativeMotion: false);
             // Iterates over a copy while each runtime is disposed.
             foreach (var runtime in _abilityRuntimes.Values.ToArray()) runtime.Dispose();
             _abilityRuntimes.Clear();
@@ -563,8 +563,9 @@ namespace BelteTra.BossMaker.Runtime
             // Usability is checked before and after publishing because the spawn event callbacks
             // can despawn or withdraw the boss in between.
             return encounter.InitialPublication.TryCommit(() => IsInitialSpawnUsable(encounter), new InitialSpawnPublisher(
-                () =>
+                (out string publishError) =>
                 {
+                    publishError = string.Empty;
                     var snapshot = encounter.State.Snapshot;
                     encounter.Controller.SetAuthoritativeSnapshot(snapshot, true);
                     PublishInstanceReady(encounter.Controller, snapshot, authoritative: true);
@@ -603,7 +604,7 @@ namespace BelteTra.BossMaker.Runtime
                             localController = instance.GetComponent<BossRuntimeController>();
                         if (localController == null) return;
                         if (instance == null) instance = localController.gameObject;
-                        removedNotification = localController.ResetForSessionStop(serverSession: InstanceFinder.IsServerStarted);
+                        removedNotification = localController.ResetForSessionStop(releaseAuthoritativeMotion: InstanceFinder.IsServerStarted);
                         UnregisterUncommittedInstance(localController);
                     },
                     "provisional controller cleanup",

@@ -501,7 +501,7 @@ internal sealed partial class BossRuntimeServices :
                 !_modifierRuntimes[runtimeController].TryRestoreCheckpoint(
                     checkpoint.Stats,
                     out error,
-                    allowUnresolvedStatSources: true))
+                    cancelAbilityScopedModifiers: true))
                 throw new InvalidOperationException(error);
             // Completed action results are restored so that spawn, phase and reward actions are
             // not replayed.

@@ -25,7 +25,7 @@ internal sealed partial class BossRuntimeServices
             !_liveEncounters.TryGetValue(controller.EncounterId, out var encounter))
         {
             return BossActionRuntimeOutcome.Failed(
-                BossActionResultCode.DependencyUnavailable,
+                BossActionResultCode.CapabilityUnavailable,
                 "Stat modifier runtime is unavailable.");
         }
 
@@ -78,7 +78,7 @@ internal sealed partial class BossRuntimeServices
             // ExecutionFailed.
             return BossActionRuntimeOutcome.Failed(
                 result.Code == EncounterOperationCode.CapacityExceeded
-                    ? BossActionResultCode.CapacityExceeded
+                    ? BossActionResultCode.BudgetExceeded
                     : BossActionResultCode.ExecutionFailed,
                 result.Message);
         }
@@ -104,7 +104,7 @@ internal sealed partial class BossRuntimeServices
         // enumerated. Ordinal ordering by id makes the removal order the same on every run.
         foreach (BossActiveModifierSnapshot snapshot in
             modifiers.Snapshots
-                .Where(item => item.ExpiryServerTime <= serverTime)
+                .Where(item => item.ExpiresAtServerTime <= serverTime)
                 .OrderBy(item => item.ModifierId, StringComparer.Ordinal)
                 .ToArray())
         {
@@ -361,9 +361,9 @@ internal sealed partial class BossRuntimeServices
         if (_liveEncounters.TryGetValue(controller.EncounterId,
                 out BossRuntimeServices.LiveEncounter? encounter))
         {
-            // destroying: false distinguishes a normal defeat from the teardown path, which passes
+            // forgetEncounter: false distinguishes a normal defeat from the teardown path, which passes
             // true.
-            AdvanceToCleanup(encounter, destroying: false);
+            AdvanceToCleanup(encounter, forgetEncounter: false);
         }
     }
 
@@ -532,7 +532,7 @@ internal sealed partial class BossRuntimeServices
         // transform. Only minion spawns use it.
         if (target is not null &&
             PlayerCombatAnchorAdapter.TryGetTransform(
-                GameAbilityTargetSource.ResolvePlayer(target, revivedOnly: true),
+                GameAbilityTargetSource.ResolvePlayer(target, requireServerEligibility: true),
                 out Transform trackedAnchor))
         {
             aquaticTrackingAnchor = trackedAnchor;
@@ -546,8 +546,8 @@ internal sealed partial class BossRuntimeServices
                 action,
                 actionGateState.ActivePhaseId,
                 command.Ability.Id,
-                isTransition: false,
-                fallbackOrdinal: index);
+                exitAction: false,
+                ordinal: index);
             // This clamps the current time into the resolve window. With resolve 10.0 and end
             // 10.5, a current time of 9.8 claims at 10.0 and 11.0 claims at 10.5. If the end
             // precedes the start, Math.Max makes the start win.
@@ -592,9 +592,9 @@ internal sealed partial class BossRuntimeServices
                     command.Ability.Id,
                     BossActionRuntimeOutcome.Skipped(
                         actionClaim.IsReplay
-                            ? BossActionResultCode.Replay
+                            ? BossActionResultCode.IdempotentReplay
                             : actionClaim.Code == EncounterOperationCode.CapacityExceeded
-                                ? BossActionResultCode.CapacityExceeded
+                                ? BossActionResultCode.BudgetExceeded
                                 : BossActionResultCode.TargetSelectionRejected,
                         actionClaim.Message),
                     authoritative: true);
@@ -663,7 +663,7 @@ internal sealed partial class BossRuntimeServices
                         index,
                         actionGateState.Sequence,
                         aquaticTrackingAnchor,
-                        replicateToPeers: false);
+                        exitAction: false);
                     break;
 
                 case DashAction dash:
@@ -764,7 +764,7 @@ internal sealed partial class BossRuntimeServices
         // resolved.
         return current =>
         {
-            Player? player = GameAbilityTargetSource.ResolvePlayer(target, revivedOnly: true);
+            Player? player = GameAbilityTargetSource.ResolvePlayer(target, requireServerEligibility: true);
             if (!GameAbilityTargetSource.IsEligible(player) ||
                 !PlayerCombatAnchorAdapter.TryGetPosition(player, out Vector3 position))
             {
@@ -811,7 +811,7 @@ internal sealed partial class BossRuntimeServices
         if (body == null || body.isKinematic)
         {
             return BossActionRuntimeOutcome.Skipped(
-                BossActionResultCode.DependencyUnavailable,
+                BossActionResultCode.CapabilityUnavailable,
                 "The boss template has no dynamic Rigidbody for DashAction.");
         }
 
@@ -841,7 +841,7 @@ internal sealed partial class BossRuntimeServices
         // first so it cannot keep steering the body.
         if (!plan.Bounded)
         {
-            motion?.Cancel(cancelCurrentStep: true);
+            motion?.Cancel(removeOwnedHorizontalVelocity: true);
             body.linearVelocity = plan.InitialVelocity;
             return BossActionRuntimeOutcome.Applied(
                 "Authoritative boss dash impulse applied.");
@@ -1154,9 +1154,9 @@ internal sealed partial class BossRuntimeServices
         {
             // The return value is ignored, so teardown still advances even if the phase exit
             // fails.
-            ExitActivePhase(controller, encounter, encounter.State.Snapshot.ActivePhaseId, destroying: false);
+            ExitActivePhase(controller, encounter, encounter.State.Snapshot.ActivePhaseId, allowTransientPresentation: false);
         }
 
-        AdvanceToCleanup(encounter, destroying: true);
+        AdvanceToCleanup(encounter, forgetEncounter: true);
     }
 }

@@ -327,13 +327,37 @@ internal sealed partial class BossRuntimeServices
                 var creature = graph.Staged[_].Encounter.Controller.Creature;
                 BossNetworkProtocolService.PublishRestoredCreature(serverManager, creature, graph.Staged[_].Checkpoint.Trophy.SceneHandle);
                 return true;
-            }, (_, access) => PublishRestoredGraphiteBatch(graph, access), out error);
+            }, (int _, out string access) => PublishRestoredGraphiteBatch(graph, out access), out error);
         }
         catch (Exception exception)
         {
             error = "Restore graph publication failed: " + exception.Message;
             return false;
         }
+    }
+
+    /// <summary>
+    /// Commits, in staging order, the initial publication of every staged encounter not yet
+    /// committed, and sends its restored snapshot to verified peers. Committed encounters are
+    /// skipped, so calling this once per graph index publishes each encounter once. Readiness
+    /// callbacks are left to CompleteRestoredGraph.
+    /// </summary>
+    private bool PublishRestoredGraphiteBatch(LivingRestoreGraph graph, out string error)
+    {
+        error = string.Empty;
+        foreach (var (_, encounter) in graph.Staged)
+        {
+            RequireCurrentRestoreGraph(graph);
+            if (encounter.InitialPublication.IsCommitted) continue;
+            if (!encounter.InitialPublication.TryCommit(() => IsInitialSpawnUsable(encounter), (out string publishError) =>
+                {
+                    var snapshot = encounter.State.Snapshot;
+                    encounter.Controller.SetAuthoritativeSnapshot(snapshot, true);
+                    publishError = string.Empty;
+                    return _networkProtocol == null || _networkProtocol.TryPublishSnapshot(encounter.Controller.NetworkObject, snapshot, out publishError);
+                }, out error)) return false;
+        }
+        return true;
     }
 
     /// <summary>
@@ -373,7 +397,7 @@ internal sealed partial class BossRuntimeServices
         foreach (var (_, encounter) in graph.Staged.AsEnumerable().Reverse())
         {
             if (!IsCurrentRestoreGraph(graph)) return;
-            var result = RollbackInitialSpawn(encounter, encounter.Controller == null ? null : encounter.Controller.gameObject, BossSpawnFailureReason.ExposureFailed, error);
+            var result = RollbackInitialSpawn(encounter, encounter.Controller == null ? null : encounter.Controller.gameObject, BossSpawnFailureReason.SpawnFailed, error);
             error = result.Message;
         }
         // If spawn rollback left an error, this save's envelope is marked unsafe so further boss

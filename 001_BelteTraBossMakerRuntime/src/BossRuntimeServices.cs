@@ -6,7 +6,6 @@ using FishNet.Managing;
 using FishNet.Managing.Scened;
 using FishNet.Managing.Server;
 using FishNet.Object;
-using BelteTra.BossMaker.API;
 using HarmonyLib;
 using System;
 using System.IO;
@@ -283,15 +282,15 @@ namespace BelteTra.BossMaker.Runtime
             // Spawns are refused while a persisted world is loading and its living encounter
             // records are not yet restored.
             if (_loadingPersistenceWorld != null && !_livingPersistenceLoadCompleted)
-                return BossSpawnResult.Failed(BossSpawnFailureReason.RuntimeNotReady,
+                return BossSpawnResult.Failed(BossSpawnFailureReason.RuntimeUnavailable,
                     "Saved encounter restoration is still preparing this world.");
-            if (!Options.EnableBossMaker) return BossSpawnResult.Failed(BossSpawnFailureReason.Disabled, "BossMakerAPI is disabled.");
-            if (!_spawn.IsServer) return BossSpawnResult.Failed(BossSpawnFailureReason.NotServer, "Only the server or host may spawn a boss.");
-            if (_initializationError.Length > 0) return BossSpawnResult.Failed(BossSpawnFailureReason.InvalidTransform, _initializationError);
-            if (_spawnRollbackError.Length != 0) return BossSpawnResult.Failed(BossSpawnFailureReason.InvalidTransform, _spawnRollbackError);
+            if (!Options.EnableBossMaker) return BossSpawnResult.Failed(BossSpawnFailureReason.RuntimeUnavailable, "BossMakerAPI is disabled.");
+            if (!_spawn.IsServer) return BossSpawnResult.Failed(BossSpawnFailureReason.AuthorityRequired, "Only the server or host may spawn a boss.");
+            if (_initializationError.Length > 0) return BossSpawnResult.Failed(BossSpawnFailureReason.RuntimeUnavailable, _initializationError);
+            if (_spawnRollbackError.Length != 0) return BossSpawnResult.Failed(BossSpawnFailureReason.RuntimeUnavailable, _spawnRollbackError);
             if (_networkProtocol == null || !_networkProtocol.CanSpawn)
                 return BossSpawnResult.Failed(_networkProtocol != null && _networkProtocol.HasContentMismatch
-                    ? BossSpawnFailureReason.ManifestContentMismatch : BossSpawnFailureReason.RuntimeNotReady,
+                    ? BossSpawnFailureReason.ManifestContentMismatch : BossSpawnFailureReason.RuntimeUnavailable,
                     _networkProtocol?.SpawnBlockMessage ?? "BossMakerAPI network manifest protocol is unavailable.");
             if (string.IsNullOrWhiteSpace(request.BossId)) return BossSpawnResult.Failed(BossSpawnFailureReason.InvalidRequest, "BossId is required.");
             if (!BossDefinitionValidator.IsValidBossId(request.BossId))
@@ -305,11 +304,11 @@ namespace BelteTra.BossMaker.Runtime
             if (!IsFinite(request.Position) || !IsWithinWorldBounds(request.Position) || !TryNormalize(request.Rotation, out Quaternion rotation))
                 return BossSpawnResult.Failed(BossSpawnFailureReason.InvalidRequest,
                     $"Position must be finite within ±{MaximumWorldCoordinate} and Rotation must be finite and non-zero.");
-            if (!BossRegistry.TryGetCommitted(request.BossId, out BossDefinition? definition)) return BossSpawnResult.Failed(BossSpawnFailureReason.UnknownBoss, $"Boss '{request.BossId}' is unknown.");
+            if (!BossRegistry.TryGetCommitted(request.BossId, out BossDefinition? definition)) return BossSpawnResult.Failed(BossSpawnFailureReason.InvalidRequest, $"Boss '{request.BossId}' is unknown.");
             // A committed definition is not enough. The boss must also be live and have a prepared
             // prefab. An empty failure message falls back to a generic one.
             if (!definition!.Live || !_prepared.TryGetValue(request.BossId, out PreparedBossPrefab? prepared))
-                return BossSpawnResult.Failed(BossSpawnFailureReason.NotLive, definition.FailureMessage.Length == 0 ? "Boss is not live." : definition.FailureMessage);
+                return BossSpawnResult.Failed(BossSpawnFailureReason.TemplateUnavailable, definition.FailureMessage.Length == 0 ? "Boss is not live." : definition.FailureMessage);
             // When EncounterId is blank an ID is generated. Either way it is validated below.
             string encounterId = string.IsNullOrWhiteSpace(request.EncounterId) ? AllocateGeneratedEncounterId(request.BossId) : request.EncounterId!;
             EncounterIdValidationResult encounterIdValidation = EncounterIdValidator.Validate(encounterId);
@@ -327,12 +326,12 @@ namespace BelteTra.BossMaker.Runtime
                 encounterId, request.BossId, deterministicSeed, idempotencyKey,
                 CurrentServerTick, CurrentServerTime, null);
             // A key conflict is reported as the caller's error. Any other reservation failure is
-            // reported as Unknown.
+            // reported as SpawnFailed.
             if (!reservation.Succeeded || reservation.Encounter == null)
                 return BossSpawnResult.Failed(
                     reservation.Status == EncounterReservationStatus.KeyConflict
                         ? BossSpawnFailureReason.InvalidRequest
-                        : BossSpawnFailureReason.Unknown,
+                        : BossSpawnFailureReason.SpawnFailed,
                     $"{reservation.Code}: {reservation.Message}");
             // A retry never spawns a second network object. It returns the existing handle only if
             // the first spawn finished publishing, is not being rolled back, has not completed,
@@ -344,19 +343,19 @@ namespace BelteTra.BossMaker.Runtime
                 {
                     if (!existing.InitialPublication.IsCommitted || existing.Aborting ||
                         !existing.Controller.SpawnEventPublished)
-                        return BossSpawnResult.Failed(BossSpawnFailureReason.Unknown,
+                        return BossSpawnResult.Failed(BossSpawnFailureReason.SpawnFailed,
                             "The original spawn is still preparing or is being rolled back; it cannot be reported as successful.");
                     if (existing.State.Snapshot.Lifecycle == EncounterLifecycleState.Completed)
-                        return BossSpawnResult.Failed(BossSpawnFailureReason.Unknown,
+                        return BossSpawnResult.Failed(BossSpawnFailureReason.SpawnFailed,
                             "The idempotent encounter already completed; no second network spawn was attempted.");
                     // The original placement and grace are stored on the live encounter. A reused
                     // key with different values is refused rather than returning the old boss.
                     if (!existing.MatchesRequest(request.Position, rotation, request.IntroductionGraceSeconds))
-                        return BossSpawnResult.Failed(BossSpawnFailureReason.Unknown,
+                        return BossSpawnResult.Failed(BossSpawnFailureReason.SpawnFailed,
                             "Idempotency key was reused with a different position, rotation, or introduction grace period.");
                     return BossSpawnResult.Succeeded(existing.Controller.Handle);
                 }
-                return BossSpawnResult.Failed(BossSpawnFailureReason.Unknown,
+                return BossSpawnResult.Failed(BossSpawnFailureReason.SpawnFailed,
                     $"{reservation.Code}: {reservation.Message} No second network spawn was attempted.");
             }
             var pending = new LiveEncounter(reservation.Encounter, idempotencyKey,
@@ -371,7 +370,7 @@ namespace BelteTra.BossMaker.Runtime
             // The game's BossManager holds a single global boss. Only one encounter that uses it
             // may run at a time. Instances whose BossType is None are ignored by this check.
             if (prepared.UsesVanillaBossManager &&
-                (BossManager.Boss != null || _instances.Values.Any(value => value != null && value.IsAlive && value.IsSpawned && value.Creature.BossType != BossManager.BossType.None)))
+                (BossManager.Boss != null || _instances.Values.Any(value => value != null && value.IsAlive && value.IsSpawned && value.Creature.BossType != global::BossType.None)))
                 return FailReservedSpawn(pending, BossSpawnFailureReason.ActiveInstanceLimit,
                     "A vanilla-managed encounter is already active; the game's global BossManager safely supports only one at a time. " +
                     "Encounters whose effective BossType is None may still run concurrently.", null);
@@ -384,14 +383,14 @@ namespace BelteTra.BossMaker.Runtime
                 if (!_spawn.TrySpawn(prepared.GameObject, request.Position, rotation,
                     instance => ConfigureBossBeforeNetworkSpawn(instance, encounterId, deterministicSeed, request.IntroductionGraceSeconds),
                     out spawnedObject, out string spawnProblem) || spawnedObject == null)
-                    return FailReservedSpawn(pending, BossSpawnFailureReason.NetworkSpawnFailed, spawnProblem, spawnedObject);
+                    return FailReservedSpawn(pending, BossSpawnFailureReason.SpawnFailed, spawnProblem, spawnedObject);
                 NetworkObject network = spawnedObject.GetComponent<NetworkObject>();
                 BossMetadata metadata = spawnedObject.GetComponent<BossMetadata>();
                 controller = spawnedObject.GetComponent<BossRuntimeController>();
                 global::Creature creature = spawnedObject.GetComponent<global::Creature>();
                 pending.Controller = controller;
                 if (network == null || metadata == null || controller == null || creature == null)
-                    return FailReservedSpawn(pending, BossSpawnFailureReason.NetworkSpawnFailed, "Spawned instance failed BossMakerAPI component validation.", spawnedObject);
+                    return FailReservedSpawn(pending, BossSpawnFailureReason.SpawnFailed, "Spawned instance failed BossMakerAPI component validation.", spawnedObject);
                 float? requestedCorpseMultiplier = definition.Stats.VanillaCorpseValueMultiplier;
                 // A failed corpse-value change throws so that the catch block below rolls the
                 // spawn back with the spawned object.
@@ -414,11 +413,11 @@ namespace BelteTra.BossMaker.Runtime
                     throw new InvalidOperationException($"{transitionResult.Code}: {transitionResult.Message}");
                 controller.SetAuthoritativeSnapshot(pending.State.Snapshot, true);
                 if (!controller.InitializeNow())
-                    return FailReservedSpawn(pending, BossSpawnFailureReason.NetworkSpawnFailed, "BossRuntimeController could not initialize from synchronized vanilla components.", spawnedObject);
+                    return FailReservedSpawn(pending, BossSpawnFailureReason.SpawnFailed, "BossRuntimeController could not initialize from synchronized vanilla components.", spawnedObject);
                 // The initial publication must be committed before the instance-ready event fires.
                 // If it fails, the spawn is rolled back and no catch replacement is authorized.
                 if (!TryCommitInitialPublication(pending, out string publicationProblem))
-                    return FailReservedSpawn(pending, BossSpawnFailureReason.InvalidTransform,
+                    return FailReservedSpawn(pending, BossSpawnFailureReason.SpawnFailed,
                         "Initial boss publication failed; no catch replacement was authorized. " + publicationProblem, spawnedObject);
                 PublishInstanceReady(controller, pending.State.Snapshot, true);
                 controller.BeginAuthoritativeGameplay();
@@ -426,14 +425,14 @@ namespace BelteTra.BossMaker.Runtime
                 // spawn is therefore re-checked and rolled back rather than reported as
                 // successful.
                 if (!IsInitialSpawnUsable(pending) || !controller.SpawnEventPublished)
-                    return FailReservedSpawn(pending, BossSpawnFailureReason.NetworkSpawnFailed,
+                    return FailReservedSpawn(pending, BossSpawnFailureReason.SpawnFailed,
                         "The boss was removed or defeated during its initial public callbacks; the catch must remain vanilla.", spawnedObject);
                 _log.Info(FormattableString.Invariant($"Boss '{controller.BossId}' encounter '{controller.EncounterId}' spawned as FishNet object {network.ObjectId} at ({spawnedObject.transform.position.x:0.###}, {spawnedObject.transform.position.y:0.###}, {spawnedObject.transform.position.z:0.###}); HP={controller.CurrentHealth}/{controller.MaximumHealth}, BossType={controller.Creature.BossType}, introductionGrace={request.IntroductionGraceSeconds:0.###}s; initial publication confirmed locally."));
                 return BossSpawnResult.Succeeded(controller.Handle);
             }
             catch (Exception exception)
             {
-                return FailReservedSpawn(pending, BossSpawnFailureReason.NetworkSpawnFailed, "Spawned boss initialization failed: " + exception.GetType().Name + ": " + exception.Message, spawnedObject);
+                return FailReservedSpawn(pending, BossSpawnFailureReason.SpawnFailed, "Spawned boss initialization failed: " + exception.GetType().Name + ": " + exception.Message, spawnedObject);
             }
         }
 
@@ -464,7 +463,7 @@ namespace BelteTra.BossMaker.Runtime
             // Only the running server accepts hook reports. Clients and a stopped server are
             // refused.
             if (!InstanceFinder.IsServerStarted)
-                return HookFailure(BossHookReportResultCode.RuntimeNotReady,
+                return HookFailure(BossHookReportResultCode.RuntimeUnavailable,
                     "Hook reports are accepted only by the authoritative server.");
             // Reports are accepted only for an Active encounter whose initial publication is
             // committed and which is not being rolled back.
@@ -472,20 +471,20 @@ namespace BelteTra.BossMaker.Runtime
                 live.Controller == null || !live.InitialPublication.IsCommitted || live.Aborting ||
                 !live.Controller.SpawnEventPublished ||
                 live.State.Snapshot.Lifecycle != EncounterLifecycleState.Active)
-                return HookFailure(BossHookReportResultCode.UnknownEncounter,
+                return HookFailure(BossHookReportResultCode.EncounterNotFound,
                     "The active encounter was not found.");
             BossRuntimeController controller = live.Controller;
             if (!controller.Definition.Encounter.HookStagger.Enabled)
-                return HookFailure(BossHookReportResultCode.Disabled,
+                return HookFailure(BossHookReportResultCode.HookStaggerDisabled,
                     "Hook stagger is disabled for this encounter.");
-            // A hook owner that cannot be authenticated is reported as InternalFailure.
+            // A hook owner that cannot be authenticated is reported as ReportRejected.
             if (!TryAuthenticateHookOwner(request.HookOwner, out string ownerProblem))
-                return HookFailure(BossHookReportResultCode.InternalFailure, ownerProblem);
+                return HookFailure(BossHookReportResultCode.ReportRejected, ownerProblem);
             // The hook runtime is created on first use. The lookup after it confirms that creation
             // succeeded.
             InitializeHookRuntime(controller, live);
             if (!_hookRuntimes.TryGetValue(request.EncounterId, out HookRuntimeEntry? runtime))
-                return HookFailure(BossHookReportResultCode.InternalFailure,
+                return HookFailure(BossHookReportResultCode.ReportRejected,
                     "Hook runtime could not be initialized safely.");
             double now = CurrentServerTime;
             BossHookMachineUpdate update;
@@ -497,7 +496,7 @@ namespace BelteTra.BossMaker.Runtime
             }
             catch (Exception exception)
             {
-                return HookFailure(BossHookReportResultCode.InternalFailure,
+                return HookFailure(BossHookReportResultCode.ReportRejected,
                     "Hook observation was rejected safely: " + exception.Message);
             }
             // This runs for every machine update, including rejected ones, before the result is

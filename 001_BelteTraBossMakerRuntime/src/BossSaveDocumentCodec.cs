@@ -110,7 +110,7 @@ namespace BelteTra.BossMaker.Runtime
                 // A save with no envelope and no markers is still usable, which is what lets
                 // TryEmbed add an envelope to it.
                 return new BossSaveDocumentReadResult(metadata == null
-                    ? BossSaveDocumentStatus.MissingMetadata : BossSaveDocumentStatus.Success,
+                    ? BossSaveDocumentStatus.Missing : BossSaveDocumentStatus.Success,
                     json, string.Empty, document);
             }
             catch (FormatException ex) { return new BossSaveDocumentReadResult(BossSaveDocumentStatus.Invalid, json, ex.Message, null); }
@@ -126,7 +126,7 @@ namespace BelteTra.BossMaker.Runtime
             updatedJson = originalJson;
             error = string.Empty;
             BossSaveDocumentReadResult read = Read(originalJson);
-            // MissingMetadata is allowed through here. Only unreadable or future-schema saves stop
+            // Missing is allowed through here. Only unreadable or future-schema saves stop
             // the embed.
             if (read.Status == BossSaveDocumentStatus.Invalid || read.Status == BossSaveDocumentStatus.Unsupported)
             {

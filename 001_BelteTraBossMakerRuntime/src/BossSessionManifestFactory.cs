@@ -59,7 +59,7 @@ namespace BelteTra.BossMaker.Runtime
                 string verifiedDigest = null;
                 // The value recorded is whatever verifiedDigest holds after the call, which stays
                 // null if the call leaves it unchanged.
-                BossAssetVerification.TryGetVerifiedDigest(boss.Id, ref verifiedDigest);
+                BossAssetVerification.TryGetVerifiedDigest(boss.Id, out verifiedDigest);
                 mappings.Add(new BossRuntimeMappingDescriptor(boss.Id, handle.State, collectionId, entryPointId,
                     definitionEntry.DefinitionDigest, definitionEntry.DeclaredAssetIdentity,
                     definitionEntry.DeclaredAssetDigest, verifiedDigest,

@@ -196,13 +196,13 @@ internal sealed class BossStatModifierRuntime : IDisposable
         if (_disposed || _baseline == null)
         {
             return BossActionRuntimeOutcome.Failed(
-                BossActionResultCode.ComponentMissing,
+                BossActionResultCode.CapabilityUnavailable,
                 "Verified stat baseline is unavailable.");
         }
         if (!_adapter.CanApplyRuntime(_creature, action))
         {
             return BossActionRuntimeOutcome.Skipped(
-                BossActionResultCode.ComponentMissing,
+                BossActionResultCode.CapabilityUnavailable,
                 "Template has no verified mapping for the requested stat fields.");
         }
         CreatureStatState originalBaseline = _baseline;
@@ -215,14 +215,14 @@ internal sealed class BossStatModifierRuntime : IDisposable
             if (action.Lifetime == BossModifierLifetime.Permanent)
             {
                 if (!RestoreBaseline(out string baselineError))
-                    return BossActionRuntimeOutcome.Failed(BossActionResultCode.RuntimeException, baselineError);
+                    return BossActionRuntimeOutcome.Failed(BossActionResultCode.ExecutionFailed, baselineError);
                 _adapter.ApplyPhase(_creature, action, _warning);
                 if (!_adapter.TryCaptureRuntimeState(_creature, out CreatureStatState updatedBaseline, out string captureError))
                 {
                     // Capture failed after the apply. Recomposing from the unchanged baseline
                     // undoes the partial change.
                     Recompose(out _, failOnWarning: false);
-                    return BossActionRuntimeOutcome.Failed(BossActionResultCode.RuntimeException, captureError);
+                    return BossActionRuntimeOutcome.Failed(BossActionResultCode.ExecutionFailed, captureError);
                 }
                 _baseline = updatedBaseline;
                 if (!Recompose(out string recomposeError, failOnWarning: false))
@@ -230,7 +230,7 @@ internal sealed class BossStatModifierRuntime : IDisposable
                     _baseline = originalBaseline;
                     _ledger.ReplaceAll(originalLayers);
                     Recompose(out _, failOnWarning: false);
-                    return BossActionRuntimeOutcome.Failed(BossActionResultCode.RuntimeException, recomposeError);
+                    return BossActionRuntimeOutcome.Failed(BossActionResultCode.ExecutionFailed, recomposeError);
                 }
                 return BossActionRuntimeOutcome.Applied("Permanent stat action updated the exact baseline.");
             }
@@ -240,7 +240,7 @@ internal sealed class BossStatModifierRuntime : IDisposable
             if (!_ledger.Upsert(action, actionId, identity, sourceSequence, phaseId, abilityId, serverTime))
             {
                 return BossActionRuntimeOutcome.Skipped(
-                    BossActionResultCode.OverCap,
+                    BossActionResultCode.BudgetExceeded,
                     "Active stat modifier budget is exhausted.");
             }
             // An existing id is replaced in place. On failure the previous layer list comes back.
@@ -248,7 +248,7 @@ internal sealed class BossStatModifierRuntime : IDisposable
             {
                 _ledger.ReplaceAll(originalLayers);
                 Recompose(out _, failOnWarning: false);
-                return BossActionRuntimeOutcome.Failed(BossActionResultCode.RuntimeException, error);
+                return BossActionRuntimeOutcome.Failed(BossActionResultCode.ExecutionFailed, error);
             }
             return BossActionRuntimeOutcome.Applied("Reversible stat modifier applied.");
         }
@@ -258,7 +258,7 @@ internal sealed class BossStatModifierRuntime : IDisposable
             _ledger.ReplaceAll(originalLayers);
             Recompose(out _, failOnWarning: false);
             return BossActionRuntimeOutcome.Failed(
-                BossActionResultCode.RuntimeException,
+                BossActionResultCode.ExecutionFailed,
                 "Stat modifier failed safely: " + ex.GetType().Name + ": " + ex.Message);
         }
     }

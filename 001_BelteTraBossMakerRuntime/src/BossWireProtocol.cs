@@ -85,7 +85,7 @@ namespace BelteTra.BossMaker.Runtime
                 reader.Position += reader.Remaining;
 
             return new BossWireBroadcast(
-                BossWireMessageKind.Offer,
+                BossWireMessageKind.SessionSettingsOffer,
                 new ArraySegment<byte>(Array.Empty<byte>()));
         }
 

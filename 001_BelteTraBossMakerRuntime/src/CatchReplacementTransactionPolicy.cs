@@ -1,5 +1,3 @@
-using BossContracts;
-
 namespace BelteTra.BossMaker.Runtime
 {
     /// <summary>
@@ -40,7 +38,7 @@ namespace BelteTra.BossMaker.Runtime
             return replaceCatch && !replacementPreflightReady
                 ? new CatchReplacementTransactionDecision(
                     CatchReplacementTransactionAction.Reject,
-                    BossCatchTriggerResultCode.PlacementRejected)
+                    BossCatchTriggerResultCode.CatchReplacementFailed)
                 : new CatchReplacementTransactionDecision(CatchReplacementTransactionAction.AttemptSpawn);
         }
 
@@ -55,20 +53,20 @@ namespace BelteTra.BossMaker.Runtime
             {
                 return new CatchReplacementTransactionDecision(
                     CatchReplacementTransactionAction.Reject,
-                    BossCatchTriggerResultCode.InstantiateFailed);
+                    BossCatchTriggerResultCode.SpawnFailed);
             }
             if (!spawnedBossUsable)
             {
                 return new CatchReplacementTransactionDecision(
                     CatchReplacementTransactionAction.CompensateBossAndReject,
-                    BossCatchTriggerResultCode.InstantiateFailed);
+                    BossCatchTriggerResultCode.SpawnFailed);
             }
             // Without replacement there is nothing to commit, so a usable boss activates at once.
             if (!replaceCatch)
             {
                 return new CatchReplacementTransactionDecision(
                     CatchReplacementTransactionAction.Activate,
-                    BossCatchTriggerResultCode.Applied);
+                    BossCatchTriggerResultCode.Activated);
             }
             return new CatchReplacementTransactionDecision(CatchReplacementTransactionAction.AttemptCommit);
         }
@@ -79,10 +77,10 @@ namespace BelteTra.BossMaker.Runtime
             return replacementCommitted
                 ? new CatchReplacementTransactionDecision(
                     CatchReplacementTransactionAction.Activate,
-                    BossCatchTriggerResultCode.Applied)
+                    BossCatchTriggerResultCode.Activated)
                 : new CatchReplacementTransactionDecision(
                     CatchReplacementTransactionAction.CompensateBossAndReject,
-                    BossCatchTriggerResultCode.PlacementRejected);
+                    BossCatchTriggerResultCode.CatchReplacementFailed);
         }
     }
 }

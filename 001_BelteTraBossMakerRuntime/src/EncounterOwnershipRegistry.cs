@@ -430,7 +430,7 @@ internal sealed class EncounterOwnershipRegistry : IDisposable
         return encounterId + '/' + kind + '/' + _nextResourceSequence.ToString("x16");
     }
 
-    private static OwnedResourceCleanupTrigger Map(MinionCleanupPolicy policy) => policy switch
+    internal static OwnedResourceCleanupTrigger Map(MinionCleanupPolicy policy) => policy switch
     {
         MinionCleanupPolicy.DefeatOnlyControlledMinions => OwnedResourceCleanupTrigger.BossDefeat |
                                                            OwnedResourceCleanupTrigger.OwnerDespawn,

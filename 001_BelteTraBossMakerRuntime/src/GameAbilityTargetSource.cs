@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
-using BelteTra.BossMaker.Contracts;
 
 namespace BelteTra.BossMaker.Runtime;
 

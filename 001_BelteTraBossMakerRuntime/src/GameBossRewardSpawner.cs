@@ -1,7 +1,6 @@
 using System;
 using FishNet;
 using UnityEngine;
-using BelteTra.BossMaker.Contracts.Abstractions;
 
 namespace BelteTra.BossMaker.Runtime;
 

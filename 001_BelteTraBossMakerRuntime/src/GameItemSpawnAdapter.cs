@@ -1,7 +1,6 @@
 using FishNet;
 using FishNet.Connection;
 using UnityEngine;
-using BelteTra.BossMaker.Contracts.Abstractions;
 
 namespace BelteTra.BossMaker.Runtime;
 

@@ -43,6 +43,7 @@ internal enum BossAquaticRecoveryDiagnosticReason
     PhysicalStepBlocked,
     CombatHandoff,
     Cancelled,
+    ClearRoute,
 }
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using BossMakerAPI.Contracts;
 using UnityEngine;
 
 namespace BelteTra.BossMaker.Runtime;

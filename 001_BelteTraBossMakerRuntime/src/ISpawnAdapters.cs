@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using BossMakerAPI.Contracts;
 using FishNet.Object;
 using UnityEngine;
 

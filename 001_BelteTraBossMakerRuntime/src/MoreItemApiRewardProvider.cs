@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using BelteTra.BossMaker.Contracts.Abstractions;
 
 namespace BelteTra.BossMaker.Runtime;
 

@@ -1,4 +1,3 @@
-using BossContracts;
 using UnityEngine;
 
 namespace BelteTra.BossMaker.Runtime

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
-using BossMakerAPI.Contracts;
 using FishNet.Connection;
 using FishNet.Transporting;
-using GameNetworking;
 using UnityEngine.SceneManagement;
 
 namespace BelteTra.BossMaker.Runtime;

@@ -1,5 +1,4 @@
 namespace BelteTra.BossMaker.Runtime;
-using BelteTra.BossMaker.Contracts;
 using System;
 using System.Collections.Generic;
 using System.Linq;

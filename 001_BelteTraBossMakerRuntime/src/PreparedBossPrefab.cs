@@ -559,7 +559,7 @@ namespace BelteTra.BossMaker.Runtime
         /// True when the cloned creature's BossType is anything other than None.
         /// </summary>
         internal bool UsesVanillaBossManager =>
-            Creature.BossType != Creature.BossTypes.None;
+            Creature.BossType != global::BossType.None;
         internal ushort CollectionId { get; set; }
     }
 }

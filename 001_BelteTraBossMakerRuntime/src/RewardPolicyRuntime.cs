@@ -9,7 +9,7 @@ internal static class RewardPolicyRuntime
 {
     /// <summary>
     /// Default preserves vanilla rewards only when the boss defines no rewards. PreserveVanilla,
-    /// Append and any unknown value preserve them. ReplaceVanilla never does.
+    /// AugmentVanilla and any unknown value preserve them. ReplaceVanilla never does.
     /// </summary>
     internal static bool ShouldPreserveVanilla(BossDefinition definition)
     {
@@ -19,7 +19,7 @@ internal static class RewardPolicyRuntime
         {
             case RewardPolicy.Default: return definition.Rewards.Count == 0;
             case RewardPolicy.PreserveVanilla:
-            case RewardPolicy.Append:
+            case RewardPolicy.AugmentVanilla:
                 return true;
             case RewardPolicy.ReplaceVanilla:
                 return false;
@@ -34,7 +34,7 @@ internal static class RewardPolicyRuntime
     }
 
     /// <summary>
-    /// BossMaker rewards are delivered under every policy except PreserveVanilla, so Append and
+    /// BossMaker rewards are delivered under every policy except PreserveVanilla, so AugmentVanilla and
     /// Default deliver both kinds.
     /// </summary>
     internal static bool ShouldDeliverBossMakerRewards(BossDefinition definition)

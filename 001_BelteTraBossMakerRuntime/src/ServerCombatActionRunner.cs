@@ -34,7 +34,7 @@ namespace BelteTra.BossMaker.Runtime
             // reports it skipped.
             if (!InstanceFinder.IsServerStarted) {
                 if (completed != null) completed(BossActionRuntimeOutcome.Skipped(
-                    BossActionResultCode.ServerAuthorityUnavailable,
+                    BossActionResultCode.AuthorityRequired,
                     "Combat action requires active server authority.", 0, 0, 0));
                 return;
             }
@@ -186,7 +186,7 @@ namespace BelteTra.BossMaker.Runtime
                 // NoEligibleTarget.
                 BossActionRuntimeOutcome outcome = _affected.Count == 0
                     ? BossActionRuntimeOutcome.Skipped(
-                        BossActionResultCode.NoEligibleTarget,
+                        BossActionResultCode.NoEligibleTargets,
                         "Combat action completed without an eligible target in its geometry.",
                         eligible, 0, 0)
                     : BossActionRuntimeOutcome.Applied(
@@ -205,7 +205,7 @@ namespace BelteTra.BossMaker.Runtime
                 if (_resultPublished) return;
                 _resultPublished = true;
                 if (Completed != null) Completed(BossActionRuntimeOutcome.Failed(
-                    BossActionResultCode.InternalFailure,
+                    BossActionResultCode.ExecutionFailed,
                     "Combat action failed safely: " + message, EligiblePlayers.Count, _affected.Count, 0));
             }
             private bool WasEligibleAtTelegraph(Player target)
@@ -318,13 +318,13 @@ namespace BelteTra.BossMaker.Runtime
 
             private static Vector3 DirectionFor(BossForceMode mode, ResolvedAbilityGeometry geometry, Vector3 playerPosition)
             {
-                // Outward keeps the vertical offset, while AbilityDirection is always horizontal.
+                // Push keeps the vertical offset, while Directional is always horizontal.
                 Vector3 outward = playerPosition - geometry.Origin;
                 if (outward.sqrMagnitude <= 0.000001F) outward = geometry.Direction;
                 switch (mode) {
-                    case BossForceMode.Outward: return outward.normalized;
-                    case BossForceMode.Inward: return -outward.normalized;
-                    case BossForceMode.AbilityDirection: return geometry.Direction;
+                    case BossForceMode.Push: return outward.normalized;
+                    case BossForceMode.Pull: return -outward.normalized;
+                    case BossForceMode.Directional: return geometry.Direction;
                     default: throw new ArgumentOutOfRangeException("mode");
                 }
             }

@@ -1,4 +1,3 @@
-using BossMakerAPI.Runtime;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
