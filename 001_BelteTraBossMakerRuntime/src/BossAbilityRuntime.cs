@@ -329,7 +329,7 @@ internal sealed class BossAbilityRuntime : IDisposable
         _presentationSnapshot = current;
         // A telegraph is set up only for a new sequence whose ability is known here and whose
         // geometry can be rebuilt from the snapshot.
-        if (current.State == EncounterAbilityState.Telegraph
+        if (current.State == EncounterAbilityState.Telegraphing
             && current.Sequence != previous?.Sequence
             && _definitions.TryGetValue(current.AbilityId, out BossAbilityDefinition? definition)
             && ResolvedAbilityGeometry.TryCreate(current, out ResolvedAbilityGeometry geometry))
@@ -355,7 +355,7 @@ internal sealed class BossAbilityRuntime : IDisposable
             }
         }
 
-        if (current.State != EncounterAbilityState.Telegraph)
+        if (current.State != EncounterAbilityState.Telegraphing)
         {
             _telegraph.Hide();
         }
@@ -370,7 +370,7 @@ internal sealed class BossAbilityRuntime : IDisposable
         // A non-null previous snapshot keeps a first snapshot, such as one received on join, from
         // raising this event. A non-authoritative peer also needs the start event raised for the
         // same sequence.
-        if ((current.State == EncounterAbilityState.Complete || current.State == EncounterAbilityState.RecoveryActive)
+        if ((current.State == EncounterAbilityState.Resolved || current.State == EncounterAbilityState.Recovering)
             && previous is not null
             && (authoritative || _lastStartedEventSequence == current.Sequence)
             && TryAdvance(ref _lastResolvedEventSequence, current.Sequence)
@@ -486,7 +486,7 @@ internal sealed class BossAbilityRuntime : IDisposable
 
         EncounterAbilitySnapshot? snapshot = _presentationSnapshot;
         if (snapshot is null ||
-            snapshot.State != EncounterAbilityState.Telegraph ||
+            snapshot.State != EncounterAbilityState.Telegraphing ||
             serverTime < snapshot.ResolveServerTime ||
             serverTime > snapshot.ResolveEndServerTime + 0.000001 ||
             _presentableSequence != snapshot.Sequence ||
@@ -597,7 +597,7 @@ internal sealed class BossAbilityRuntime : IDisposable
         if (_disposed
             || !InstanceFinder.IsClientStarted
             || snapshot is null
-            || snapshot.State != EncounterAbilityState.Telegraph
+            || snapshot.State != EncounterAbilityState.Telegraphing
             || serverTime > snapshot.ResolveServerTime - _services.Options.MinimumTelegraphLeadTimeSeconds
             || !_definitions.TryGetValue(snapshot.AbilityId, out BossAbilityDefinition? definition))
         {

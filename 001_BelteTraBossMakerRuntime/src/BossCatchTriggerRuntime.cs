@@ -116,7 +116,7 @@ namespace BelteTra.BossMaker.Runtime
                 // Ordinal ordering by Id fixes the order in which definitions are evaluated and
                 // their events are raised.
                 BossDefinition[] definitions = BossRegistry.RegistrationSnapshot
-                    .Where(handle => handle.State == BossRegistrationState.Active)
+                    .Where(handle => handle.State == BossRegistrationState.Registered)
                     .Select(handle => handle.RuntimeDefinition)
                     .Where(definition => definition.Encounter.CatchTriggers.Count > 0)
                     .OrderBy(definition => definition.Id, StringComparer.Ordinal)
@@ -569,7 +569,7 @@ namespace BelteTra.BossMaker.Runtime
             // A surface pose from body placement supplies its own rotation and skips the general
             // resolver.
             if (resolvedSurfacePose.HasValue) rotation = resolvedSurfacePose.Value.Rotation;
-            else if (trigger.Placement != null && trigger.Placement.Mode != BossPlacementMode.None)
+            else if (trigger.Placement != null && trigger.Placement.Mode != BossPlacementMode.LegacySurface)
             {
                 if (!_placement.TryResolve(
                         trigger.Placement,

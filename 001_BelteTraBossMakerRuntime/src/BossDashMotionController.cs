@@ -290,7 +290,7 @@ internal static class BossDashMotionLease
         bool hasDynamicBody)
     {
         // With no active ability, the state must also be null. Otherwise the ability must match
-        // the expected sequence and be telegraphing, active or recovering.
+        // the expected sequence and be telegraphing or recovering.
         return serverStarted
                && bossAlive
                && bossSpawned
@@ -301,7 +301,6 @@ internal static class BossDashMotionLease
                    ? activeAbilityState is null
                    : activeAbilitySequence == expectedAbilitySequence
                      && activeAbilityState is EncounterAbilityState.Telegraphing
-                         or EncounterAbilityState.Active
                          or EncounterAbilityState.Recovering);
     }
 }

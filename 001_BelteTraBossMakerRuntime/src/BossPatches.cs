@@ -96,7 +96,7 @@ namespace BelteTra.BossMaker.Runtime
             new[] { typeof(uint), typeof(uint), typeof(bool) });
 
         /// <summary>
-        /// Runs only where the creature is not server-initialized. Disabled vanilla mode is skipped
+        /// Runs only where the creature is not server-initialized. TemplateDefault vanilla mode is skipped
         /// unless the boss is restored. Failures become warnings and are never rethrown.
         /// </summary>
         internal static void RefreshPromotedBossTimerForLateJoin(
@@ -105,7 +105,7 @@ namespace BelteTra.BossMaker.Runtime
             bool restored = false)
         {
             if (creature.IsServerInitialized ||
-                (!restored && definition.VanillaIntegration.Mode == BossVanillaMode.Disabled)) return;
+                (!restored && definition.VanillaIntegration.Mode == BossVanillaMode.TemplateDefault)) return;
             try
             {
                 ParameterInfo[] timerParameters = BossSpawnTimeChangeMethod?.GetParameters();

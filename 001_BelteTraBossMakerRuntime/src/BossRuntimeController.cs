@@ -1326,10 +1326,10 @@ namespace BelteTra.BossMaker.Runtime
                 snapshot.Revision == previous.Revision + 1L;
             if (applyPresentationAndEvents)
             {
-                // Encounter resources are cleaned up only on the transition into Completed, not on
-                // every Completed snapshot.
-                if (snapshot.Lifecycle == EncounterLifecycleState.Completed &&
-                    (previous is null || previous.Lifecycle != EncounterLifecycleState.Completed))
+                // Encounter resources are cleaned up only on the transition into Cleanup, not on
+                // every Cleanup snapshot.
+                if (snapshot.Lifecycle == EncounterLifecycleState.Cleanup &&
+                    (previous is null || previous.Lifecycle != EncounterLifecycleState.Cleanup))
                 {
                     BossRuntimeContext.Current?.CleanupEncounterResources(snapshot.EncounterId);
                 }

@@ -924,7 +924,7 @@ namespace BelteTra.BossMaker.Runtime
                         // cannot collide between them. A granted claim runs at most once.
                         EncounterExecutionClaimResult claim =
                             live.State.TryClaimExecution(
-                                EncounterExecutionKind.Phase,
+                                EncounterExecutionKind.PhaseAction,
                                 snapshot.Sequence,
                                 (exitActions ? "phase-exit:" : "phase-enter:") + taskId,
                                 CreateAuthority(snapshot));
@@ -933,7 +933,7 @@ namespace BelteTra.BossMaker.Runtime
                             // A replayed claim is reported as Replay, and an invalid transition as
                             // PhaseSuperseded. Everything else is reported as Skipped.
                             outcome = BossActionRuntimeOutcome.Skipped(
-                                claim.IsReplay ? BossActionResultCode.IdempotentReplay : claim.Code == EncounterOperationCode.InvalidEncounterTransition ? BossActionResultCode.PhaseSuperseded : BossActionResultCode.InvalidContext,
+                                claim.IsReplay ? BossActionResultCode.IdempotentReplay : claim.Code == EncounterOperationCode.InvalidStateTransition ? BossActionResultCode.PhaseSuperseded : BossActionResultCode.InvalidContext,
                                 claim.Message);
                             RaiseActionResult(
                                 controller,

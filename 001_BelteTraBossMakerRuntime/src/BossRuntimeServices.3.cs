@@ -18,33 +18,32 @@ namespace BelteTra.BossMaker.Runtime
     {
         private void AdvanceToCleanup(LiveEncounter encounter, bool forgetEncounter)
         {
-            // The lifecycle needs at most three transitions to reach Cleaning (WaitingForBoss,
-            // Transitioning, Ending, Cleaning), and a fourth pass sees Cleaning and stops. A
+            // The lifecycle needs at most three transitions to reach Cleanup (Preparing,
+            // Aborted, Rewards, Cleanup), and a fourth pass sees Cleanup and stops. A
             // refused transition returns before any cleanup, and a state not listed here leaves
             // the loop so the check below returns.
             for (var guard = 0; guard < 4; guard++)
             {
                 switch (encounter.State.Snapshot.Lifecycle)
                 {
-                    case EncounterLifecycleState.WaitingForBoss:
-                    case EncounterLifecycleState.Starting:
-                        if (!TryTransition(encounter, EncounterLifecycleState.Transitioning)) return;
-                        break;
+                    case EncounterLifecycleState.Preparing:
                     case EncounterLifecycleState.Active:
-                    case EncounterLifecycleState.Transitioning:
-                        if (!TryTransition(encounter, EncounterLifecycleState.Ending)) return;
+                        if (!TryTransition(encounter, EncounterLifecycleState.Aborted)) return;
                         break;
-                    case EncounterLifecycleState.Ending:
-                        if (!TryTransition(encounter, EncounterLifecycleState.Cleaning)) return;
+                    case EncounterLifecycleState.Aborted:
+                        if (!TryTransition(encounter, EncounterLifecycleState.Rewards)) return;
                         break;
-                    case EncounterLifecycleState.Cleaning:
+                    case EncounterLifecycleState.Rewards:
+                        if (!TryTransition(encounter, EncounterLifecycleState.Cleanup)) return;
+                        break;
+                    case EncounterLifecycleState.Cleanup:
                         guard = 4;
                         break;
                 }
             }
 
             var cleanupSnapshot = encounter.State.Snapshot;
-            if (cleanupSnapshot.Lifecycle != EncounterLifecycleState.Cleaning) return;
+            if (cleanupSnapshot.Lifecycle != EncounterLifecycleState.Cleanup) return;
             var cleanupClaim = encounter.State.TryClaimExecution(
                 EncounterExecutionKind.Cleanup,
                 cleanupSnapshot.Sequence,
@@ -86,10 +85,10 @@ namespace BelteTra.BossMaker.Runtime
             if (!encounter.InitialPublication.IsCommitted || encounter.Aborting) return;
             var snapshot = encounter.State.Snapshot;
             encounter.Controller?.SetAuthoritativeSnapshot(snapshot, true);
-            // The first snapshot past WaitingForBoss raises the spawn event for an initialized
+            // The first snapshot past Preparing raises the spawn event for an initialized
             // controller.
             if (encounter.Controller != null && encounter.Controller.IsInitialized
-                && !encounter.Controller.SpawnEventPublished && snapshot.Lifecycle != EncounterLifecycleState.WaitingForBoss)
+                && !encounter.Controller.SpawnEventPublished && snapshot.Lifecycle != EncounterLifecycleState.Preparing)
                 PublishInstanceReady(encounter.Controller, snapshot, authoritative: true);
             if (_networkProtocol == null || encounter.Controller == null || !encounter.Controller.IsSpawned) return;
             if (!_networkProtocol.TryPublishSnapshot(encounter.Controller.NetworkObject, snapshot, out var error))
@@ -139,7 +138,7 @@ namespace BelteTra.BossMaker.Runtime
             // Marked before raising events so that a reentrant call from a callback returns at the
             // check above.
             controller.MarkSpawnEventPublished();
-            if (controller.Definition.ShowBossBar && InstanceFinder.IsClientStarted && controller.Creature.BossType == BossType.Default)
+            if (controller.Definition.ShowBossBar && InstanceFinder.IsClientStarted && controller.Creature.BossType == BossType.None)
                 _bossBar.Register(controller);
             if (controller.IsRestoredEncounter || (!authoritative && _networkProtocol?.TryGetRestoredDuration(snapshot.EncounterId, out _) == true))
                 BossEvents.RaiseRestored(controller.Handle);
@@ -405,9 +404,9 @@ namespace BelteTra.BossMaker.Runtime
             rotation *= Quaternion.Euler(action.LocalEulerAngles);
             position += rotation * action.LocalOffset;
 
-            // Only a BossRoot anchor with ParentToBoss attaches the effect to the visual anchor. A
+            // Only a Center anchor with ParentToBoss attaches the effect to the visual anchor. A
             // null anchor leaves it at the root.
-            var parent = action.Anchor == BossVisualEffectAnchor.BossRoot && action.ParentToBoss ? controller.VisualAnchor : null;
+            var parent = action.Anchor == BossVisualEffectAnchor.Center && action.ParentToBoss ? controller.VisualAnchor : null;
             var effect = UnityEngine.Object.Instantiate(action.Prefab, position, rotation, parent);
             // Multiplies the prefab's own scale per axis.
             effect.transform.localScale = Vector3.Scale(effect.transform.localScale, action.LocalScale);
@@ -552,7 +551,7 @@ namespace BelteTra.BossMaker.Runtime
             return IsCurrentSpawnSession(encounter) &&
                 !encounter.Aborting &&
                 InstanceFinder.IsServerStarted && _liveEncounters.TryGetValue(snapshot.EncounterId, out var current) &&
-                ReferenceEquals(encounter, current) && snapshot.Lifecycle == EncounterLifecycleState.Starting &&
+                ReferenceEquals(encounter, current) && snapshot.Lifecycle == EncounterLifecycleState.Preparing &&
                 controller != null && controller.IsInitialized && controller.IsAlive && controller.IsSpawned &&
                 controller.gameObject.activeInHierarchy &&
                 snapshot.NetworkObjectId == controller.NetworkObject.ObjectId;

@@ -57,7 +57,7 @@ namespace BelteTra.BossMaker.Runtime
                         throw new InvalidOperationException("A saved minion has a repeated or mismatched owner identity.");
                     }
 
-                    if (minion.CleanupPolicy == MinionCleanupPolicy.WhilePhaseActive &&
+                    if (minion.CleanupPolicy == MinionCleanupPolicy.DespawnOnPhaseExit &&
                         minion.PhaseId != checkpoint.Encounter.Snapshot.ActivePhaseId)
                     {
                         throw new InvalidOperationException("A phase-owned minion remains after its saved phase already exited.");
@@ -411,9 +411,9 @@ namespace BelteTra.BossMaker.Runtime
                         }
                         BossDefinition owner;
                         // Orphans are kept only for owners whose committed definition uses
-                        // ResourceSpecimen mode.
+                        // LivingEncounterRestoreV1 mode.
                         return BossRegistry.TryGetCommitted(record.OwnerBossId, out owner) &&
-                            owner.Persistence.Mode == BossPersistenceMode.ResourceSpecimen;
+                            owner.Persistence.Mode == BossPersistenceMode.LivingEncounterRestoreV1;
                     }));
         }
 

@@ -314,7 +314,7 @@ internal sealed partial class BossRuntimeServices : IBossRegistrationRuntime, IB
         // have no socket, a non-negative radius, and an offset that is zero or points straight
         // down.
         if (placement == null || !placement.UseBossBodyClearance || !trigger.ReplaceCatch || !trigger.RequireWater ||
-            placement.Mode != BossPlacementMode.NearSurface || placement.FailurePolicy != BossPlacementFailurePolicy.Block ||
+            placement.Mode != BossPlacementMode.Surface || placement.FailurePolicy != BossPlacementFailurePolicy.SkipAction ||
             !SurfaceBodyPlacementMath.IsFinite(placement.LocalOffset) || placement.LocalOffset.x != 0 || placement.LocalOffset.z != 0 || placement.LocalOffset.y > 0 ||
             !SurfaceBodyPlacementMath.IsFinite(placement.ClearanceRadius) || placement.ClearanceRadius < 0 || !string.IsNullOrEmpty(placement.SocketPath) || !_prepared.TryGetValue(bossId, out var prepared) || prepared.BodyClearance == null)
             return false;
@@ -330,7 +330,7 @@ internal sealed partial class BossRuntimeServices : IBossRegistrationRuntime, IB
         error = "Prepared surface body placement is unavailable.";
         var placement = trigger.Placement;
         if (placement == null || !placement.UseBossBodyClearance || !trigger.ReplaceCatch || !trigger.RequireWater ||
-            placement.Mode != BossPlacementMode.NearSurface || placement.FailurePolicy != BossPlacementFailurePolicy.Block ||
+            placement.Mode != BossPlacementMode.Surface || placement.FailurePolicy != BossPlacementFailurePolicy.SkipAction ||
             placement.LocalOffset.x != 0 || placement.LocalOffset.z != 0 || placement.LocalOffset.y > 0 ||
             !SurfaceBodyPlacementMath.IsFinite(placement.LocalOffset) || !SurfaceBodyPlacementMath.IsFinite(placement.ClearanceRadius) || placement.ClearanceRadius < 0 || !string.IsNullOrEmpty(placement.SocketPath) ||
             placement.MaximumAttempts <= 0 || placement.MaximumAttempts > 32 || context.Rod == null || !_prepared.TryGetValue(bossId, out var prepared) || prepared.BodyClearance == null)

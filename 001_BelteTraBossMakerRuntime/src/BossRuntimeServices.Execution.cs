@@ -74,10 +74,10 @@ internal sealed partial class BossRuntimeServices
                 _log.Error("Stat modifier transaction rollback failed: " + rollback);
             }
 
-            // Only CapacityExceeded keeps its own code. Every other rejection is reported as
+            // Only ExecutionBudgetExceeded keeps its own code. Every other rejection is reported as
             // ExecutionFailed.
             return BossActionRuntimeOutcome.Failed(
-                result.Code == EncounterOperationCode.CapacityExceeded
+                result.Code == EncounterOperationCode.ExecutionBudgetExceeded
                     ? BossActionResultCode.BudgetExceeded
                     : BossActionResultCode.ExecutionFailed,
                 result.Message);
@@ -255,7 +255,7 @@ internal sealed partial class BossRuntimeServices
         }
 
         // The lifecycle is re-read after each transition, so a call that finds the encounter
-        // already in Defeated or CleanupRequested resumes from that step instead of repeating
+        // already in Defeated or Rewards resumes from that step instead of repeating
         // earlier ones.
         EncounterLifecycleState lifecycle = encounter.State.Snapshot.Lifecycle;
         if (lifecycle == EncounterLifecycleState.Active)
@@ -284,7 +284,7 @@ internal sealed partial class BossRuntimeServices
 
         if (lifecycle == EncounterLifecycleState.Defeated)
         {
-            if (!TryTransition(encounter, EncounterLifecycleState.CleanupRequested))
+            if (!TryTransition(encounter, EncounterLifecycleState.Rewards))
             {
                 return false;
             }
@@ -294,13 +294,13 @@ internal sealed partial class BossRuntimeServices
 
         // A delayed cleanup remains suspended until rewards reconcile. A crash inside
         // this method therefore resumes here when the authoritative death event replays.
-        if (lifecycle == EncounterLifecycleState.Cleaning)
+        if (lifecycle == EncounterLifecycleState.Cleanup)
         {
             return true;
         }
 
         // Any lifecycle other than those handled above is rejected with an error and no rewards.
-        if (lifecycle != EncounterLifecycleState.CleanupRequested)
+        if (lifecycle != EncounterLifecycleState.Rewards)
         {
             _log.Error($"Defeat for '{controller.EncounterId}' cannot resume from lifecycle {lifecycle}.");
             return false;
@@ -509,7 +509,7 @@ internal sealed partial class BossRuntimeServices
         // the Active state, and carries the current sequence. A stale or superseded command
         // therefore applies no actions.
         if (active is null ||
-            active.State != EncounterAbilityState.Active ||
+            active.State != EncounterAbilityState.Telegraphing ||
             active.Sequence != snapshot.Sequence ||
             !string.Equals(
                 active.AbilityId,
@@ -562,7 +562,7 @@ internal sealed partial class BossRuntimeServices
             // rather than from a retargeted scene picker.
             EncounterExecutionClaimResult actionClaim =
                 encounter.State.TryClaimExecution(
-                    EncounterExecutionKind.AbilityAction,
+                    EncounterExecutionKind.AbilityGameplay,
                     actionGateState.Sequence,
                     "ability:" + index.ToString(CultureInfo.InvariantCulture),
                     CreateAuthority(
@@ -593,7 +593,7 @@ internal sealed partial class BossRuntimeServices
                     BossActionRuntimeOutcome.Skipped(
                         actionClaim.IsReplay
                             ? BossActionResultCode.IdempotentReplay
-                            : actionClaim.Code == EncounterOperationCode.CapacityExceeded
+                            : actionClaim.Code == EncounterOperationCode.ExecutionBudgetExceeded
                                 ? BossActionResultCode.BudgetExceeded
                                 : BossActionResultCode.TargetSelectionRejected,
                         actionClaim.Message),

@@ -229,9 +229,9 @@ namespace BelteTra.BossMaker.Runtime
                 return BossRegistrationAttempt.Failed("Template '" + definition.Template + "' was not discovered.");
             if (!BossCatchTriggerRuntime.CanRegister(definition, out string catchTriggerMessage))
                 return BossRegistrationAttempt.Failed(catchTriggerMessage);
-            // Any mode other than RuntimeOnly needs an audited build. The unknown-build override
+            // Any mode other than None needs an audited build. The unknown-build override
             // does not lift this.
-            if (definition.Persistence.Mode != BossPersistenceMode.RuntimeOnly)
+            if (definition.Persistence.Mode != BossPersistenceMode.None)
             {
                 if (!BossNativeSaveBridge.IsAuditedPersistenceBuild)
                     return BossRegistrationAttempt.Incompatible(
@@ -329,7 +329,7 @@ namespace BelteTra.BossMaker.Runtime
             // reported as SpawnFailed.
             if (!reservation.Succeeded || reservation.Encounter == null)
                 return BossSpawnResult.Failed(
-                    reservation.Status == EncounterReservationStatus.KeyConflict
+                    reservation.Status == EncounterReservationStatus.Conflict
                         ? BossSpawnFailureReason.InvalidRequest
                         : BossSpawnFailureReason.SpawnFailed,
                     $"{reservation.Code}: {reservation.Message}");
@@ -345,7 +345,7 @@ namespace BelteTra.BossMaker.Runtime
                         !existing.Controller.SpawnEventPublished)
                         return BossSpawnResult.Failed(BossSpawnFailureReason.SpawnFailed,
                             "The original spawn is still preparing or is being rolled back; it cannot be reported as successful.");
-                    if (existing.State.Snapshot.Lifecycle == EncounterLifecycleState.Completed)
+                    if (existing.State.Snapshot.Lifecycle == EncounterLifecycleState.Cleanup)
                         return BossSpawnResult.Failed(BossSpawnFailureReason.SpawnFailed,
                             "The idempotent encounter already completed; no second network spawn was attempted.");
                     // The original placement and grace are stored on the live encounter. A reused

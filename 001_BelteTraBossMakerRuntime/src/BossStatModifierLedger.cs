@@ -136,7 +136,7 @@ internal sealed class BossStatModifierLedger
             return false;
         // Only timeout layers get an expiry. For example, serverTime 100 with DurationSeconds 5
         // expires at 105.
-        double? expires = definition.Lifetime == BossModifierLifetime.UntilTimeout
+        double? expires = definition.Lifetime == BossModifierLifetime.Timed
             ? serverTime + definition.DurationSeconds
             : null;
         var snapshot = new BossActiveModifierSnapshot(
@@ -163,11 +163,11 @@ internal sealed class BossStatModifierLedger
         string.Equals(value.Snapshot.PhaseId, phaseId, StringComparison.Ordinal));
 
     internal int RemoveForAbility(long sourceSequence) => RemoveWhere(value =>
-        value.Snapshot.Lifetime == BossModifierLifetime.UntilAbilityEnds &&
+        value.Snapshot.Lifetime == BossModifierLifetime.UntilAbilityEnd &&
         value.Snapshot.SourceSequence == sourceSequence);
 
     internal int RemoveExpired(double serverTime) => RemoveWhere(value =>
-        value.Snapshot.Lifetime == BossModifierLifetime.UntilTimeout &&
+        value.Snapshot.Lifetime == BossModifierLifetime.Timed &&
         value.Snapshot.ExpiresAtServerTime is double expires &&
         serverTime + 0.000001 >= expires);
 

@@ -117,7 +117,7 @@ internal sealed class BossStatModifierRuntime : IDisposable
         foreach (BossActiveModifierSnapshot snapshot in snapshots)
         {
             // By default, ability-scoped layers are dropped rather than restored.
-            if (cancelAbilityScopedModifiers && snapshot.Lifetime == BossModifierLifetime.UntilAbilityEnds)
+            if (cancelAbilityScopedModifiers && snapshot.Lifetime == BossModifierLifetime.UntilAbilityEnd)
                 continue;
             // The definition is rebuilt only from saved snapshot values.
             var definition = new StatMultiplierAction
@@ -161,7 +161,7 @@ internal sealed class BossStatModifierRuntime : IDisposable
     internal IReadOnlyList<ActiveBossStatModifier> CaptureForAbility(long sourceSequence)
     {
         return _ledger.Entries
-            .Where(value => value.Snapshot.Lifetime == BossModifierLifetime.UntilAbilityEnds &&
+            .Where(value => value.Snapshot.Lifetime == BossModifierLifetime.UntilAbilityEnd &&
                             value.Snapshot.SourceSequence == sourceSequence)
             .ToArray();
     }

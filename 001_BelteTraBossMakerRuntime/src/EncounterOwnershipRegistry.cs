@@ -435,7 +435,7 @@ internal sealed class EncounterOwnershipRegistry : IDisposable
         MinionCleanupPolicy.DefeatOnlyControlledMinions => OwnedResourceCleanupTrigger.BossDefeat |
                                                            OwnedResourceCleanupTrigger.OwnerDespawn,
         MinionCleanupPolicy.DestroyWhenBossDespawns => OwnedResourceCleanupTrigger.OwnerDespawn,
-        MinionCleanupPolicy.DestroyWhenPhaseEnds => OwnedResourceCleanupTrigger.OwnerDespawn | OwnedResourceCleanupTrigger.PhaseExit,
+        MinionCleanupPolicy.DespawnOnPhaseExit => OwnedResourceCleanupTrigger.OwnerDespawn | OwnedResourceCleanupTrigger.PhaseExit,
         MinionCleanupPolicy.Persist => OwnedResourceCleanupTrigger.None,
         _ => throw new ArgumentOutOfRangeException(nameof(policy))
     };
@@ -576,7 +576,7 @@ internal sealed class EncounterOwnershipRegistry : IDisposable
             // Only a parent that is committed and not durable is skipped. A parent missing from
             // the registry is still included.
             if (BossRegistry.TryGetCommitted(descriptor.BossId, out BossDefinition? parentDefinition)
-                && parentDefinition.Persistence.Mode != BossPersistenceMode.Durable) continue;
+                && parentDefinition.Persistence.Mode != BossPersistenceMode.LivingEncounterRestoreV1) continue;
             BossMetadata? metadata = resource.GameObject.GetComponent<BossMetadata>();
             // A registered minion without matching metadata throws rather than being skipped, so a
             // save is never written with a child encounter silently lost.
@@ -626,7 +626,7 @@ internal sealed class EncounterOwnershipRegistry : IDisposable
             BossDefinition? boss = resource.OwnerDefinition;
             if (boss is null && !BossRegistry.TryGetCommitted(descriptor.BossId, out boss))
                 throw new InvalidOperationException("The owning boss definition is unavailable for a minion checkpoint.");
-            if (boss.Persistence.Mode != BossPersistenceMode.Durable) continue;
+            if (boss.Persistence.Mode != BossPersistenceMode.LivingEncounterRestoreV1) continue;
             if (!_minionRecipes.TryGetValue(
                     descriptor.ResourceId,
                     out SpawnMinionsAction? recipe))

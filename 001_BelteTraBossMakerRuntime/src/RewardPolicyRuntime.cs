@@ -8,8 +8,8 @@ namespace BelteTra.BossMaker.Runtime;
 internal static class RewardPolicyRuntime
 {
     /// <summary>
-    /// Default preserves vanilla rewards only when the boss defines no rewards. PreserveVanilla,
-    /// AugmentVanilla and any unknown value preserve them. ReplaceVanilla never does.
+    /// PreserveVanilla, AugmentVanilla and any unknown value preserve vanilla rewards.
+    /// ReplaceVanilla never does.
     /// </summary>
     internal static bool ShouldPreserveVanilla(BossDefinition definition)
     {
@@ -17,7 +17,6 @@ internal static class RewardPolicyRuntime
 
         switch (definition.RewardPolicy)
         {
-            case RewardPolicy.Default: return definition.Rewards.Count == 0;
             case RewardPolicy.PreserveVanilla:
             case RewardPolicy.AugmentVanilla:
                 return true;
@@ -34,8 +33,8 @@ internal static class RewardPolicyRuntime
     }
 
     /// <summary>
-    /// BossMaker rewards are delivered under every policy except PreserveVanilla, so AugmentVanilla and
-    /// Default deliver both kinds.
+    /// BossMaker rewards are delivered under every policy except PreserveVanilla, so AugmentVanilla
+    /// delivers both kinds.
     /// </summary>
     internal static bool ShouldDeliverBossMakerRewards(BossDefinition definition)
     {

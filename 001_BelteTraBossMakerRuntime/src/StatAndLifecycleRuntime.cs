@@ -871,9 +871,9 @@ namespace BelteTra.BossMaker.Runtime
                 return false;
             }
 
-            // Every defined mode other than TemplateDefault and BossNormalType becomes
+            // Every defined mode other than TemplateDefault and VanillaMiniBoss becomes
             // GreatWhiteShark.
-            BossType effectiveType = integration.Mode == BossVanillaMode.BossNormalType
+            BossType effectiveType = integration.Mode == BossVanillaMode.VanillaMiniBoss
                 ? BossType.Normal
                 : BossType.GreatWhiteShark;
             plan = new VanillaBossLifecyclePlan(true, effectiveType,

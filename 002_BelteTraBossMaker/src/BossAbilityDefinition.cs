@@ -49,7 +49,9 @@ namespace BelteTra.BossMaker
         RandomPlayer = 1,
         LowestHealthPlayer = 2,
         TargetNearestEdge = 3,
-        EveryPlayer = 4
+        EveryPlayer = 4,
+        Self = 5,
+        FarthestPlayer = 6
     }
 
     public sealed class BossTargetSelectorDefinition

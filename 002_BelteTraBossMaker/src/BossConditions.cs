@@ -14,7 +14,8 @@ namespace BelteTra.BossMaker
         GreaterThanOrEqual = 1,
         LessThan = 2,
         LessThanOrEqual = 3,
-        Equal = 4
+        Equal = 4,
+        NotEqual = 5
     }
 
     public abstract class BossConditionDefinition

@@ -127,7 +127,8 @@ namespace BelteTra.BossMaker
         /// Also used by the successful idempotent result from BossDespawnResult.Unchanged.
         /// </summary>
         AlreadyDespawned,
-        DespawnFailed
+        DespawnFailed,
+        TransactionInProgress
     }
 
     /// <summary>

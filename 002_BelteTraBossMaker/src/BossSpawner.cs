@@ -47,7 +47,10 @@ namespace BelteTra.BossMaker
         ClassificationFailed,
         NetworkUnavailable,
         AuthorityRequired,
-        SpawnFailed
+        SpawnFailed,
+        ActiveInstanceLimit,
+        ManifestContentMismatch,
+        UnsupportedRuntimeSurface
     }
 
     /// <summary>Outcome and owned-instance handle of a spawn.</summary>
