@@ -1,6 +1,10 @@
 // Stand-in for UnityEngine.Color (Unity engine; not the engine's code).
+using System;
+using System.Globalization;
+
 namespace UnityEngine
 {
+    [Serializable]
     public struct Color
     {
         public float r;
@@ -19,5 +23,16 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f)
         {
         }
+
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+
+        public static Color Lerp(Color a, Color b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        }
+
+        public override string ToString() =>
+            string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 }
