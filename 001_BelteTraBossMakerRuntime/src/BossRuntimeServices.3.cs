@@ -551,7 +551,7 @@ namespace BelteTra.BossMaker.Runtime
             return IsCurrentSpawnSession(encounter) &&
                 !encounter.Aborting &&
                 InstanceFinder.IsServerStarted && _liveEncounters.TryGetValue(snapshot.EncounterId, out var current) &&
-                ReferenceEquals(encounter, current) && snapshot.Lifecycle == EncounterLifecycleState.Preparing &&
+                ReferenceEquals(encounter, current) && snapshot.Lifecycle == EncounterLifecycleState.Active &&
                 controller != null && controller.IsInitialized && controller.IsAlive && controller.IsSpawned &&
                 controller.gameObject.activeInHierarchy &&
                 snapshot.NetworkObjectId == controller.NetworkObject.ObjectId;
