@@ -12,18 +12,18 @@ using FishNet.Transporting;
 using UnityEngine;
 
 /// <summary>One remote call: the target object, which call, and its arguments.</summary>
-public readonly struct GameRpcBroadcast : IBroadcast
+internal readonly struct GameRpcBroadcast : IBroadcast
 {
-    public GameRpcBroadcast(int objectId, byte call, ArraySegment<byte> arguments)
+    internal GameRpcBroadcast(int objectId, byte call, ArraySegment<byte> arguments)
     {
         ObjectId = objectId;
         Call = call;
         Arguments = arguments;
     }
 
-    public int ObjectId { get; }
-    public byte Call { get; }
-    public ArraySegment<byte> Arguments { get; }
+    internal int ObjectId { get; }
+    internal byte Call { get; }
+    internal ArraySegment<byte> Arguments { get; }
 }
 
 /// <summary>

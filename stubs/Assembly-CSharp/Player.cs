@@ -16,15 +16,12 @@ public class Player : NetworkBehaviour
     public static Player LocalPlayer { get; private set; }
 
     public PlayerHolding Holding { get; } = new PlayerHolding();
-    public PlayerVitals Vitals { get; private set; }
+    private PlayerVitals _vitals;
+
+    public PlayerVitals Vitals => _vitals ?? (_vitals = new PlayerVitals(this));
     public KillScore KillScore { get; } = new KillScore();
     public PlayerMovement Movement => GetComponent<PlayerMovement>();
     public Transform Transform => transform;
-
-    private void Awake()
-    {
-        Vitals = new PlayerVitals(this);
-    }
 
     public override void OnStartServer()
     {
