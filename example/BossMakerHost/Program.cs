@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Linq;
+using BelteTra.BossMaker;
+using BossMakerHost;
+using UnityEngine;
+
+// Usage: BossMakerHost [--port PORT] [--frames N]   runs a host (server and its own client)
+//        BossMakerHost --client PORT [--frames N]   joins a running host on 127.0.0.1 as a remote client
+ushort port = 7777;
+bool client = false;
+int frames = 150;
+for (int i = 0; i + 1 < args.Length; i += 2)
+{
+    if (args[i] == "--port") port = ushort.Parse(args[i + 1]);
+    else if (args[i] == "--client") { client = true; port = ushort.Parse(args[i + 1]); }
+    else if (args[i] == "--frames") frames = int.Parse(args[i + 1]);
+}
+
+string root = Path.Combine(Path.GetTempPath(), "bossmaker-host-" + (client ? "client" : "server") + "-" + port);
+using var world = new HostWorld(root);
+if (!world.StepUntil(() => BossRegistry.IsReady))
+{
+    Console.WriteLine("The boss registry did not become ready.");
+    return 1;
+}
+foreach (BossRegistrationHandle handle in world.Content.Handles)
+{
+    Console.WriteLine("Boss " + handle.Definition.Id + ": " + handle.State + (handle.Message == null ? string.Empty : " (" + handle.Message + ")"));
+}
+if (client)
+{
+    if (!world.JoinAsClient(port))
+    {
+        Console.WriteLine("No host is listening on 127.0.0.1:" + port + ".");
+        return 1;
+    }
+    world.Step(frames, realTime: true);
+}
+else
+{
+    world.StartHost(port);
+    for (int i = 0; i < frames; i++)
+    {
+        world.SpawnPlayersForNewClients();
+        world.Step(1, realTime: true);
+    }
+}
+return 0;
