@@ -25,12 +25,13 @@ public sealed class DefeatRewardTests : HostTest
         BossEvents.BossDefeated += (sender, args) => _events.Add("defeated " + args.Instance.BossId);
         BossEvents.BossDespawned += (sender, args) => _events.Add("despawned " + args.Instance.BossId);
         BossEvents.EncounterStateChanged += (sender, args) => _events.Add(args.Snapshot.Lifecycle.ToString());
+        BossEvents.MinionDespawned += (sender, args) => _events.Add("minion despawned");
     }
 
     [Fact]
     public void DefeatDropsEachRewardOnceThenCleansUpAndForgetsTheEncounter()
     {
-        BossRegistrationHandle golden = Register("tests.golden_shark", "Shark", RewardPolicy.AugmentVanilla,
+        BossDefinition definition = Definition("tests.golden_shark", "Shark", RewardPolicy.AugmentVanilla,
             new VanillaItemReward { ItemName = "Gold Bar", Count = 3, SpawnRadius = 2f },
             new WeightedReward
             {
@@ -41,6 +42,20 @@ public sealed class DefeatRewardTests : HostTest
                     new WeightedRewardEntry { Reward = new VanillaItemReward { ItemName = "Coin" }, Weight = 3f },
                 },
             });
+        definition.Phases = new[]
+        {
+            new BossPhaseDefinition
+            {
+                Id = "only",
+                TriggerHealthFraction = 1f,
+                Actions = new BossActionDefinition[]
+                {
+                    new SpawnMinionsAction { TemplateName = "Mackerel", Count = 2, MaxAliveFromThisAction = 2, CleanupPolicy = MinionCleanupPolicy.DefeatOnlyControlledMinions },
+                    new SpawnMinionsAction { TemplateName = "Cod", GroupId = "stays", CleanupPolicy = MinionCleanupPolicy.Persist },
+                },
+            },
+        };
+        BossRegistrationHandle golden = BossRegistry.Register(definition);
         BossRegistrationHandle unknown = Register("tests.egg_shark", "Shark", RewardPolicy.AugmentVanilla,
             new VanillaItemReward { ItemName = "Dragon Egg" });
         StartHost();
@@ -49,11 +64,14 @@ public sealed class DefeatRewardTests : HostTest
         Assert.Equal("Vanilla reward item 'Dragon Egg' was not found in GameInfo.", unknown.Message);
 
         BossInstanceHandle boss = Spawn("tests.golden_shark", "fight-1", 1000);
+        Assert.Equal(3, boss.OwnedMinions.Count);
         Kill(boss);
 
         Assert.Equal(EncounterLifecycleState.Cleanup, boss.EncounterState.Lifecycle);
-        Assert.Equal(new[] { "Defeated", "Rewards", "defeated tests.golden_shark", "Cleanup" },
-            _events.SkipWhile(value => value != "Defeated").Distinct());
+        Assert.Equal(MinionCleanupPolicy.Persist, Assert.Single(boss.OwnedMinions).CleanupPolicy);
+        Assert.Equal(new[] { "minion despawned", "Defeated", "Rewards", "defeated tests.golden_shark", "Cleanup" },
+            _events.SkipWhile(value => value != "minion despawned").Distinct());
+        Assert.Equal(2, _events.Count(value => value == "minion despawned"));
         Assert.Equal(3, Spawned("Gold Bar"));
         Assert.Equal(2, Spawned("Pearl") + Spawned("Coin"));
         Assert.True(BossInstances.TryGet("fight-1", out _));
@@ -161,10 +179,13 @@ public sealed class DefeatRewardTests : HostTest
         Assert.Equal(first, Drops("lucky-2"));
     }
 
-    private BossRegistrationHandle Register(string id, string template, RewardPolicy policy,
+    private static BossRegistrationHandle Register(string id, string template, RewardPolicy policy,
+        params BossRewardDefinition[] rewards) => BossRegistry.Register(Definition(id, template, policy, rewards));
+
+    private static BossDefinition Definition(string id, string template, RewardPolicy policy,
         params BossRewardDefinition[] rewards)
     {
-        return BossRegistry.Register(new BossDefinition
+        return new BossDefinition
         {
             Id = id,
             DisplayName = id,
@@ -175,7 +196,7 @@ public sealed class DefeatRewardTests : HostTest
                 : new BossVanillaIntegrationDefinition(),
             Phases = OnePhase,
             Rewards = rewards,
-        });
+        };
     }
 
     private BossInstanceHandle Spawn(string bossId, string encounterId, int seed, bool vanillaMiniBoss = false)
