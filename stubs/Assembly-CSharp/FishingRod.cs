@@ -32,11 +32,10 @@ public class FishingRod : Item
         }
     }
 
-    /// <summary>Reels the bait in; what hangs on it is let go at the holder's feet.</summary>
+    /// <summary>Reels the bait in; what hangs on it is let go at the holder's feet (the holder's client tells the server through ResetBait).</summary>
     public void Reel()
     {
         ReelIn();
-        if (!IsServerInitialized && IsClientInitialized) GameRpc.ToServer(this, GameRpc.Reel, new Writer());
     }
 
     protected virtual void Throw(Vector3 target)
@@ -86,6 +85,9 @@ public class FishingRod : Item
     {
         Bait?.Return(TipOffset);
         if (Bait != null && Bait.ItemOnBait != null && Bait.ServerItemOnBait == null) Bait.AddItemOnBait(null, false);
+        // The holder's client owns its bait: bringing it back there (a reel, or a reset) reels the server's copy in.
+        if (!IsServerInitialized && IsClientInitialized && Holder != null && ReferenceEquals(Holder, Player.LocalPlayer))
+            GameRpc.ToServer(this, GameRpc.Reel, new Writer());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

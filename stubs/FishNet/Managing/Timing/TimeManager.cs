@@ -4,7 +4,7 @@ using System.Diagnostics;
 namespace FishNet.Managing.Timing
 {
     /// <summary>
-    /// Network ticks at 30 per second from the start of the session. A remote client keeps its own
+    /// Network ticks at 30 per second of frame time (unscaled) from the start of the session. A remote client keeps its own
     /// LocalTick and estimates the server's Tick from the server's replies to its pings.
     /// </summary>
     public sealed class TimeManager
@@ -12,6 +12,7 @@ namespace FishNet.Managing.Timing
         private const int TickRate = 30;
         private readonly Stopwatch _clock = new Stopwatch();
         private long _tickOffset;
+        private double _elapsed;
 
         /// <summary>Ticks since this process's server or client started.</summary>
         public uint LocalTick { get; private set; }
@@ -43,6 +44,7 @@ namespace FishNet.Managing.Timing
         {
             _clock.Reset();
             LocalTick = 0;
+            _elapsed = 0d;
             _tickOffset = 0;
             RoundTripTime = 0;
         }
@@ -51,7 +53,8 @@ namespace FishNet.Managing.Timing
         {
             if (_clock.IsRunning)
             {
-                LocalTick = (uint)(_clock.ElapsedTicks * TickRate / Stopwatch.Frequency);
+                _elapsed += UnityEngine.Time.unscaledDeltaTime;
+                LocalTick = (uint)(_elapsed * TickRate);
             }
         }
 
