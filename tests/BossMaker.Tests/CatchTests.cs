@@ -236,8 +236,25 @@ public sealed class CatchTests : HostTest
         bait.AddItemOnBait(null, true);
         CreatureManager.Instance.FindFishForBait(bait);
         Assert.Null(bait.ServerItemOnBait);
-        ticket.Dispose();
+        // A new cast ends the reservation made for the old one.
+        _rod.Cast(new Vector3(0f, -2f, 6f));
         CreatureManager.Instance.FindFishForBait(bait);
         Assert.NotNull(bait.ServerItemOnBait);
+        Assert.True(ticket.Cancelled);
+    }
+
+    [Fact]
+    public void RodReturnIsAcceptedOnceAndOnlyForTheCatchingCast()
+    {
+        string session = Guid.NewGuid().ToString("N");
+        var cast = new BossRodCastStamp(session, 6, 4, 1, 3);
+        BossRodReturnCommand command = BossRodReturnWireMessages.DecodeReturn(BossRodReturnWireMessages.EncodeReturn(
+            new BossRodReturnCommand(cast, 9, "fishnet:9:catch:2", 12d, 1d)));
+        var receipt = new BossRodReturnReceipt();
+
+        Assert.False(receipt.TryAccept(new BossRodCastStamp(session, 6, 4, 1, 4), command));
+        Assert.False(receipt.TryAccept(new BossRodCastStamp(session, 7, 5, 2, 3), command));
+        Assert.True(receipt.TryAccept(cast, command));
+        Assert.False(receipt.TryAccept(cast, command));
     }
 }
