@@ -39,6 +39,7 @@ public sealed class HostWorld : IDisposable
         ground.transform.position = new Vector3(0f, -20f, 0f);
         ground.transform.localScale = new Vector3(400f, 1f, 400f);
         GameInfo.LevelLayer = 1 << 6;
+        GameInfo.BoatLayer = 1 << 7;
         new GameObject("Water").AddComponent<WaterManager>();
         Camera camera = new GameObject("Main Camera").AddComponent<Camera>();
         camera.transform.position = new Vector3(0f, 2f, -10f);
