@@ -1,8 +1,10 @@
 // Stand-in for FishNet.Object.NetworkObject (FishNet networking; not FishNet's code).
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using FishNet.Connection;
 using FishNet.Managing;
+using FishNet.Object.Synchronizing;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -134,6 +136,23 @@ namespace FishNet.Object
             ForEachBehaviour(behaviour => behaviour.OnStopServer());
             _serverInitialized = false;
             Observers = null;
+        }
+
+        /// <summary>The sync vars of this object's behaviours, in the same order on the server and on its clients.</summary>
+        internal List<ISyncVar> SyncVars()
+        {
+            var syncVars = new List<ISyncVar>();
+            ForEachBehaviour(behaviour =>
+            {
+                for (Type type = behaviour.GetType(); type != typeof(NetworkBehaviour); type = type.BaseType)
+                {
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (field.GetValue(behaviour) is ISyncVar syncVar) syncVars.Add(syncVar);
+                    }
+                }
+            });
+            return syncVars;
         }
 
         private void ForEachBehaviour(Action<NetworkBehaviour> callback)

@@ -276,6 +276,9 @@ namespace FishNet.Managing.Client
                     case PacketId.Despawn:
                         Objects.Despawn(reader.ReadInt32Unpacked());
                         break;
+                    case PacketId.SyncVars:
+                        Objects.ApplySyncVars(reader);
+                        break;
                     case PacketId.Pong:
                         long sent = reader.ReadInt32Unpacked();
                         uint serverTick = (uint)reader.ReadInt32Unpacked();

@@ -2,6 +2,7 @@
 using System.Linq;
 using FishNet.Managing.Object;
 using FishNet.Object;
+using FishNet.Object.Synchronizing;
 using FishNet.Serializing;
 using UnityEngine;
 
@@ -44,8 +45,28 @@ namespace FishNet.Managing.Client
             }
 
             NetworkObject networkObject = UnityEngine.Object.Instantiate(prefab.gameObject, position, rotation).GetComponent<NetworkObject>();
+            foreach (ISyncVar syncVar in networkObject.SyncVars())
+            {
+                syncVar.Read(reader);
+            }
+
             Spawned[objectId] = networkObject;
             networkObject.InitializeClient(NetworkManager, objectId, NetworkManager.ClientManager.GetOwner(ownerId));
+        }
+
+        /// <summary>Remote client: takes the server's changed sync var values for an object it sees.</summary>
+        internal void ApplySyncVars(Reader reader)
+        {
+            if (!Spawned.TryGetValue(reader.ReadInt32Unpacked(), out NetworkObject networkObject))
+            {
+                return;
+            }
+
+            var syncVars = networkObject.SyncVars();
+            for (int index = reader.ReadInt32Unpacked(); index >= 0; index = reader.ReadInt32Unpacked())
+            {
+                syncVars[index].Read(reader);
+            }
         }
 
         internal void Despawn(int objectId)

@@ -309,6 +309,11 @@ namespace FishNet.Managing.Server
                     RemoveConnection(connection);
                 }
             }
+
+            if (Started)
+            {
+                Objects.SendChangedSyncVars();
+            }
         }
 
         private void Broadcast<T>(IEnumerable<NetworkConnection> connections, T message, bool requireAuthenticated, Channel channel)

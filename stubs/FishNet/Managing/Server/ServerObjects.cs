@@ -1,8 +1,10 @@
 // Stand-in for FishNet.Managing.Server.ServerObjects (FishNet networking; not FishNet's code).
+using System.Collections.Generic;
 using System.Linq;
 using FishNet.Connection;
 using FishNet.Managing.Object;
 using FishNet.Object;
+using FishNet.Object.Synchronizing;
 using FishNet.Serializing;
 using FishNet.Transporting;
 using UnityEngine;
@@ -135,6 +137,35 @@ namespace FishNet.Managing.Server
             }
         }
 
+        /// <summary>Sends the sync vars changed since the last frame to the clients observing their objects.</summary>
+        internal void SendChangedSyncVars()
+        {
+            foreach (NetworkObject networkObject in Spawned.Values.ToArray())
+            {
+                var writer = new Writer();
+                writer.WriteUInt8Unpacked((byte)PacketId.SyncVars);
+                writer.WriteInt32Unpacked(networkObject.ObjectId);
+                bool changed = false;
+                List<ISyncVar> syncVars = networkObject.SyncVars();
+                for (int index = 0; index < syncVars.Count; index++)
+                {
+                    if (!syncVars[index].Dirty) continue;
+                    syncVars[index].Dirty = false;
+                    changed = true;
+                    writer.WriteInt32Unpacked(index);
+                    syncVars[index].Write(writer);
+                }
+
+                if (!changed || networkObject.Observers == null) continue;
+                writer.WriteInt32Unpacked(-1);
+                byte[] frame = writer.ToArray();
+                foreach (NetworkConnection observer in networkObject.Observers.ToArray())
+                {
+                    NetworkManager.ServerManager.Send(observer, frame);
+                }
+            }
+        }
+
         private static byte[] SpawnFrame(NetworkObject networkObject)
         {
             var writer = new Writer();
@@ -152,6 +183,11 @@ namespace FishNet.Managing.Server
             writer.WriteSingle(rotation.y);
             writer.WriteSingle(rotation.z);
             writer.WriteSingle(rotation.w);
+            foreach (ISyncVar syncVar in networkObject.SyncVars())
+            {
+                syncVar.Write(writer);
+            }
+
             return writer.ToArray();
         }
 
