@@ -832,7 +832,8 @@ namespace BelteTra.BossMaker.Runtime
             }
 
             // Polling uses unscaled time, so time-scale changes do not stall health checks.
-            // Clients keep _lastHealth current but never process phases.
+            // Clients keep _lastHealth current but never process phases; a remote client only
+            // tells its boss bar about the damage.
             if (Time.unscaledTime < _nextPoll)
             {
                 return;
@@ -843,6 +844,10 @@ namespace BelteTra.BossMaker.Runtime
             if (InstanceFinder.IsServerStarted)
             {
                 ProcessHealth(_lastHealth, current, false);
+            }
+            else if (current < _lastHealth)
+            {
+                context.NotifyBossDamaged(this, _lastHealth - current);
             }
             _lastHealth = current;
         }

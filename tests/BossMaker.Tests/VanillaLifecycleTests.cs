@@ -1,4 +1,5 @@
 using BelteTra.BossMaker;
+using BelteTra.BossMaker.Runtime;
 using BossMakerHost;
 using UnityEngine;
 using Xunit;
@@ -61,5 +62,33 @@ public sealed class VanillaLifecycleTests : HostTest
         Assert.Equal(BossRegistrationState.Failed, promotedWithout.State);
         Assert.Contains("DurationSeconds is required", promotedWithout.Message);
         Assert.Equal(BossRegistrationState.Failed, tooLong.State);
+    }
+
+    [Fact]
+    public void LateJoinRefreshRecountsAPromotedTimerFromTheSpawnTickOnClientsOnly()
+    {
+        Register("tests.timed", "Shark", BossVanillaMode.VanillaBoss, 120f);
+        Register("tests.template", "Cod", BossVanillaMode.TemplateDefault, null);
+        StartHost();
+        World.Step(3);
+        Creature spawned = Spawn("tests.timed", 0f).Handle.GameObject.GetComponent<Creature>();
+        float timeScale = Time.timeScale;
+        try
+        {
+            // The game's countdown stands still while network ticks go on, so a recount shows.
+            Time.timeScale = 0f;
+            World.Step(50);
+            float standing = BossManager.Instance.BossTimeLeft;
+
+            BossManagerInitializeBossFightPatch.RefreshPromotedBossTimerForLateJoin(spawned, BossRegistry.Get("tests.timed"));
+            BossManagerInitializeBossFightPatch.RefreshPromotedBossTimerForLateJoin(World.Shark, BossRegistry.Get("tests.template"));
+            Assert.Equal(standing, BossManager.Instance.BossTimeLeft);
+            BossManagerInitializeBossFightPatch.RefreshPromotedBossTimerForLateJoin(World.Shark, BossRegistry.Get("tests.timed"));
+            Assert.Equal(standing - 1f, BossManager.Instance.BossTimeLeft, 1);
+        }
+        finally
+        {
+            Time.timeScale = timeScale;
+        }
     }
 }
