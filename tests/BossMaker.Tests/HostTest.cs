@@ -1,6 +1,7 @@
 using System;
 using System.IO;
-using System.Threading;
+using System.Net;
+using System.Net.Sockets;
 using BelteTra.BossMaker;
 using BossMakerHost;
 using Xunit;
@@ -15,8 +16,6 @@ namespace BossMaker.Tests;
 /// </summary>
 public abstract class HostTest : IDisposable
 {
-    private static int s_port = 7900;
-
     protected HostTest()
     {
         World = new HostWorld(Path.Combine(Path.GetTempPath(), "bossmaker-tests", GetType().Name));
@@ -24,8 +23,15 @@ public abstract class HostTest : IDisposable
 
     protected HostWorld World { get; }
 
-    /// <summary>A port of its own for each session a test starts.</summary>
-    protected static ushort NextPort() => (ushort)Interlocked.Increment(ref s_port);
+    /// <summary>A free loopback port for each session a test starts.</summary>
+    protected static ushort NextPort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
 
     /// <summary>Steps until the registry is ready, then starts a host session.</summary>
     protected void StartHost()
