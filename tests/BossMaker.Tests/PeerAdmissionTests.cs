@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using BelteTra.BossMaker;
+using BelteTra.BossMaker.Runtime;
+using BepInEx;
+using BossMakerHost;
+using FishNet.Object;
+using FishNet.Transporting;
+using UnityEngine;
+using Xunit;
+
+namespace BossMaker.Tests;
+
+public sealed class PeerAdmissionTests : HostTest
+{
+    [Fact]
+    public void PeerMissingAContentModIsToldWhyAndKicked()
+    {
+        new GameObject("ExtraBosses").AddComponent<ExtraBossMod>();
+        ushort port = StartHostOnPort();
+
+        using var client = new ExampleProcess("--client", port.ToString(), "--frames", "400");
+        Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 2, 750, realTime: true), client.Output);
+        Assert.Contains("pending verification", Spawn().Message, StringComparison.Ordinal);
+
+        Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 1, 750, realTime: true), client.Output);
+        Assert.True(client.WaitFor("The server requires a different BossMakerAPI manifest."), client.Output);
+        Assert.Contains("ContentPluginMissingRemotely at 'contentPlugins[tests.extra_bosses]'", client.Output, StringComparison.Ordinal);
+        Assert.True(Spawn().Success);
+    }
+
+    [Fact]
+    public void SilentPeerBlocksSpawningSeesNoBossAndIsKickedAfterTheGracePeriod()
+    {
+        ushort port = StartHostOnPort();
+        BossSpawnResult boss = Spawn();
+        Assert.True(boss.Success, boss.Message);
+        int bossId = ((NetworkObject)boss.Handle.NetworkObject).ObjectId;
+
+        using var peer = new TcpClient();
+        peer.Connect("127.0.0.1", port);
+        Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 2, 250, realTime: true));
+        peer.GetStream().Write(new byte[] { 1, 0, 0, 0, (byte)2 }, 0, 5);
+        List<int> spawned = ReadSpawnedIds(peer, 10);
+        Assert.NotEmpty(spawned);
+        Assert.DoesNotContain(bossId, spawned);
+        Assert.Contains("pending verification", Spawn().Message, StringComparison.Ordinal);
+
+        World.Step(700);
+        Assert.Equal(2, World.Network.ServerManager.Clients.Count);
+        Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 1, 100));
+        Assert.True(Spawn().Success);
+    }
+
+    [Fact]
+    public void ClientSendingAServerOnlyKindIsKickedForMalformedData()
+    {
+        StartHost();
+
+        World.Network.ClientManager.Broadcast(new BossWireBroadcast(BossWireMessageKind.EncounterSnapshot, new ArraySegment<byte>(new byte[4])), Channel.Reliable);
+        World.Step(3);
+
+        Assert.False(World.Network.ClientManager.Started);
+    }
+
+    private ushort StartHostOnPort()
+    {
+        Assert.True(World.StepUntil(() => BossRegistry.IsReady));
+        ushort port = NextPort();
+        World.StartHost(port);
+        return port;
+    }
+
+    private static BossSpawnResult Spawn() =>
+        BossSpawner.TrySpawn(new BossSpawnRequest { BossId = SampleBossMod.BossIds[1], Position = new Vector3(0f, 0f, 5f) });
+
+    /// <summary>Reads the frames a peer has been sent and returns the object ids of its Spawn packets.</summary>
+    private List<int> ReadSpawnedIds(TcpClient peer, int frames)
+    {
+        var ids = new List<int>();
+        var buffer = new List<byte>();
+        World.Step(frames, realTime: true);
+        NetworkStream stream = peer.GetStream();
+        var chunk = new byte[4096];
+        while (stream.DataAvailable) buffer.AddRange(chunk.Take(stream.Read(chunk, 0, chunk.Length)));
+        for (int at = 0; at + 4 <= buffer.Count;)
+        {
+            int length = BitConverter.ToInt32(buffer.GetRange(at, 4).ToArray(), 0);
+            if (buffer[at + 4] == 4) ids.Add(BitConverter.ToInt32(buffer.GetRange(at + 5, 4).ToArray(), 0));
+            at += 4 + length;
+        }
+        return ids;
+    }
+}
+
+/// <summary>A content mod that the remote example client does not have.</summary>
+[BepInPlugin("tests.extra_bosses", "Extra Bosses", "1.0.0")]
+[BepInDependency("com.brarotra.beltetra.bossmakerapi")]
+public sealed class ExtraBossMod : BaseUnityPlugin
+{
+    private void Awake() => BossRegistry.Register(new BossDefinition
+    {
+        Id = "tests.extra_mackerel",
+        DisplayName = "Extra Mackerel",
+        Template = "Mackerel",
+        Phases = new[] { new BossPhaseDefinition { Id = "only", TriggerHealthFraction = 1f } },
+    });
+}
+
+/// <summary>The host example's built program, run as a second process; killed when disposed.</summary>
+internal sealed class ExampleProcess : IDisposable
+{
+    private readonly Process _process;
+    private readonly StringBuilder _output = new StringBuilder();
+
+    internal ExampleProcess(params string[] arguments)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "BossMakerHost.dll"));
+        foreach (string argument in arguments) start.ArgumentList.Add(argument);
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, line) => { lock (_output) _output.AppendLine(line.Data); };
+        _process.ErrorDataReceived += (_, line) => { lock (_output) _output.AppendLine(line.Data); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    internal string Output { get { lock (_output) return _output.ToString(); } }
+
+    /// <summary>Waits up to 15 s for <paramref name="text"/> in the output.</summary>
+    internal bool WaitFor(string text)
+    {
+        for (int i = 0; i < 300 && !Output.Contains(text, StringComparison.Ordinal); i++) Thread.Sleep(50);
+        return Output.Contains(text, StringComparison.Ordinal);
+    }
+
+    public void Dispose()
+    {
+        if (!_process.HasExited) _process.Kill();
+        _process.WaitForExit(5000);
+        _process.Dispose();
+    }
+}
