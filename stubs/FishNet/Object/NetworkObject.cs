@@ -1,8 +1,11 @@
 // Stand-in for FishNet.Object.NetworkObject (FishNet networking; not FishNet's code).
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using FishNet.Connection;
 using FishNet.Managing;
+using FishNet.Object.Synchronizing;
 using UnityEngine;
 
 namespace FishNet.Object
@@ -47,6 +50,19 @@ namespace FishNet.Object
         /// <summary>Client connections (other than the host's own) that have a copy of this object.</summary>
         [NonSerialized]
         internal HashSet<NetworkConnection> Observers;
+
+        [NonSerialized]
+        private ISyncVar[] _syncVars;
+
+        /// <summary>Server: the SyncVar values last sent to observers, by index in <see cref="SyncVars"/>.</summary>
+        [NonSerialized]
+        internal double[] SentSyncValues;
+
+        /// <summary>The SyncVars of this object's behaviours, in the same order in every process.</summary>
+        internal ISyncVar[] SyncVars => _syncVars ??= GetComponentsInChildren<NetworkBehaviour>(true)
+            .Where(behaviour => behaviour.NetworkObject == this)
+            .SelectMany(behaviour => SyncVarFields(behaviour.GetType()).Select(syncVar => syncVar.GetValue(behaviour)).OfType<ISyncVar>())
+            .ToArray();
 
         /// <summary>The spawned object's id; -1 while not spawned.</summary>
         public int ObjectId => IsSpawned ? _objectId : -1;
@@ -134,6 +150,20 @@ namespace FishNet.Object
             ForEachBehaviour(behaviour => behaviour.OnStopServer());
             _serverInitialized = false;
             Observers = null;
+        }
+
+        private static IEnumerable<FieldInfo> SyncVarFields(Type type)
+        {
+            for (; type != null && type != typeof(NetworkBehaviour); type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (typeof(ISyncVar).IsAssignableFrom(field.FieldType))
+                    {
+                        yield return field;
+                    }
+                }
+            }
         }
 
         private void ForEachBehaviour(Action<NetworkBehaviour> callback)

@@ -17,6 +17,8 @@ namespace FishNet.Transporting
         /// <summary>Client to server: client clock in milliseconds.</summary>
         Ping = 6,
         /// <summary>Server to client: the echoed clock and the server tick.</summary>
-        Pong = 7
+        Pong = 7,
+        /// <summary>Server to client: object id, SyncVar index, value.</summary>
+        SyncVar = 8
     }
 }

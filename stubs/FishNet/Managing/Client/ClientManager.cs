@@ -276,6 +276,10 @@ namespace FishNet.Managing.Client
                     case PacketId.Despawn:
                         Objects.Despawn(reader.ReadInt32Unpacked());
                         break;
+                    case PacketId.SyncVar:
+                        Objects.SetSyncVar(reader.ReadInt32Unpacked(), reader.ReadInt32Unpacked(),
+                            BitConverter.Int64BitsToDouble((uint)reader.ReadInt32Unpacked() | ((long)reader.ReadInt32Unpacked() << 32)));
+                        break;
                     case PacketId.Pong:
                         long sent = reader.ReadInt32Unpacked();
                         uint serverTick = (uint)reader.ReadInt32Unpacked();

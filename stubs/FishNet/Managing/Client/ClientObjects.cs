@@ -48,6 +48,16 @@ namespace FishNet.Managing.Client
             networkObject.InitializeClient(NetworkManager, objectId, NetworkManager.ClientManager.GetOwner(ownerId));
         }
 
+        /// <summary>Remote client: sets a SyncVar of a spawned copy to the server's value.</summary>
+        internal void SetSyncVar(int objectId, int index, double value)
+        {
+            if (Spawned.TryGetValue(objectId, out NetworkObject networkObject) && networkObject != null &&
+                index >= 0 && index < networkObject.SyncVars.Length)
+            {
+                networkObject.SyncVars[index].Wire = value;
+            }
+        }
+
         internal void Despawn(int objectId)
         {
             if (Spawned.TryGetValue(objectId, out NetworkObject networkObject))

@@ -297,6 +297,11 @@ namespace FishNet.Managing.Server
                 }
             }
 
+            if (Started)
+            {
+                Objects.SendSyncVars();
+            }
+
             foreach (NetworkConnection connection in _pendingDisconnects.ToArray())
             {
                 _pendingDisconnects.Remove(connection);

@@ -1,4 +1,5 @@
 // Stand-in for FishNet.Managing.Server.ServerObjects (FishNet networking; not FishNet's code).
+using System;
 using System.Linq;
 using FishNet.Connection;
 using FishNet.Managing.Object;
@@ -49,6 +50,10 @@ namespace FishNet.Managing.Server
             {
                 networkObject.Observers.Add(connection);
                 NetworkManager.ServerManager.Send(connection, SpawnFrame(networkObject));
+                for (int index = 0; index < networkObject.SyncVars.Length; index++)
+                {
+                    NetworkManager.ServerManager.Send(connection, SyncVarFrame(networkObject.ObjectId, index, networkObject.SyncVars[index].Wire));
+                }
             }
             else
             {
@@ -69,6 +74,7 @@ namespace FishNet.Managing.Server
         {
             int objectId = _nextObjectId++;
             Spawned[objectId] = networkObject;
+            networkObject.SentSyncValues = networkObject.SyncVars.Select(syncVar => syncVar.Wire).ToArray();
             networkObject.InitializeServer(NetworkManager, objectId, owner != null && owner.IsValid ? owner : null);
             if (!networkObject.IsServerInitialized)
             {
@@ -119,6 +125,33 @@ namespace FishNet.Managing.Server
             _nextObjectId = 0;
         }
 
+        /// <summary>Sends each SyncVar value changed since it was last sent to the observers of its object.</summary>
+        internal void SendSyncVars()
+        {
+            foreach (NetworkObject networkObject in Spawned.Values.ToArray())
+            {
+                if (networkObject == null || networkObject.Observers == null)
+                {
+                    continue;
+                }
+
+                for (int index = 0; index < networkObject.SyncVars.Length; index++)
+                {
+                    double value = networkObject.SyncVars[index].Wire;
+                    if (networkObject.SentSyncValues[index].Equals(value))
+                    {
+                        continue;
+                    }
+
+                    networkObject.SentSyncValues[index] = value;
+                    foreach (NetworkConnection observer in networkObject.Observers)
+                    {
+                        NetworkManager.ServerManager.Send(observer, SyncVarFrame(networkObject.ObjectId, index, value));
+                    }
+                }
+            }
+        }
+
         /// <summary>Despawns the objects owned by a leaving client and forgets it as an observer.</summary>
         internal void RemoveConnection(NetworkConnection connection)
         {
@@ -152,6 +185,18 @@ namespace FishNet.Managing.Server
             writer.WriteSingle(rotation.y);
             writer.WriteSingle(rotation.z);
             writer.WriteSingle(rotation.w);
+            return writer.ToArray();
+        }
+
+        private static byte[] SyncVarFrame(int objectId, int index, double value)
+        {
+            var writer = new Writer();
+            writer.WriteUInt8Unpacked((byte)PacketId.SyncVar);
+            writer.WriteInt32Unpacked(objectId);
+            writer.WriteInt32Unpacked(index);
+            long bits = BitConverter.DoubleToInt64Bits(value);
+            writer.WriteInt32Unpacked((int)bits);
+            writer.WriteInt32Unpacked((int)(bits >> 32));
             return writer.ToArray();
         }
 
