@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BelteTra.BossMaker;
+using BelteTra.BossMaker.Runtime;
 using BossMakerHost;
+using FishNet.Object;
+using UnityEngine;
 using Xunit;
 
 namespace BossMaker.Tests;
@@ -29,6 +33,19 @@ public sealed class ClientSyncTests : HostTest
         {
             BossEvents.EncounterStateChanged -= record;
         }
+    }
+
+    [Fact]
+    public void SnapshotNamingAnotherObjectIsNotPublished()
+    {
+        StartHost();
+        BossInstanceHandle[] bosses = SampleBossMod.BossIds.Select(id =>
+            BossSpawner.TrySpawn(new BossSpawnRequest { BossId = id, Position = new Vector3(0f, 0f, 5f) }).Handle).ToArray();
+        var protocol = (BossNetworkProtocolService)typeof(BossRuntimeServices)
+            .GetField("_networkProtocol", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(BossRuntimeContext.Current)!;
+
+        Assert.False(protocol.TryPublishSnapshot((NetworkObject)bosses[0].NetworkObject, bosses[1].EncounterState, out string error));
+        Assert.Contains("does not match the spawned boss", error, StringComparison.Ordinal);
     }
 
     /// <summary>

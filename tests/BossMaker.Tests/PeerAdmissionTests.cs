@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -56,6 +57,31 @@ public sealed class PeerAdmissionTests : HostTest
         Assert.Equal(2, World.Network.ServerManager.Clients.Count);
         Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 1, 100));
         Assert.True(Spawn().Success);
+    }
+
+    [Fact]
+    public void ClientWhoseHostNeverOffersSettingsLeavesAfterThirtySeconds()
+    {
+        Assert.True(World.StepUntil(() => BossRegistry.IsReady));
+        ushort port = NextPort();
+        var listener = new TcpListener(IPAddress.Loopback, port);
+        listener.Start();
+        try
+        {
+            Assert.True(World.JoinAsClient(port));
+            using TcpClient host = listener.AcceptTcpClient();
+            // Welcome: client id 0, server tick 1; nothing follows.
+            host.GetStream().Write(new byte[] { 9, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0 }, 0, 13);
+            World.Step(5, realTime: true);
+            World.Step(1400);
+            Assert.True(World.Network.ClientManager.Started);
+            World.Step(100);
+            Assert.False(World.Network.ClientManager.Started);
+        }
+        finally
+        {
+            listener.Stop();
+        }
     }
 
     [Fact]
