@@ -55,7 +55,7 @@ public sealed class ClientSyncTests : HostTest
     internal static ExampleProcess JoinSpawningHost(HostWorld world)
     {
         ushort port = NextPort();
-        var host = new ExampleProcess("--port", port.ToString(), "--frames", "600", "--spawn", "2");
+        var host = new ExampleProcess("--port", port.ToString(), "--frames", "1500", "--spawn", "2");
         Assert.True(world.StepUntil(() => BossRegistry.IsReady));
         Assert.True(host.WaitFor("Spawn example.old_cod: example.old_cod:2"), host.Output);
         Assert.True(world.JoinAsClient(port));

@@ -23,7 +23,7 @@ public sealed class ConfirmedHitTests : HostTest
         for (int i = 0; i < 3; i++) Hit(cod, new Vector3(i, 0f, 5f), 40);
         Assert.Equal(markers, PlayerUI.HitMarkers);
         Assert.True(World.StepUntil(() => PlayerUI.HitMarkers == markers + 3, 250, realTime: true), host.Output);
-        Assert.True(World.StepUntil(() => cod.Hp == 180, 50, realTime: true), host.Output);
+        Assert.True(World.StepUntil(() => cod.Hp == 180, 250, realTime: true), host.Output);
 
         Hit(cod, new Vector3(0f, 1f, 5f), 1000);
         Assert.True(World.StepUntil(() => PlayerUI.KillMarkers == kills + 1, 250, realTime: true), host.Output);

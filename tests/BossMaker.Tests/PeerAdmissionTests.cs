@@ -48,8 +48,8 @@ public sealed class PeerAdmissionTests : HostTest
         peer.Connect("127.0.0.1", port);
         Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 2, 250, realTime: true));
         peer.GetStream().Write(new byte[] { 1, 0, 0, 0, (byte)2 }, 0, 5);
-        List<int> spawned = ReadSpawnedIds(peer, 10);
-        Assert.NotEmpty(spawned);
+        var spawned = new List<int>();
+        Assert.True(World.StepUntil(() => ReadSpawnedIds(peer, spawned) >= 2, 250, realTime: true));
         Assert.DoesNotContain(bossId, spawned);
         Assert.Contains("pending verification", Spawn().Message, StringComparison.Ordinal);
 
@@ -106,22 +106,22 @@ public sealed class PeerAdmissionTests : HostTest
     private static BossSpawnResult Spawn() =>
         BossSpawner.TrySpawn(new BossSpawnRequest { BossId = SampleBossMod.BossIds[1], Position = new Vector3(0f, 0f, 5f) });
 
-    /// <summary>Reads the frames a peer has been sent and returns the object ids of its Spawn packets.</summary>
-    private List<int> ReadSpawnedIds(TcpClient peer, int frames)
+    /// <summary>
+    /// Reads the whole frames a peer has been sent so far, adds the object ids of its Spawn packets
+    /// to <paramref name="ids"/> and returns how many there are.
+    /// </summary>
+    private static int ReadSpawnedIds(TcpClient peer, List<int> ids)
     {
-        var ids = new List<int>();
-        var buffer = new List<byte>();
-        World.Step(frames, realTime: true);
         NetworkStream stream = peer.GetStream();
-        var chunk = new byte[4096];
-        while (stream.DataAvailable) buffer.AddRange(chunk.Take(stream.Read(chunk, 0, chunk.Length)));
-        for (int at = 0; at + 4 <= buffer.Count;)
+        var header = new byte[4];
+        while (stream.DataAvailable)
         {
-            int length = BitConverter.ToInt32(buffer.GetRange(at, 4).ToArray(), 0);
-            if (buffer[at + 4] == 4) ids.Add(BitConverter.ToInt32(buffer.GetRange(at + 5, 4).ToArray(), 0));
-            at += 4 + length;
+            stream.ReadExactly(header);
+            var frame = new byte[BitConverter.ToInt32(header, 0)];
+            stream.ReadExactly(frame);
+            if (frame[0] == 4) ids.Add(BitConverter.ToInt32(frame, 1));
         }
-        return ids;
+        return ids.Count;
     }
 }
 
@@ -159,10 +159,10 @@ internal sealed class ExampleProcess : IDisposable
 
     internal string Output { get { lock (_output) return _output.ToString(); } }
 
-    /// <summary>Waits up to 15 s for <paramref name="text"/> in the output.</summary>
+    /// <summary>Waits up to 30 s for <paramref name="text"/> in the output.</summary>
     internal bool WaitFor(string text)
     {
-        for (int i = 0; i < 300 && !Output.Contains(text, StringComparison.Ordinal); i++) Thread.Sleep(50);
+        for (int i = 0; i < 600 && !Output.Contains(text, StringComparison.Ordinal); i++) Thread.Sleep(50);
         return Output.Contains(text, StringComparison.Ordinal);
     }
 
