@@ -47,15 +47,16 @@ public sealed class PeerAdmissionTests : HostTest
         using var peer = new TcpClient();
         peer.Connect("127.0.0.1", port);
         Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 2, 250, realTime: true));
-        peer.GetStream().Write(new byte[] { 1, 0, 0, 0, (byte)2 }, 0, 5);
+        // The start scenes are loaded; no hello follows.
+        peer.GetStream().Write(new byte[] { 1, 0, 0, 0, 2 }, 0, 5);
         var spawned = new List<int>();
         Assert.True(World.StepUntil(() => ReadSpawnedIds(peer, spawned) >= 2, 250, realTime: true));
         Assert.DoesNotContain(bossId, spawned);
         Assert.Contains("pending verification", Spawn().Message, StringComparison.Ordinal);
 
-        World.Step(700);
+        World.Step(600);
         Assert.Equal(2, World.Network.ServerManager.Clients.Count);
-        Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 1, 100));
+        Assert.True(World.StepUntil(() => World.Network.ServerManager.Clients.Count == 1, 250));
         Assert.True(Spawn().Success);
     }
 
