@@ -1,6 +1,7 @@
 // Stand-in for FishNet.Object.NetworkObject (FishNet networking; not FishNet's code).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using FishNet.Connection;
 using FishNet.Managing;
@@ -49,6 +50,19 @@ namespace FishNet.Object
         /// <summary>Client connections (other than the host's own) that have a copy of this object.</summary>
         [NonSerialized]
         internal HashSet<NetworkConnection> Observers;
+
+        [NonSerialized]
+        private ISyncVar[] _syncVars;
+
+        /// <summary>Server: the SyncVar values last sent to observers, by index in <see cref="SyncVars"/>.</summary>
+        [NonSerialized]
+        internal double[] SentSyncValues;
+
+        /// <summary>The SyncVars of this object's behaviours, in the same order in every process.</summary>
+        internal ISyncVar[] SyncVars => _syncVars ??= GetComponentsInChildren<NetworkBehaviour>(true)
+            .Where(behaviour => behaviour.NetworkObject == this)
+            .SelectMany(behaviour => SyncVarFields(behaviour.GetType()).Select(syncVar => syncVar.GetValue(behaviour)).OfType<ISyncVar>())
+            .ToArray();
 
         /// <summary>The spawned object's id; -1 while not spawned.</summary>
         public int ObjectId => IsSpawned ? _objectId : -1;
@@ -138,21 +152,18 @@ namespace FishNet.Object
             Observers = null;
         }
 
-        /// <summary>The sync vars of this object's behaviours, in the same order on the server and on its clients.</summary>
-        internal List<ISyncVar> SyncVars()
+        private static IEnumerable<FieldInfo> SyncVarFields(Type type)
         {
-            var syncVars = new List<ISyncVar>();
-            ForEachBehaviour(behaviour =>
+            for (; type != null && type != typeof(NetworkBehaviour); type = type.BaseType)
             {
-                for (Type type = behaviour.GetType(); type != typeof(NetworkBehaviour); type = type.BaseType)
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (typeof(ISyncVar).IsAssignableFrom(field.FieldType))
                     {
-                        if (field.GetValue(behaviour) is ISyncVar syncVar) syncVars.Add(syncVar);
+                        yield return field;
                     }
                 }
-            });
-            return syncVars;
+            }
         }
 
         private void ForEachBehaviour(Action<NetworkBehaviour> callback)

@@ -18,7 +18,7 @@ namespace FishNet.Transporting
         Ping = 6,
         /// <summary>Server to client: the echoed clock and the server tick.</summary>
         Pong = 7,
-        /// <summary>Server to client: object id, then each sync var's index and value, ending with -1.</summary>
-        SyncVars = 8
+        /// <summary>Server to client: object id, SyncVar index, value.</summary>
+        SyncVar = 8
     }
 }

@@ -276,8 +276,9 @@ namespace FishNet.Managing.Client
                     case PacketId.Despawn:
                         Objects.Despawn(reader.ReadInt32Unpacked());
                         break;
-                    case PacketId.SyncVars:
-                        Objects.ApplySyncVars(reader);
+                    case PacketId.SyncVar:
+                        Objects.SetSyncVar(reader.ReadInt32Unpacked(), reader.ReadInt32Unpacked(),
+                            BitConverter.Int64BitsToDouble((uint)reader.ReadInt32Unpacked() | ((long)reader.ReadInt32Unpacked() << 32)));
                         break;
                     case PacketId.Pong:
                         long sent = reader.ReadInt32Unpacked();

@@ -2,7 +2,6 @@
 using System.Linq;
 using FishNet.Managing.Object;
 using FishNet.Object;
-using FishNet.Object.Synchronizing;
 using FishNet.Serializing;
 using UnityEngine;
 
@@ -45,27 +44,17 @@ namespace FishNet.Managing.Client
             }
 
             NetworkObject networkObject = UnityEngine.Object.Instantiate(prefab.gameObject, position, rotation).GetComponent<NetworkObject>();
-            foreach (ISyncVar syncVar in networkObject.SyncVars())
-            {
-                syncVar.Read(reader);
-            }
-
             Spawned[objectId] = networkObject;
             networkObject.InitializeClient(NetworkManager, objectId, NetworkManager.ClientManager.GetOwner(ownerId));
         }
 
-        /// <summary>Remote client: takes the server's changed sync var values for an object it sees.</summary>
-        internal void ApplySyncVars(Reader reader)
+        /// <summary>Remote client: sets a SyncVar of a spawned copy to the server's value.</summary>
+        internal void SetSyncVar(int objectId, int index, double value)
         {
-            if (!Spawned.TryGetValue(reader.ReadInt32Unpacked(), out NetworkObject networkObject))
+            if (Spawned.TryGetValue(objectId, out NetworkObject networkObject) && networkObject != null &&
+                index >= 0 && index < networkObject.SyncVars.Length)
             {
-                return;
-            }
-
-            var syncVars = networkObject.SyncVars();
-            for (int index = reader.ReadInt32Unpacked(); index >= 0; index = reader.ReadInt32Unpacked())
-            {
-                syncVars[index].Read(reader);
+                networkObject.SyncVars[index].Wire = value;
             }
         }
 
