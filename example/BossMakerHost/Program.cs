@@ -7,6 +7,9 @@ using UnityEngine;
 
 // Usage: BossMakerHost [--port PORT] [--frames N]   runs a host (server and its own client)
 //        BossMakerHost --client PORT [--frames N]   joins a running host on 127.0.0.1 as a remote client
+//        --moreitemapi                               also loads the HTF MoreItemAPI mod (its stand-in) first
+bool moreItemApi = args.Contains("--moreitemapi");
+args = args.Where(arg => arg != "--moreitemapi").ToArray();
 ushort port = 7777;
 bool client = false;
 int frames = 150;
@@ -18,6 +21,8 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 }
 
 string root = Path.Combine(Path.GetTempPath(), "bossmaker-host-" + (client ? "client" : "server") + "-" + port);
+// BepInEx loads an installed MoreItemAPI before this plug-in (a soft dependency).
+if (moreItemApi) System.Reflection.Assembly.Load("MoreItemAPI");
 using var world = new HostWorld(root);
 if (!world.StepUntil(() => BossRegistry.IsReady))
 {
