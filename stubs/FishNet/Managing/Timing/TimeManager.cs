@@ -4,14 +4,15 @@ using System.Diagnostics;
 namespace FishNet.Managing.Timing
 {
     /// <summary>
-    /// Network ticks at 30 per second from the start of the session. A remote client keeps its own
-    /// LocalTick and estimates the server's Tick from the server's replies to its pings.
+    /// Network ticks at 30 per second of frame time from the start of the session. A remote client
+    /// keeps its own LocalTick and estimates the server's Tick from the server's replies to its pings.
     /// </summary>
     public sealed class TimeManager
     {
         private const int TickRate = 30;
         private readonly Stopwatch _clock = new Stopwatch();
         private long _tickOffset;
+        private double _sessionStart;
 
         /// <summary>Ticks since this process's server or client started.</summary>
         public uint LocalTick { get; private set; }
@@ -36,6 +37,7 @@ namespace FishNet.Managing.Timing
             {
                 StopSession();
                 _clock.Start();
+                _sessionStart = UnityEngine.Time.realtimeSinceStartupAsDouble;
             }
         }
 
@@ -51,7 +53,7 @@ namespace FishNet.Managing.Timing
         {
             if (_clock.IsRunning)
             {
-                LocalTick = (uint)(_clock.ElapsedTicks * TickRate / Stopwatch.Frequency);
+                LocalTick = (uint)((UnityEngine.Time.realtimeSinceStartupAsDouble - _sessionStart) * TickRate);
             }
         }
 
