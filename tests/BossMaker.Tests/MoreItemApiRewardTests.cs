@@ -1,7 +1,10 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 using BelteTra.BossMaker;
-using BelteTra.ItemAPI;
 using FishNet.Object;
 using UnityEngine;
 using Xunit;
@@ -9,13 +12,43 @@ using Xunit;
 namespace BossMaker.Tests;
 
 /// <summary>
-/// With the MoreItemAPI mod installed: the host example loads it (--moreitemapi) before the plug-in starts.
+/// With the MoreItemAPI mod installed: it loads before the plug-in starts, as the host example loads it
+/// with --moreitemapi. Here it loads into a context of its own that is unloaded afterwards, so later
+/// tests start the plug-in without the mod.
 /// </summary>
-public sealed class MoreItemApiRewardTests : HostTest
+public sealed class MoreItemApiRewardTests : HostTest, IDisposable
 {
-    static MoreItemApiRewardTests() => Assembly.Load("MoreItemAPI");
+    private static AssemblyLoadContext s_context;
+    private Assembly _mod = LoadMod();
 
-    private static global::Item Pearl()
+    private static Assembly LoadMod()
+    {
+        s_context = new AssemblyLoadContext("MoreItemAPI", isCollectible: true);
+        return s_context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "MoreItemAPI.dll"));
+    }
+
+    public new void Dispose()
+    {
+        base.Dispose();
+        _mod = null;
+        WeakReference context = UnloadMod();
+        for (int i = 0; i < 10 && context.IsAlive; i++)
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference UnloadMod()
+    {
+        var context = new WeakReference(s_context);
+        s_context.Unload();
+        s_context = null;
+        return context;
+    }
+
+    private global::Item Pearl()
     {
         var root = new GameObject("ModItems");
         root.SetActive(false);
@@ -23,7 +56,7 @@ public sealed class MoreItemApiRewardTests : HostTest
         pearl.transform.SetParent(root.transform, false);
         pearl.AddComponent<NetworkObject>();
         global::Item item = pearl.AddComponent<global::Item>();
-        ItemRegistry.Register("example.items", "pearl", item);
+        _mod.GetType("BelteTra.ItemAPI.ItemRegistry").GetMethod("Register").Invoke(null, new object[] { "example.items", "pearl", item });
         return item;
     }
 
