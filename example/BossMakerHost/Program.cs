@@ -8,6 +8,9 @@ using UnityEngine;
 // Usage: BossMakerHost [--port PORT] [--frames N] [--spawn N]   runs a host (server and its own client);
 //        --spawn N spawns the first N sample bosses as the host starts
 //        BossMakerHost --client PORT [--frames N]   joins a running host on 127.0.0.1 as a remote client
+//        --moreitemapi                               also loads the HTF MoreItemAPI mod (its stand-in) first
+bool moreItemApi = args.Contains("--moreitemapi");
+args = args.Where(arg => arg != "--moreitemapi").ToArray();
 ushort port = 7777;
 bool client = false;
 int frames = 150;
@@ -21,6 +24,8 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 }
 
 string root = Path.Combine(Path.GetTempPath(), "bossmaker-host-" + (client ? "client" : "server") + "-" + port);
+// BepInEx loads an installed MoreItemAPI before this plug-in (a soft dependency).
+if (moreItemApi) System.Reflection.Assembly.Load("MoreItemAPI");
 using var world = new HostWorld(root);
 if (!world.StepUntil(() => BossRegistry.IsReady))
 {
