@@ -70,6 +70,7 @@ public class Item : NetworkBehaviour
 
     protected virtual void Update()
     {
+        if (Holder != null) FollowHolder();
         // The server pulls loose items that fell through the level back up, once a second.
         if (!IsServerInitialized || Holder != null || AttachedRod != null) return;
         _terrainCheckTimer += Time.deltaTime;
@@ -138,9 +139,8 @@ public class Item : NetworkBehaviour
         BirdHolder = null;
         if (toInventory) player.Holding.AddToInventory(this);
         else player.Holding.Hold(this);
-        transform.SetParent(player.transform, false);
-        transform.localPosition = toInventory ? Vector3.zero : player.HandOffset;
-        transform.localRotation = Quaternion.identity;
+        // The item keeps its parent in the scene and follows the holder (see Update).
+        FollowHolder();
         transform.localScale = Vector3.one;
         Rigidbody body = GetComponent<Rigidbody>();
         if (body != null)
@@ -164,6 +164,14 @@ public class Item : NetworkBehaviour
         if (body != null) body.isKinematic = false;
         SetWorldCollidersEnabled(true);
         OnDrop();
+    }
+
+    /// <summary>A held item sits at the holder's hand, an item in the inventory at the holder.</summary>
+    private void FollowHolder()
+    {
+        Transform holder = Holder.transform;
+        transform.position = holder.TransformPoint(ReferenceEquals(Holder.Holding.HeldItem, this) ? Holder.HandOffset : Vector3.zero);
+        transform.rotation = holder.rotation;
     }
 
     protected virtual void OnPickUp()
