@@ -100,6 +100,15 @@ public sealed class StartupTests : HostTest
     }
 
     [Fact]
+    public void BothSettingsOnOneFileAreRefused()
+    {
+        var legacy = new BepInEx.Configuration.ConfigFile(LegacyPath, false);
+        var same = new BepInEx.Configuration.ConfigFile(Path.Combine(Paths.ConfigPath, ".", PluginId + ".cfg"), false);
+
+        Assert.Throws<ArgumentException>(() => BossAdvancedConfiguration.BindAndMigrate(legacy, same, _ => { }));
+    }
+
+    [Fact]
     public void AnUnlistedGameBuildSkipsThePatchesAndClosesTheRegistry()
     {
         string log = string.Empty;
