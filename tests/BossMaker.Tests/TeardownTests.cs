@@ -60,6 +60,9 @@ public sealed class TeardownTests : HostTest
         Assert.Equal(new[] { ("example.old_cod:2", 0), ("tests.escorted_shark:1", 0) }, despawned.OrderBy(entry => entry.EncounterId));
         Assert.False(escorted.IsAlive);
         Assert.Empty(Item.ServerItems);
+        // The reset runtime serves the next session.
+        World.StartHost(NextPort());
+        Spawn("tests.escorted_shark", new Vector3(3f, -2f, 4f));
     }
 
     [Fact]
