@@ -1,16 +1,16 @@
 // Stand-in for FishNet.Managing.Timing.TimeManager (FishNet networking; not FishNet's code).
-using System.Diagnostics;
+using UnityEngine;
 
 namespace FishNet.Managing.Timing
 {
     /// <summary>
-    /// Network ticks at 30 per second from the start of the session. A remote client keeps its own
+    /// Network ticks at 30 per second from the start of the session, on the frame loop's clock. A remote client keeps its own
     /// LocalTick and estimates the server's Tick from the server's replies to its pings.
     /// </summary>
     public sealed class TimeManager
     {
         private const int TickRate = 30;
-        private readonly Stopwatch _clock = new Stopwatch();
+        private double _startedAt = -1d;
         private long _tickOffset;
 
         /// <summary>Ticks since this process's server or client started.</summary>
@@ -28,20 +28,20 @@ namespace FishNet.Managing.Timing
         /// <summary>Seconds that <paramref name="ticks"/> ticks last.</summary>
         public double TicksToTime(uint ticks) => (double)ticks / TickRate;
 
-        internal long ClockMilliseconds => _clock.ElapsedMilliseconds;
+        internal long ClockMilliseconds => _startedAt < 0d ? 0L : (long)((Time.realtimeSinceStartupAsDouble - _startedAt) * 1000d);
 
         internal void StartSession()
         {
-            if (!_clock.IsRunning)
+            if (_startedAt < 0d)
             {
                 StopSession();
-                _clock.Start();
+                _startedAt = Time.realtimeSinceStartupAsDouble;
             }
         }
 
         internal void StopSession()
         {
-            _clock.Reset();
+            _startedAt = -1d;
             LocalTick = 0;
             _tickOffset = 0;
             RoundTripTime = 0;
@@ -49,9 +49,9 @@ namespace FishNet.Managing.Timing
 
         internal void Update()
         {
-            if (_clock.IsRunning)
+            if (_startedAt >= 0d)
             {
-                LocalTick = (uint)(_clock.ElapsedTicks * TickRate / Stopwatch.Frequency);
+                LocalTick = (uint)(ClockMilliseconds * TickRate / 1000);
             }
         }
 
