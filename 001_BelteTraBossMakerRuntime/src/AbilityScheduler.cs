@@ -120,7 +120,7 @@ namespace BelteTra.BossMaker.Runtime
 
                 // Ordinals here index the definitions left after filtering, not the raw list.
                 BossAbilityDefinition[] globals = globalDefinitions
-                    .Where(value => value.Trigger != BossAbilityTrigger.OnSpawn)
+                    .Where(value => value.Trigger != BossAbilityTrigger.PhaseEnter)
                     .ToArray();
                 BossAbilityDefinition[] phaseAbilities;
                 if (checkpoint.PhaseId.Length == 0)
@@ -141,7 +141,7 @@ namespace BelteTra.BossMaker.Runtime
                         throw new ArgumentException(
                             "Checkpoint phase is missing or ambiguous in the committed definition.");
                     phaseAbilities = phaseMatches[0].Abilities
-                        .Where(value => value.Trigger != BossAbilityTrigger.PhaseEnter)
+                        .Where(value => value.Trigger != BossAbilityTrigger.OnSpawn)
                         .ToArray();
                 }
 
@@ -234,9 +234,9 @@ namespace BelteTra.BossMaker.Runtime
                 BossAbilityDefinition ability = abilities[index] ??
                                                 throw new ArgumentException(
                                                     "Ability collections cannot contain null.", nameof(abilities));
-                // OnSpawn abilities never get a slot here, and PhaseEnter ones never
+                // PhaseEnter abilities never get a slot here, and OnSpawn ones never
                 // get one in ActivatePhase.
-                if (ability.Trigger != BossAbilityTrigger.OnSpawn)
+                if (ability.Trigger != BossAbilityTrigger.PhaseEnter)
                     _slots.Add(new AbilitySlot(ability, index, true,
                         serverTime + Math.Max(0, ability.InitialDelaySeconds)));
             }
@@ -261,7 +261,7 @@ namespace BelteTra.BossMaker.Runtime
                 BossAbilityDefinition ability = abilities[index] ??
                                                 throw new ArgumentException(
                                                     "Ability collections cannot contain null.", nameof(abilities));
-                if (ability.Trigger != BossAbilityTrigger.PhaseEnter)
+                if (ability.Trigger != BossAbilityTrigger.OnSpawn)
                     _slots.Add(new AbilitySlot(ability, index, false,
                         serverTime + Math.Max(0, ability.InitialDelaySeconds)));
             }
