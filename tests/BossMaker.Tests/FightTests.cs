@@ -43,18 +43,30 @@ public sealed class FightTests : HostTest
     }
 
     [Fact]
-    public void PollingFindsHealthLostOutsideTheHitPath()
+    public void PollingFindsHealthLostOutsideTheHitPathAndAHealedPhaseRunsItsActionsOnlyOnce()
     {
         Register(Boss("tests.polled", new BossPhaseDefinition { Id = "calm", TriggerHealthFraction = 1f },
-            new BossPhaseDefinition { Id = "angry", TriggerHealthFraction = 0.5f }));
+            new BossPhaseDefinition
+            {
+                Id = "angry",
+                TriggerHealthFraction = 0.5f,
+                Actions = new BossActionDefinition[] { new SetVisualScaleAction { Id = "grow", ScaleMultiplier = 1.2f } },
+            }));
         using var log = new FightLog();
         BossInstanceHandle boss = Spawn("tests.polled", new Vector3(0f, 0f, 5f));
+        Creature creature = boss.GameObject.GetComponent<Creature>();
 
-        boss.GameObject.GetComponent<Creature>()._hp.Value = 150;
+        creature._hp.Value = 150;
         World.Step(10);
-
         Assert.Equal("angry", boss.EncounterState.ActivePhaseId);
         Assert.Contains("damaged 400>150", log.Lines);
+
+        creature.ServerChangeHp(-200);
+        World.Step(10);
+        creature.ServerChangeHp(200);
+        World.Step(10);
+        Assert.Equal("angry", boss.EncounterState.ActivePhaseId);
+        Assert.Single(log.Lines, line => line.StartsWith("action grow", StringComparison.Ordinal));
     }
 
     [Fact]
@@ -169,6 +181,25 @@ public sealed class FightTests : HostTest
     }
 
     [Fact]
+    public void APhaseChangeCancelsTheAbilityBeingTelegraphed()
+    {
+        BossAbilityDefinition slow = SelfAbility("slow", BossAbilityTrigger.PhaseEnter, 0f);
+        slow.Timeline = new BossAbilityTimelineDefinition { TelegraphDurationSeconds = 5f };
+        Register(Boss("tests.slow", new BossPhaseDefinition { Id = "one", TriggerHealthFraction = 1f, Abilities = new[] { slow } },
+            new BossPhaseDefinition { Id = "two", TriggerHealthFraction = 0.5f }));
+        using var log = new FightLog();
+        BossInstanceHandle boss = Spawn("tests.slow", new Vector3(0f, 0f, 5f));
+        Assert.True(World.StepUntil(() => boss.ActiveAbility?.State == EncounterAbilityState.Telegraphing));
+
+        boss.GameObject.GetComponent<Creature>().ServerChangeHp(300);
+        World.Step(10);
+
+        Assert.Equal(EncounterAbilityState.Cancelled, boss.ActiveAbility.State);
+        Assert.Contains("cancelled slow", log.Lines);
+        Assert.False(boss.GameObject.transform.Find("BossMakerAPI.AbilityTelegraph").gameObject.activeSelf);
+    }
+
+    [Fact]
     public void TheGlobalScheduleBudgetDropsAbilitiesPastIt()
     {
         Register(Boss("tests.busy", new[]
@@ -251,6 +282,23 @@ public sealed class FightTests : HostTest
         Assert.Equal(5, log.Lines.Count(line => line == "minion+ default"));
         Assert.Equal(new[] { "action cods Succeeded 4", "action cods Succeeded 1", "action cods BudgetExceeded 0" },
             log.Lines.Where(line => line.StartsWith("action", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public void ARegisteredBossMinionIsSpawnedUnderAnEncounterIdDerivedFromItsOwner()
+    {
+        Register(Boss("tests.mother", new BossPhaseDefinition
+        {
+            Id = "one",
+            TriggerHealthFraction = 1f,
+            Actions = new BossActionDefinition[] { new SpawnMinionsAction { Id = "kids", RegisteredBossId = "example.old_cod", Count = 2, MaxAliveFromThisAction = 2, GroupId = "kids" } },
+        }));
+        using var log = new FightLog();
+        BossInstanceHandle boss = Spawn("tests.mother", new Vector3(0f, 0f, 5f));
+
+        Assert.Equal(2, boss.OwnedMinions.Count);
+        Assert.Equal(new[] { "tests.mother:1:one:minion:a0:i0", "tests.mother:1:one:minion:a0:i1" },
+            BossInstances.All.Where(instance => instance.BossId == "example.old_cod").Select(instance => instance.EncounterId).OrderBy(id => id));
     }
 
     [Fact]
@@ -405,6 +453,7 @@ public sealed class FightTests : HostTest
             BossEvents.ActionCompleted += OnAction;
             BossEvents.AbilityStarted += OnStarted;
             BossEvents.AbilityResolved += OnResolved;
+            BossEvents.AbilityCancelled += OnCancelled;
             BossEvents.MinionSpawned += OnMinionSpawned;
             BossEvents.MinionDespawned += OnMinionDespawned;
             BossEvents.MinionDefeated += OnMinionDefeated;
@@ -421,6 +470,7 @@ public sealed class FightTests : HostTest
             BossEvents.ActionCompleted -= OnAction;
             BossEvents.AbilityStarted -= OnStarted;
             BossEvents.AbilityResolved -= OnResolved;
+            BossEvents.AbilityCancelled -= OnCancelled;
             BossEvents.MinionSpawned -= OnMinionSpawned;
             BossEvents.MinionDespawned -= OnMinionDespawned;
             BossEvents.MinionDefeated -= OnMinionDefeated;
@@ -432,6 +482,7 @@ public sealed class FightTests : HostTest
         private void OnState(object sender, BossEncounterStateChangedEventArgs e) => Lines.Add("state " + e.Snapshot.ActivePhaseId);
         private void OnStarted(object sender, BossAbilityEventArgs e) => Lines.Add("started " + e.Ability.AbilityId);
         private void OnResolved(object sender, BossAbilityEventArgs e) => Lines.Add("resolved " + e.Ability.AbilityId);
+        private void OnCancelled(object sender, BossAbilityEventArgs e) => Lines.Add("cancelled " + e.Ability.AbilityId);
         private void OnMinionSpawned(object sender, BossMinionEventArgs e) => Lines.Add("minion+ " + e.Minion.GroupId);
         private void OnMinionDespawned(object sender, BossMinionEventArgs e) => Lines.Add("minion- " + e.Minion.GroupId);
         private void OnMinionDefeated(object sender, BossMinionEventArgs e) => Lines.Add("minionX " + e.Minion.GroupId);
