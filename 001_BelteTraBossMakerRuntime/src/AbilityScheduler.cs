@@ -353,15 +353,17 @@ namespace BelteTra.BossMaker.Runtime
                     return true;
                 }
 
+                // Recovery and completion wait for the exact times, as the encounter's authority
+                // accepts them no earlier.
                 if (_active.ResolveEmitted && !_active.RecoveryEmitted &&
-                    serverTime + TimeEpsilonSeconds >= _active.ResolveEndServerTime)
+                    serverTime >= _active.ResolveEndServerTime)
                 {
                     _active.RecoveryEmitted = true;
                     command = _active.Command(AbilitySchedulerCommandKind.BeginRecovery);
                     return true;
                 }
 
-                if (_active.RecoveryEmitted && serverTime + TimeEpsilonSeconds >= _active.RecoveryEndServerTime)
+                if (_active.RecoveryEmitted && serverTime >= _active.RecoveryEndServerTime)
                 {
                     ActiveCast completed = _active;
                     _active = null;

@@ -181,6 +181,23 @@ public sealed class FightTests : HostTest
     }
 
     [Fact]
+    public void AnAbilityWhoseTimesAreNotExactBinaryFractionsRecoversCompletesAndRepeats()
+    {
+        BossAbilityDefinition jab = SelfAbility("jab", BossAbilityTrigger.Interval, 0.1f);
+        jab.CooldownSeconds = 1f;
+        jab.MaxRepeats = 1;
+        jab.Timeline = new BossAbilityTimelineDefinition { TelegraphDurationSeconds = 0.4f, ResolveDurationSeconds = 0.2f, RecoveryDurationSeconds = 0.3f };
+        Register(Boss("tests.jabber", new[] { jab }, new BossPhaseDefinition { Id = "only", TriggerHealthFraction = 1f }));
+        using var log = new FightLog();
+        BossInstanceHandle boss = Spawn("tests.jabber", new Vector3(0f, 0f, 5f));
+
+        World.Step(150);
+
+        Assert.Equal(2, log.Lines.Count(line => line == "resolved jab"));
+        Assert.Equal(EncounterAbilityState.Resolved, boss.ActiveAbility.State);
+    }
+
+    [Fact]
     public void APhaseChangeCancelsTheAbilityBeingTelegraphed()
     {
         BossAbilityDefinition slow = SelfAbility("slow", BossAbilityTrigger.PhaseEnter, 0f);
