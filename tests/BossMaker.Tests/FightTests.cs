@@ -344,7 +344,7 @@ public sealed class FightTests : HostTest
         World.Step(10);
         Assert.Equal(2, log.Lines.Count(line => line == "minion- default"));
         BossOwnedMinionSnapshot guard = boss.OwnedMinions.First(minion => minion.GroupId == "guard");
-        FishNet.InstanceFinder.ServerManager.Objects.Spawned[guard.Entity.NetworkObjectId.Value].GetComponent<Creature>().ServerChangeHp(1000);
+        FishNet.InstanceFinder.ServerManager.Objects.Spawned[guard.Entity.NetworkObjectId!.Value].GetComponent<Creature>().ServerChangeHp(1000);
         World.Step(10);
         Assert.Contains("minionX guard", log.Lines);
 
@@ -442,7 +442,7 @@ public sealed class FightTests : HostTest
         Phases = phases,
     };
 
-    private static void Register(BossDefinition definition, BossStatOverrides stats = null)
+    private static void Register(BossDefinition definition, BossStatOverrides? stats = null)
     {
         if (stats != null) definition.Stats = stats;
         BossRegistrationHandle handle = BossRegistry.Register(definition);
@@ -493,18 +493,18 @@ public sealed class FightTests : HostTest
             BossEvents.MinionDefeated -= OnMinionDefeated;
         }
 
-        private void OnEntered(object sender, BossPhaseEnteredEventArgs e) => Lines.Add("enter " + e.Phase.Id);
-        private void OnExited(object sender, BossPhaseExitedEventArgs e) => Lines.Add("exit " + e.Phase.Id);
-        private void OnDamaged(object sender, BossDamagedEventArgs e) => Lines.Add("damaged " + e.PreviousHealth + ">" + e.CurrentHealth);
-        private void OnState(object sender, BossEncounterStateChangedEventArgs e) => Lines.Add("state " + e.Snapshot.ActivePhaseId);
-        private void OnStarted(object sender, BossAbilityEventArgs e) => Lines.Add("started " + e.Ability.AbilityId);
-        private void OnResolved(object sender, BossAbilityEventArgs e) => Lines.Add("resolved " + e.Ability.AbilityId);
-        private void OnCancelled(object sender, BossAbilityEventArgs e) => Lines.Add("cancelled " + e.Ability.AbilityId);
-        private void OnMinionSpawned(object sender, BossMinionEventArgs e) => Lines.Add("minion+ " + e.Minion.GroupId);
-        private void OnMinionDespawned(object sender, BossMinionEventArgs e) => Lines.Add("minion- " + e.Minion.GroupId);
-        private void OnMinionDefeated(object sender, BossMinionEventArgs e) => Lines.Add("minionX " + e.Minion.GroupId);
+        private void OnEntered(object? sender, BossPhaseEnteredEventArgs e) => Lines.Add("enter " + e.Phase.Id);
+        private void OnExited(object? sender, BossPhaseExitedEventArgs e) => Lines.Add("exit " + e.Phase.Id);
+        private void OnDamaged(object? sender, BossDamagedEventArgs e) => Lines.Add("damaged " + e.PreviousHealth + ">" + e.CurrentHealth);
+        private void OnState(object? sender, BossEncounterStateChangedEventArgs e) => Lines.Add("state " + e.Snapshot.ActivePhaseId);
+        private void OnStarted(object? sender, BossAbilityEventArgs e) => Lines.Add("started " + e.Ability.AbilityId);
+        private void OnResolved(object? sender, BossAbilityEventArgs e) => Lines.Add("resolved " + e.Ability.AbilityId);
+        private void OnCancelled(object? sender, BossAbilityEventArgs e) => Lines.Add("cancelled " + e.Ability.AbilityId);
+        private void OnMinionSpawned(object? sender, BossMinionEventArgs e) => Lines.Add("minion+ " + e.Minion.GroupId);
+        private void OnMinionDespawned(object? sender, BossMinionEventArgs e) => Lines.Add("minion- " + e.Minion.GroupId);
+        private void OnMinionDefeated(object? sender, BossMinionEventArgs e) => Lines.Add("minionX " + e.Minion.GroupId);
 
-        private void OnAction(object sender, BossActionCompletedEventArgs e) => Lines.Add("action " + e.Result.ActionId + " " + e.Result.Code
+        private void OnAction(object? sender, BossActionCompletedEventArgs e) => Lines.Add("action " + e.Result.ActionId + " " + e.Result.Code
             + (e.Result.ActionKind == BossActionKind.SpawnMinions ? " " + e.Result.SpawnedEntities : string.Empty));
     }
 }
