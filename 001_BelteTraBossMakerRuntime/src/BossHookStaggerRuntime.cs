@@ -345,7 +345,7 @@ namespace BelteTra.BossMaker.Runtime
             {
                 // Timed transitions are taken at the cursor, which is the exact epoch end, not the
                 // requested time.
-                if (_stateEndsServerTime.HasValue && cursor + 0.000001d >= _stateEndsServerTime.Value)
+                if (_stateEndsServerTime.HasValue && cursor >= _stateEndsServerTime.Value)
                 {
                     AdvanceTimedState(cursor);
                     continue;
@@ -379,7 +379,7 @@ namespace BelteTra.BossMaker.Runtime
 
         private bool HasImmediateTransition(double cursor)
         {
-            return (_stateEndsServerTime.HasValue && cursor + 0.000001d >= _stateEndsServerTime.Value) ||
+            return (_stateEndsServerTime.HasValue && cursor >= _stateEndsServerTime.Value) ||
                 (_state == BossHookLifecycleState.Hooked && _progress + 0.000001f >= _definition.StaggerThreshold);
         }
 

@@ -23,8 +23,8 @@ public sealed class HookStaggerTests : HostTest
             {
                 HookStagger = new BossHookStaggerDefinition
                 {
-                    Enabled = enabled, MaximumSimultaneousHooks = 2, ProgressPerSecond = 1f,
-                    StaggerDurationSeconds = 1f, RecoveryDurationSeconds = 0.5f,
+                    Enabled = enabled, MaximumSimultaneousHooks = 2, MinimumSafeTension = 0.3f, MaximumSafeTension = 0.7f,
+                    ProgressPerSecond = 0.45f, StaggerThreshold = 0.9f, StaggerDurationSeconds = 1.2f, RecoveryDurationSeconds = 0.8f,
                 },
             },
             Phases = new[]
@@ -83,21 +83,24 @@ public sealed class HookStaggerTests : HostTest
         BossInstanceHandle boss = BossSpawner.TrySpawn(new BossSpawnRequest { BossId = "tests.hooked_shark", Position = new Vector3(0f, -5f, 20f) }).Handle;
         var staggered = new List<BossHookStateSnapshot>();
         var cancelled = new List<string>();
+        var published = new List<BossHookLifecycleState>();
         void OnStaggered(object sender, BossHookStateChangedEventArgs args) => staggered.Add(args.State);
+        void OnChanged(object sender, BossHookStateChangedEventArgs args) => published.Add(args.State.State);
         void OnCancelled(object sender, BossAbilityEventArgs args) => cancelled.Add(boss.ActiveAbility?.AbilityId);
         BossEvents.BossStaggered += OnStaggered;
         BossEvents.AbilityCancelled += OnCancelled;
+        BossEvents.HookStateChanged += OnChanged;
         try
         {
             Assert.True(World.StepUntil(() => boss.ActiveAbility?.State == EncounterAbilityState.Telegraphing));
             foreach (EncounterEntityReference angler in anglers)
-                Assert.True(Report(boss.EncounterId, angler, BossHookReportKind.Started, 0.5f).Succeeded);
+                Assert.True(Report(boss.EncounterId, angler, BossHookReportKind.Started, 0.55f).Succeeded);
             Assert.Equal(2, boss.HookState.ActiveHookCount);
-            for (int sample = 0; sample < 8 && staggered.Count == 0; sample++)
+            for (int sample = 0; sample < 12 && staggered.Count == 0; sample++)
             {
                 World.Step(10);
                 foreach (EncounterEntityReference angler in anglers)
-                    Assert.True(Report(boss.EncounterId, angler, BossHookReportKind.TensionSample, 0.5f).Succeeded);
+                    Assert.True(Report(boss.EncounterId, angler, BossHookReportKind.TensionSample, 0.55f).Succeeded);
             }
 
             Assert.Single(staggered);
@@ -110,11 +113,14 @@ public sealed class HookStaggerTests : HostTest
             Assert.True(World.StepUntil(() => boss.HookState.State == BossHookLifecycleState.Unhooked, 200));
             Assert.True(BossHookBridge.TryGetState(boss.EncounterId, out BossHookStateSnapshot state));
             Assert.Equal(0, state.ActiveHookCount);
+            Assert.Equal(new[] { BossHookLifecycleState.Staggered, BossHookLifecycleState.Recovering, BossHookLifecycleState.Unhooked },
+                published.SkipWhile(value => value != BossHookLifecycleState.Staggered).Distinct());
         }
         finally
         {
             BossEvents.BossStaggered -= OnStaggered;
             BossEvents.AbilityCancelled -= OnCancelled;
+            BossEvents.HookStateChanged -= OnChanged;
         }
     }
 
