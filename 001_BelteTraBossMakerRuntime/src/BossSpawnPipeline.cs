@@ -454,6 +454,21 @@ internal sealed class UnitySpawnPlacementWorld : ISpawnPlacementWorld
             {
                 return false;
             }
+            // The same collider must not reach inside the sphere shrunk by the tolerance anywhere.
+            float innerRadius = radius - tolerance;
+            if (innerRadius > 0f)
+            {
+                foreach (UnityEngine.Collider other in UnityEngine.Physics.OverlapSphere(
+                    center,
+                    innerRadius,
+                    (int)global::GameInfo.LevelLayer))
+                {
+                    if (other == collider)
+                    {
+                        return false;
+                    }
+                }
+            }
             return IsPermittedSupportRay(
                 center,
                 radius,

@@ -110,10 +110,16 @@ public sealed class PlacementTests : HostTest
             planned, planned.Position, (Transform)null, null, 1, out SpawnPlacementPose floor, out error), error);
         Assert.False(resolver.TryResolve(new BossPlacementDefinition { Mode = BossPlacementMode.VerticalSearch, VerticalSearchDistance = 10f, SearchRadius = 0f },
             planned, planned.Position, (Transform)null, null, 1, out _, out string shallow));
+        var slopePoint = new SpawnFormationPoint(new Vector3(20f, 3f, 30f), Quaternion.identity);
+        Rock(new Vector3(20f, -16f, 30f), 4f).transform.rotation = Quaternion.Euler(30f, 0f, 0f);
+        World.Step(1);
+        Assert.False(resolver.TryResolve(new BossPlacementDefinition { Mode = BossPlacementMode.VerticalSearch, ClearanceRadius = 1f, SearchRadius = 0f },
+            slopePoint, slopePoint.Position, (Transform)null, null, 1, out _, out string slope));
 
         Assert.Equal(-1f, clamped.Position.y);
         Assert.Equal(-18.5f, floor.Position.y, 3);
         Assert.Equal("Requested placement could not be verified within its bounded attempt budget.", shallow);
+        Assert.Equal("Requested placement could not be verified within its bounded attempt budget.", slope);
     }
 
     [Fact]
