@@ -21,13 +21,13 @@ internal static class NativeCombatVersionAdapter
         RangedBonuses = new Lazy<Func<Creature, Vector3, int, bool, bool, List<Bonus>>>(
             () => CreateRangedBonusInvoker(typeof(KillScoreCalculator)));
     /// <summary>
-    /// A missing bow predicate is tolerated only when LocalHit has the original eight-parameter
-    /// layout. With the extended ten-parameter layout the predicate must exist.
+    /// A missing bow predicate is tolerated only when LocalHit has the extended ten-parameter
+    /// layout. With the original eight-parameter layout the predicate must exist.
     /// </summary>
     private static readonly Lazy<Action<bool>> BowAchievement = new Lazy<Action<bool>>(
         () => CreateBowAchievementInvoker(
             typeof(AchievementManager),
-            HasExtendedLocalHit(typeof(Creature).GetMethod(nameof(Creature.LocalHit)))));
+            !HasExtendedLocalHit(typeof(Creature).GetMethod(nameof(Creature.LocalHit)))));
 
     /// <summary>
     /// Invokes the audited release or extended-arrow bonus calculator.
