@@ -86,7 +86,7 @@ namespace BelteTra.BossMaker.Runtime
                     // Only this action fails; the other registered combat
                     // actions remain usable.
                     _warning("Combat action was cancelled after an unexpected failure: " + exception.Message);
-                    _active.RemoveAt(index);
+                    if (index < _active.Count && ReferenceEquals(_active[index], action)) _active.RemoveAt(index);
                     action.PublishFailed(exception.Message);
                 }
             }
