@@ -64,7 +64,7 @@ internal sealed class SpawnPlacementResolver
         Vector3 anchorVisualPoint;
         object clearanceIdentity = null;
         // A socket on the planned point takes precedence over one on the definition.
-        string socketPath = planned.SocketPath ?? placement.SocketPath;
+        string socketPath = string.IsNullOrEmpty(planned.SocketPath) ? placement.SocketPath : planned.SocketPath;
         if (!string.IsNullOrEmpty(socketPath))
         {
             Vector3 socketPoint;
