@@ -14,6 +14,7 @@ namespace BelteTra.BossMaker
     {
         private static readonly object Gate = new object();
         private static readonly SortedDictionary<string, BossRegistrationHandle> Entries = new SortedDictionary<string, BossRegistrationHandle>(StringComparer.Ordinal);
+        private static readonly HashSet<BossRegistrationHandle> InFlight = new HashSet<BossRegistrationHandle>();
         private static IBossRegistrationRuntime? _runtime;
         private static bool _isReady;
         private static bool _isPublishingReady;
@@ -234,6 +235,7 @@ namespace BelteTra.BossMaker
         {
             BossRegistrationHandle[] pending;
             bool raiseReady;
+            bool drained = false;
 
             lock (Gate)
             {
@@ -281,6 +283,7 @@ namespace BelteTra.BossMaker
                                         _sealWhenReadyDrained = false;
                                     }
 
+                                    drained = true;
                                     break;
                                 }
                             }
@@ -291,12 +294,15 @@ namespace BelteTra.BossMaker
                 }
                 finally
                 {
-                    // Always clears both flags, even if a handler or Process threw, so a later
-                    // MarkReady can start a new pass.
-                    lock (Gate)
+                    // Clears both flags if the pass did not finish its drain, for example when a
+                    // handler or Process threw, so a later MarkReady can start a new pass.
+                    if (!drained)
                     {
-                        _isPublishingReady = false;
-                        _sealWhenReadyDrained = false;
+                        lock (Gate)
+                        {
+                            _isPublishingReady = false;
+                            _sealWhenReadyDrained = false;
+                        }
                     }
                 }
             }
@@ -323,7 +329,7 @@ namespace BelteTra.BossMaker
             IBossRegistrationRuntime? runtime;
             lock (Gate)
             {
-                if (handle.State != BossRegistrationState.Pending) return; // A concurrent readiness pass already owns it.
+                if (handle.State != BossRegistrationState.Pending || !InFlight.Add(handle)) return; // A concurrent readiness pass already owns it.
                 runtime = _runtime;
             }
 
@@ -342,6 +348,7 @@ namespace BelteTra.BossMaker
             }
 
             handle.Transition(attempt.State, attempt.Message);
+            lock (Gate) InFlight.Remove(handle);
             RaiseRegistrationChanged(handle);
             if (attempt.State == BossRegistrationState.Registered) BossEvents.RaiseRegistered(handle);
             else BossEvents.RaiseRegistrationFailed(handle);
