@@ -68,15 +68,15 @@ internal sealed class AbilityPlayerCapture
         CaptureFailed = captureFailed;
         // Only positive counts are kept, in a new dictionary, so zero or negative entries never
         // appear in diagnostics.
-        var orderedReasons = new Dictionary<AbilityPlayerIneligibilityReason, int>();
+        var positiveReasons = new Dictionary<AbilityPlayerIneligibilityReason, int>();
         if (ineligibilityReasons is not null)
         {
             foreach (var value in ineligibilityReasons)
             {
-                if (value.Value > 0) orderedReasons[value.Key] = value.Value;
+                if (value.Value > 0) positiveReasons[value.Key] = value.Value;
             }
         }
-        IneligibilityReasons = orderedReasons;
+        IneligibilityReasons = positiveReasons;
     }
 
     internal IReadOnlyList<AbilityTargetCandidate> EligibleCandidates { get; }

@@ -171,12 +171,12 @@ internal sealed class BossAbilityRuntime : IDisposable
         BossAbilityDefinition[] candidates = phase.Abilities
             .Where(ability => ability.Trigger != BossAbilityTrigger.OnSpawn)
             .ToArray();
-        int desiredGlobalCount = _globalScheduleCount + candidates.Length;
+        int desiredTotalCount = _globalScheduleCount + candidates.Length;
         // The reservation is passed as this runtime's total, global plus phase, not as an
         // increment. The phase gets only what is left after the global share. For example, with 3
         // global and 4 candidates, a grant of 5 schedules the first 2 phase abilities. Math.Max
         // keeps the count at 0 if the grant falls below the global count.
-        int reserved = _services.ReserveAbilitySchedules(this, desiredGlobalCount);
+        int reserved = _services.ReserveAbilitySchedules(this, desiredTotalCount);
         int phaseCount = Math.Max(0, reserved - _globalScheduleCount);
         _scheduler.ActivatePhase(phase.Id, candidates.Take(phaseCount).ToArray(), serverTime, isInitialSpawn);
     }

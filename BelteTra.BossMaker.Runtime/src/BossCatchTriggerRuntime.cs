@@ -53,11 +53,11 @@ namespace BelteTra.BossMaker.Runtime
             // own error text is preferred when it gives one.
             if (!GameCatchSourceAdapter.IsEnabled)
             {
-                string ignored;
-                GameCatchSourceAdapter.TryGetVerifiedHook(out _, out ignored);
-                error = string.IsNullOrWhiteSpace(ignored)
+                string hookDiagnostic;
+                GameCatchSourceAdapter.TryGetVerifiedHook(out _, out hookDiagnostic);
+                error = string.IsNullOrWhiteSpace(hookDiagnostic)
                     ? "The verified server catch adapter is not installed; catch-trigger definitions fail closed."
-                    : ignored;
+                    : hookDiagnostic;
                 return false;
             }
             foreach (BossCatchTriggerDefinition trigger in definition.Encounter.CatchTriggers)

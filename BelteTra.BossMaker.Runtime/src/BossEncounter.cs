@@ -515,10 +515,10 @@ internal static class BossEngagementPlanner
         );
         // Once braking inside the band drops below StopSpeed, velocity snaps to zero and ownership
         // ends.
-        bool remainsInReleaseBand = !inReleaseBand
+        bool keepsMotionOwnership = !inReleaseBand
             || steeredPlanarVelocity.sqrMagnitude
                 > (StopSpeed * StopSpeed);
-        if (!remainsInReleaseBand)
+        if (!keepsMotionOwnership)
         {
             steeredPlanarVelocity = Vector3.zero;
         }
@@ -532,7 +532,7 @@ internal static class BossEngagementPlanner
         return new BossEngagementPlan(
             desired,
             !Approximately(desired, currentVelocity),
-            remainsInReleaseBand
+            keepsMotionOwnership
         );
     }
 

@@ -728,7 +728,7 @@ namespace BelteTra.BossMaker.Runtime
         /// object this server spawned under its id, in the scene it was restored into. Throws
         /// InvalidOperationException otherwise, which fails the whole graph publication.
         /// </summary>
-        internal static void PublishRestoredCreature(ServerManager serverManager, Creature creature, int sceneHandle)
+        internal static void RequireRestoredCreatureSpawned(ServerManager serverManager, Creature creature, int sceneHandle)
         {
             if (serverManager == null || creature == null) { throw new InvalidOperationException("The restored creature or its server is gone."); }
             NetworkObject networkObject = creature.NetworkObject;
@@ -1927,9 +1927,9 @@ namespace BelteTra.BossMaker.Runtime
                     BossRuntimeServices.ServerClockTimeScale);
                 if (ticket.Owner.IsLocalClient)
                 {
-                    if (!TryApplyLocalRodReturn(command, out bool ignoredWaiting))
+                    if (!TryApplyLocalRodReturn(command, out bool waiting))
                     {
-                        message = ignoredWaiting ? "The local rod still has an item; return was refused safely." : "The local cast changed before rod return.";
+                        message = waiting ? "The local rod still has an item; return was refused safely." : "The local cast changed before rod return.";
                         return false;
                     }
                     ticket.Committed = true;
@@ -2116,7 +2116,7 @@ namespace BelteTra.BossMaker.Runtime
                         if (pending != null)
                         {
                             if (!BossRodReturnPolicy.IsWithinDeadline(now, pending.Created, pending.Deadline)) { _pendingRodReturn = null; _log.Warning("Rod return expired while waiting for the original catch to detach; no rod was reset."); }
-                            else if (TryApplyLocalRodReturn(pending.Command, out bool ignoredWaiting) || !ignoredWaiting) { _pendingRodReturn = null; }
+                            else if (TryApplyLocalRodReturn(pending.Command, out bool waiting) || !waiting) { _pendingRodReturn = null; }
                         }
                     }
                 }
@@ -2472,9 +2472,9 @@ namespace BelteTra.BossMaker.Runtime
             // Read before Acknowledge is called. When it is already true, this is a repeat
             // acknowledgement: it still passes through the gate, but no second verdict is sent and
             // verification is not retried here.
-            bool firstAcknowledgement = peer.SettingsGate.Acknowledged;
+            bool alreadyAcknowledged = peer.SettingsGate.Acknowledged;
             peer.SettingsGate.Acknowledge(acknowledgement, Time.realtimeSinceStartupAsDouble);
-            if (firstAcknowledgement) { return; }
+            if (alreadyAcknowledged) { return; }
             var verdict = new BossManifestVerdict(true, BossManifestDifferenceCode.None, string.Empty,
                 "Content and effective host settings match.", _manifest.CanonicalDigest, acknowledgement.Digest);
             // The compatible verdict goes out only after the first acknowledgement. This is why

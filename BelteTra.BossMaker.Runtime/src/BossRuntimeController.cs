@@ -229,12 +229,12 @@ namespace BelteTra.BossMaker.Runtime
                     _aquaticDeadline = now + definition.MaximumDurationSeconds;
                 }
                 var arrival = new Vector3(target.x, ceiling, target.z);
-                var stopwatch = Stopwatch.GetTimestamp();
+                var probeStartTicks = Stopwatch.GetTimestamp();
                 var planned = _aquaticSearch.TryAdvance(currentPosition, arrival, waterHeight,
                     definition, _aquaticWorld, out _aquaticRoute, out var complete);
                 // Converts Stopwatch ticks to milliseconds by scaling by 1000 over the tick
                 // frequency.
-                _lastAquaticProbeMilliseconds = (Stopwatch.GetTimestamp() - stopwatch) * 1000d /
+                _lastAquaticProbeMilliseconds = (Stopwatch.GetTimestamp() - probeStartTicks) * 1000d /
                                                 Stopwatch.Frequency;
                 // An incomplete search reports progress and resumes on the next probe. The route
                 // written so far is not used until the search reports complete.
@@ -859,7 +859,7 @@ namespace BelteTra.BossMaker.Runtime
                 !_encounterState.ActiveAbility.IsTerminal;
             var dash = GetComponent<BossDashMotionController>();
             var dashOwnsMotion = dash?.IsActive == true;
-            var introductionHasMotionOwner =
+            var engagementMayOwnMotion =
                 definition.Enabled &&
                 BossMovementArbiter.CanEngagementOwnMotion(
                     IsAlive, IsSpawned, _encounterState?.Lifecycle,
@@ -868,7 +868,7 @@ namespace BelteTra.BossMaker.Runtime
                     IsAquaticRecoveryActive);
             // When engagement may not own motion, it leaves an active dash's velocity alone and
             // only drops its own flags. Otherwise it removes the planar velocity it had added.
-            if (!introductionHasMotionOwner)
+            if (!engagementMayOwnMotion)
             {
                 if (IsAlive)
                 {

@@ -281,7 +281,7 @@ internal sealed partial class BossRuntimeServices :
         // result never changes the caller's object.
         BossSaveJsonObject metadata = previous == null ?
             new BossSaveJsonObject() :
-            (BossSaveJsonObject)BossSaveDocumentCodecClone(previous);
+            (BossSaveJsonObject)CloneSaveJson(previous);
         BossSaveJsonObject resources = CaptureOrphanMinionsForPersistence();
         // Orphan minions that could not be restored are appended to this capture, so their records
         // are not lost on the next save.
@@ -303,7 +303,7 @@ internal sealed partial class BossRuntimeServices :
         return metadata;
     }
 
-    private static BossSaveJsonValue BossSaveDocumentCodecClone(BossSaveJsonValue value)
+    private static BossSaveJsonValue CloneSaveJson(BossSaveJsonValue value)
     {
         if (!BossSaveJson.TryParse(BossSaveJson.Serialize(value), out BossSaveJsonValue clone, out string error))
             throw new InvalidOperationException(error);

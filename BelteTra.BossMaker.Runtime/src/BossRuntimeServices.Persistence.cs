@@ -319,15 +319,15 @@ internal sealed partial class BossRuntimeServices
         {
             RequireCurrentRestoreGraph(graph);
             // The session is checked again for each creature, since it can end partway through the
-            // batch. `_` is the index into graph.Staged.
-            return BossPersistencePublicationBatch.TryPublish(graph.Staged.Count, _ =>
+            // batch.
+            return BossPersistencePublicationBatch.TryPublish(graph.Staged.Count, index =>
             {
                 RequireCurrentRestoreGraph(graph);
                 if (FishNet.InstanceFinder.ServerManager is not { } serverManager) throw new InvalidOperationException("The server manager is no longer available.");
-                var creature = graph.Staged[_].Encounter.Controller.Creature;
-                BossNetworkProtocolService.PublishRestoredCreature(serverManager, creature, graph.Staged[_].Checkpoint.Trophy.SceneHandle);
+                var creature = graph.Staged[index].Encounter.Controller.Creature;
+                BossNetworkProtocolService.RequireRestoredCreatureSpawned(serverManager, creature, graph.Staged[index].Checkpoint.Trophy.SceneHandle);
                 return true;
-            }, (int _, out string access) => PublishRestoredGraphiteBatch(graph, out access), out error);
+            }, (int _, out string publishError) => PublishRestoredGraphBatch(graph, out publishError), out error);
         }
         catch (Exception exception)
         {
@@ -342,7 +342,7 @@ internal sealed partial class BossRuntimeServices
     /// skipped, so calling this once per graph index publishes each encounter once. Readiness
     /// callbacks are left to CompleteRestoredGraph.
     /// </summary>
-    private bool PublishRestoredGraphiteBatch(LivingRestoreGraph graph, out string error)
+    private bool PublishRestoredGraphBatch(LivingRestoreGraph graph, out string error)
     {
         error = string.Empty;
         foreach (var (_, encounter) in graph.Staged)

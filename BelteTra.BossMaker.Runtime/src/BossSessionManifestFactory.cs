@@ -47,20 +47,20 @@ namespace BelteTra.BossMaker.Runtime
                 if (!content.TryGetDefinition(boss.Id, out BossDefinitionManifestEntry definitionEntry))
                     throw new InvalidOperationException($"Definition manifest entry '{boss.Id}' is unavailable.");
                 ushort? collectionId = null;
-                ushort? entryPointId = null;
-                // Only Registered bosses get a collection id and entry point 0, and each must have
+                ushort? prefabId = null;
+                // Only Registered bosses get a collection id and prefab id 0, and each must have
                 // a prepared prefab. Other states keep both null.
                 if (handle.State == BossRegistrationState.Registered)
                 {
                     if (!prepared.TryGetValue(boss.Id, out PreparedBossPrefab entry))
                         throw new InvalidOperationException($"Registered boss '{boss.Id}' has no prepared FishNet mapping.");
-                    collectionId = entry.CollectionId; entryPointId = 0;
+                    collectionId = entry.CollectionId; prefabId = 0;
                 }
                 string verifiedDigest = null;
                 // The value recorded is whatever verifiedDigest holds after the call, which stays
                 // null if the call leaves it unchanged.
                 BossAssetVerification.TryGetVerifiedDigest(boss.Id, out verifiedDigest);
-                mappings.Add(new BossRuntimeMappingDescriptor(boss.Id, handle.State, collectionId, entryPointId,
+                mappings.Add(new BossRuntimeMappingDescriptor(boss.Id, handle.State, collectionId, prefabId,
                     definitionEntry.DefinitionDigest, definitionEntry.DeclaredAssetIdentity,
                     definitionEntry.DeclaredAssetDigest, verifiedDigest,
                     handle.State == BossRegistrationState.Registered && definitionEntry.DeclaredAssetDigest.Length != 0));

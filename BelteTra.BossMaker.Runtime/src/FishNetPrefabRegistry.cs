@@ -93,7 +93,7 @@ namespace BelteTra.BossMaker.Runtime
                 assignedVisible = true;
                 return true;
             }
-            catch (System.Exception error0) { error = "FishNet registration failed: " + error0.Message; return false; }
+            catch (System.Exception exception) { error = "FishNet registration failed: " + exception.Message; return false; }
             finally
             {
                 // Runs on every failed path, including exceptions. A cleanup failure is appended

@@ -334,12 +334,12 @@ namespace BelteTra.BossMaker.Runtime
             string actualName = StableAssetName(Rod.name);
             string actualType = Rod.GetType().Name;
             string actualFullType = Rod.GetType().FullName;
-            string actualIndex = "id:" +
+            string actualId = "id:" +
                 Rod.ID.ToString(CultureInfo.InvariantCulture);
             return string.Equals(required, actualName, StringComparison.Ordinal) ||
                 string.Equals(required, actualType, StringComparison.Ordinal) ||
                 string.Equals(required, actualFullType, StringComparison.Ordinal) ||
-                string.Equals(required, actualIndex, StringComparison.Ordinal);
+                string.Equals(required, actualId, StringComparison.Ordinal);
         }
 
         /// <summary>

@@ -536,21 +536,21 @@ internal sealed class PreparedBossBodyClearance
             return SurfaceBodyPlacementMath.IsValidHull(shape);
         }
 
-        UnityEngine.Bounds local2;
+        UnityEngine.Bounds colliderBounds;
         if (collider is UnityEngine.BoxCollider box)
         {
-            local2 = new UnityEngine.Bounds(box.center, box.size);
+            colliderBounds = new UnityEngine.Bounds(box.center, box.size);
         }
         else if (collider is UnityEngine.MeshCollider meshCollider
             && meshCollider.sharedMesh != null)
         {
-            local2 = meshCollider.sharedMesh.bounds;
+            colliderBounds = meshCollider.sharedMesh.bounds;
         }
         else
         {
             return false;
         }
-        if (!SurfaceBodyPlacementMath.TryTransformHull(local2, local, out shape))
+        if (!SurfaceBodyPlacementMath.TryTransformHull(colliderBounds, local, out shape))
         {
             return false;
         }
@@ -560,11 +560,11 @@ internal sealed class PreparedBossBodyClearance
             transform.position,
             transform.rotation,
             transform.lossyScale);
-        if (!SurfaceBodyPlacementMath.TryTransformHull(local2, pose, out UnityEngine.Bounds pro))
+        if (!SurfaceBodyPlacementMath.TryTransformHull(colliderBounds, pose, out UnityEngine.Bounds transformedBounds))
         {
             return false;
         }
-        shape.Encapsulate(pro);
+        shape.Encapsulate(transformedBounds);
         return SurfaceBodyPlacementMath.IsValidHull(shape);
     }
 

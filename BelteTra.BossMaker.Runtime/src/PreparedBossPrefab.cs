@@ -331,11 +331,11 @@ namespace BelteTra.BossMaker.Runtime
                     path.Push(current.GetSiblingIndex());
                     current = current.parent;
                 }
-                var sibling = creature.transform;
-                while (path.Count != 0) sibling = sibling.GetChild(path.Pop());
+                var node = creature.transform;
+                while (path.Count != 0) node = node.GetChild(path.Pop());
                 var type = source.GetType();
                 var ordinal = Array.IndexOf(source.GetComponents(type), source);
-                var candidates = sibling.GetComponents(type);
+                var candidates = node.GetComponents(type);
                 if (ordinal < 0 || ordinal >= candidates.Length)
                     throw new InvalidOperationException(
                         "The cloned stat topology differs.");

@@ -55,16 +55,16 @@ namespace BelteTra.BossMaker.Runtime
             Vector3 right = new Vector3(forward.z, 0F, -forward.x);
             Vector3 offset = definition.LocalOffset;
             Vector3 offsetWorld = right * offset.x + Vector3.up * offset.y + forward * offset.z;
-            Vector3 public_origin = bossOrigin + offsetWorld;
+            Vector3 offsetOrigin = bossOrigin + offsetWorld;
             // Circles and rings land on the target and carry the same offset, unless the selector
             // is Self. Lines and cones always start at the boss's offset origin.
             Vector3 anchoredTarget = targetKind != BossTargetSelectorKind.Self
                 && (definition.Kind == BossAbilityGeometryKind.Circle || definition.Kind == BossAbilityGeometryKind.Ring)
                 ? targetPosition + offsetWorld
-                : public_origin;
+                : offsetOrigin;
             // Aim is horizontal only. When the target sits on the origin, the boss's facing is
             // used instead.
-            Vector3 direction = targetPosition - public_origin; direction.y = 0F;
+            Vector3 direction = targetPosition - offsetOrigin; direction.y = 0F;
             if (direction.sqrMagnitude <= 0.000001F) direction = forward;
             CircleGeometryDefinition circle = definition as CircleGeometryDefinition;
             if (circle != null) return new ResolvedAbilityGeometry(definition.Kind, anchoredTarget, direction, targetPosition, circle.Radius, 0F);

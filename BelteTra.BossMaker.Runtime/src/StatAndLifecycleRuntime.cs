@@ -319,11 +319,11 @@ namespace BelteTra.BossMaker.Runtime
                 // Resolve each distinct target once across all marked fields on that component, rather
                 // than independently probing and walking its hierarchy for every marked scalar.
                 var locations = new Dictionary<object,
-                    (string PathKind, int ComponentOrdinal)>();
+                    (string TargetPath, int ComponentOrdinal)>();
                 for (var index = 0; index < values.Count; index++)
                 {
                     CreatureStatFieldValue value = values[index];
-                    if (!locations.TryGetValue(value.Target, out (string PathKind, int ComponentOrdinal) location))
+                    if (!locations.TryGetValue(value.Target, out (string TargetPath, int ComponentOrdinal) location))
                     {
                         location = LocateStatComponent(creature, value.Target);
                         locations.Add(value.Target, location);
@@ -331,7 +331,7 @@ namespace BelteTra.BossMaker.Runtime
                     // Capture records a "root"/0 placeholder. Each entry is rewritten here with
                     // the resolved path and ordinal of its own target.
                     values[index] = new CreatureStatFieldValue(value.Target, value.Field,
-                        value.Value, location.PathKind, location.ComponentOrdinal);
+                        value.Value, location.TargetPath, location.ComponentOrdinal);
                 }
 
                 state = new CreatureStatState(values);
@@ -444,7 +444,7 @@ namespace BelteTra.BossMaker.Runtime
             return CreatureStatBaselineBinding.TryBind(checkpoint, current, out state, out error);
         }
 
-        private static (string PathKind, int ComponentOrdinal) LocateStatComponent(
+        private static (string TargetPath, int ComponentOrdinal) LocateStatComponent(
             Creature root, object target)
         {
             if (!(target is Component component))

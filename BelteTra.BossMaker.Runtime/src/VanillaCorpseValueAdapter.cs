@@ -290,11 +290,11 @@ internal sealed class VanillaCreatureDeathAdapter : ICreatureDeathAdapter
         var metadata = creature.GetComponent<BossMetadata>();
         // A creature without metadata or without a committed definition falls through to
         // suppression.
-        var isBossReward = metadata != null &&
-                           BossRegistry.TryGetCommitted(metadata.BossId,
-                               out var definition) &&
-                           !RewardPolicyRuntime.ShouldSuppressVanilla(definition);
-        if (isBossReward) return true;
+        var keepsVanillaDrops = metadata != null &&
+                                BossRegistry.TryGetCommitted(metadata.BossId,
+                                    out var definition) &&
+                                !RewardPolicyRuntime.ShouldSuppressVanilla(definition);
+        if (keepsVanillaDrops) return true;
         if (!SupportsDropSuppression(creature))
         {
             error = "Template type '" + creature.GetType().FullName +

@@ -120,11 +120,11 @@ namespace BelteTra.BossMaker
                 return "Hook report cannot be null.";
             }
 
-            EncounterIdValidationResult encounterId =
+            EncounterIdValidationResult encounterValidation =
                 EncounterIdValidator.Validate(request.EncounterId);
-            if (!encounterId.IsValid)
+            if (!encounterValidation.IsValid)
             {
-                return encounterId.Message;
+                return encounterValidation.Message;
             }
             if (request.HookOwner == null)
             {
