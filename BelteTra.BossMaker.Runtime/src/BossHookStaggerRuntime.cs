@@ -470,7 +470,7 @@ namespace BelteTra.BossMaker.Runtime
                 .ThenBy(value => value.Owner.NetworkObjectId ?? int.MaxValue)
                 .FirstOrDefault();
             // Published tension is the mean over all owners, 0 with none.
-            float normalizedTension = _hooks.Count == 0 ? 0.0f : (float)_hooks.Values.Average(value => value.NormalizedTension);
+            float normalizedTension = _hooks.Count == 0 ? 0.0f : _hooks.Values.Average(value => value.NormalizedTension);
             float apparentProgress = _definition.StaggerThreshold <= 0.0f ? 0.0f : _progress / _definition.StaggerThreshold;
             return new BossHookStateSnapshot(_state, QuantizeNormalized(normalizedTension), QuantizeNormalized(apparentProgress),
                 _hooks.Count, _stateEnteredServerTime, primary?.Owner, _stateEndsServerTime);

@@ -2301,7 +2301,7 @@ namespace BelteTra.BossMaker.Runtime
                 var revisedManifest = BossSessionManifestFactory.WithDefinitions(_localManifest, revisedLocal);
                 // Discarded as well. Encoding first makes an unencodable set of values fail into
                 // the catch before any local field is changed.
-                var ignoredOffer = BossSessionSettingsWire.EncodeOffer(new BossSessionSettingsOffer(
+                BossSessionSettingsWire.EncodeOffer(new BossSessionSettingsOffer(
                     Guid.NewGuid().ToString("N"), _compatibilityManifest.CanonicalDigest,
                     revisedManifest.CanonicalDigest, values), BossWireMessageKind.SessionSettingsUpdate);
 

@@ -632,7 +632,7 @@ namespace BelteTra.BossMaker.Runtime
             BossRuntimeContext.Current?.GetOwnedMinions(EncounterId) ??
             Array.Empty<BossOwnedMinionSnapshot>();
         public IReadOnlyList<BossActiveModifierSnapshot> ActiveModifiers =>
-            (IReadOnlyList<BossActiveModifierSnapshot>?)_encounterState?.ActiveModifiers ??
+            _encounterState?.ActiveModifiers ??
             Array.Empty<BossActiveModifierSnapshot>();
         public BossHookStateSnapshot? HookState => _encounterState?.HookState;
         public bool IsAlive => _initialized && !_despawned && _health != null && !_health.IsDead;

@@ -414,7 +414,7 @@ internal sealed partial class BossRuntimeServices :
                     if (creature == null || creature.MaxHp != checkpoint.MaximumHealth)
                         throw new InvalidOperationException(
                             "The saved health denominator differs from the current native difficulty/content.");
-                    ((Item)(object)creature).LoadFromSave(saved);
+                    creature.LoadFromSave(saved);
                     RequireCurrentRestoreGraph(graph);
                     // Health is written after LoadFromSave, so the checkpoint value is the one
                     // that remains.

@@ -243,8 +243,7 @@ namespace BelteTra.BossMaker.Runtime
                 if (!_rewards.CanHandle(reward, out string problem)) return BossRegistrationAttempt.Failed(problem);
             if (!_factory.TryBuild(definition, template!, out PreparedBossPrefab? prepared, out string buildProblem) || prepared == null)
                 return BossRegistrationAttempt.Failed(buildProblem);
-            string gameProblemDefault = "network protocol is unavailable";
-            string gateProblem = gameProblemDefault;
+            string gateProblem = "network protocol is unavailable";
             // The manifest gate is installed before FishNet registration. On failure the prefab is
             // destroyed because nothing else holds it yet.
             if (_networkProtocol == null || !_networkProtocol.TryInstallManifestGate(prepared.NetworkObject, out gateProblem))

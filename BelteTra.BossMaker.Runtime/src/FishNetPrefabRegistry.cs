@@ -66,7 +66,7 @@ namespace BelteTra.BossMaker.Runtime
                 // Set before the creating call so the collection is removed even if creation
                 // throws.
                 collectionCreated = true;
-                var singlePrefab = _networkManager.GetPrefabObjects<SinglePrefabObjects>(collectionId, true) as SinglePrefabObjects;
+                var singlePrefab = _networkManager.GetPrefabObjects<SinglePrefabObjects>(collectionId, true);
                 if (singlePrefab == null)
                 {
                     error = "FishNet did not create a SinglePrefabObjects collection for ID " + collectionId + ".";

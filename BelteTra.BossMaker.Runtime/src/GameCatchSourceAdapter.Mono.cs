@@ -97,8 +97,7 @@ namespace BelteTra.BossMaker.Runtime
             out string diagnostic)
         {
             hook = null;
-            var module = typeof(CreatureManager).Assembly.ManifestModule;
-            var mvid = module.ModuleVersionId;
+            var mvid = typeof(CreatureManager).Assembly.ManifestModule.ModuleVersionId;
             MethodInfo candidate;
             if (!GameCompatibilityGuard.IsSupportedAssemblyCSharpMvid(mvid))
             {

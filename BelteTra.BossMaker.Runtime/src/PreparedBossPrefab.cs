@@ -62,7 +62,7 @@ namespace BelteTra.BossMaker.Runtime
                     return false;
                 }
                 // Instantiate inactive; never call Creature.Awake manually.
-                go = (GameObject)UnityEngine.Object.Instantiate(
+                go = UnityEngine.Object.Instantiate(
                     template.gameObject,
                     _inactiveRoot.transform,
                     false);
@@ -148,7 +148,7 @@ namespace BelteTra.BossMaker.Runtime
                 if (definition.Visual.Prefab != null)
                 {
                     var visual = UnityEngine.Object.Instantiate(
-                        definition.Visual.Prefab, anchor, false) as GameObject;
+                        definition.Visual.Prefab, anchor, false);
                     visual.name = "AuthorVisual";
                     visual.transform.localPosition = definition.Visual.LocalPosition;
                     visual.transform.localRotation =

@@ -416,8 +416,7 @@ namespace BelteTra.BossMaker
 
         internal static void RaiseHookStateChanged(BossInstanceHandle instance, BossHookStateSnapshot state, bool isAuthoritative)
         {
-            var args = new BossHookStateChangedEventArgs(instance, state, isAuthoritative);
-            SafeEventDispatcher.Raise(HookStateChanged, null, args);
+            SafeEventDispatcher.Raise(HookStateChanged, null, new BossHookStateChangedEventArgs(instance, state, isAuthoritative));
         }
 
         internal static void RaiseBossStaggered(BossInstanceHandle instance, BossHookStateSnapshot state, bool isAuthoritative)
