@@ -131,7 +131,7 @@ namespace BelteTra.BossMaker.Runtime
                 }
                 else
                 {
-                    if (!CheckpointCopies.IsToken(checkpoint.PhaseId, 128) ||
+                    if (!CheckpointCopies.IsToken(checkpoint.PhaseId, BossDefinitionValidator.MaximumPhaseIdLength) ||
                         checkpoint.PhaseActivationOrdinal == 0)
                         throw new ArgumentException("Checkpoint active phase identity is invalid.");
                     BossPhaseDefinition[] phaseMatches = phases
@@ -158,7 +158,7 @@ namespace BelteTra.BossMaker.Runtime
                     int expectedOrdinal = saved.IsGlobal ? globalOrdinal++ : phaseOrdinal++;
                     if (saved.DefinitionOrdinal != expectedOrdinal ||
                         saved.DefinitionOrdinal >= source.Length ||
-                        !CheckpointCopies.IsToken(saved.AbilityId, 128) ||
+                        !CheckpointCopies.IsToken(saved.AbilityId, BossDefinitionValidator.MaximumAbilityIdLength) ||
                         !string.Equals(source[saved.DefinitionOrdinal].Id, saved.AbilityId, StringComparison.Ordinal) ||
                         !seen.Add((saved.IsGlobal ? "global:" : "phase:") + saved.AbilityId))
                         throw new ArgumentException(
@@ -171,7 +171,7 @@ namespace BelteTra.BossMaker.Runtime
                     // OnConditionFalse may be saved disarmed.
                     if (!CheckpointCopies.IsTime(saved.DueServerTime) ||
                         saved.DueServerTime > checkpoint.CapturedServerTime + 86400.0 + 10800.0 + 1.0 ||
-                        ability.MaxRepeats < 0 || ability.MaxRepeats > 1024 ||
+                        ability.MaxRepeats < 0 || ability.MaxRepeats > BossDefinitionValidator.MaximumAbilityRepeats ||
                         saved.AttemptsConsumed < 0 || saved.AttemptsConsumed > ability.MaxRepeats + 1 ||
                         saved.Exhausted != (saved.AttemptsConsumed == ability.MaxRepeats + 1) ||
                         (!saved.ReactiveArmed && (ability.Trigger != BossAbilityTrigger.Reactive ||

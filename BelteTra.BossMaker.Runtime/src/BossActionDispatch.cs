@@ -21,11 +21,11 @@ internal readonly struct BossActionRuntimeOutcome
         Code = code;
         Message = message ?? string.Empty;
         AttemptedTargets = Math.Max(0, Math.Min(
-            1024,
+            BossDefinitionValidator.MaximumActionResultCount,
             attemptedTargets));
         AffectedTargets = Math.Max(0, Math.Min(AttemptedTargets, affectedTargets));
         SpawnedEntities = Math.Max(0, Math.Min(
-            1024,
+            BossDefinitionValidator.MaximumActionResultCount,
             spawnedEntities));
     }
 

@@ -269,17 +269,17 @@ internal static class BossAquaticRecoveryMath
     internal static bool Valid(BossAquaticRecoveryDefinition value) =>
         value is not null
         && value.Enabled
-        && InRange(value.MinimumDepth, 0.5f, 50f)
-        && InRange(value.MinimumTargetHeightDifference, 0.25f, 50f)
-        && InRange(value.StallDurationSeconds, 0.25f, 30f)
-        && InRange(value.MinimumProgressDistance, 0.05f, 10f)
-        && InRange(value.SurfaceClearance, 0.25f, 10f)
-        && InRange(value.MaximumSpeed, 0.5f, 12f)
-        && InRange(value.Acceleration, 0.5f, 30f)
-        && InRange(value.MaximumDurationSeconds, 0.25f, 30f)
-        && InRange(value.RetryCooldownSeconds, 0.5f, 120f)
-        && InRange(value.MaximumLateralDistance, 0.5f, 30f)
-        && InRange(value.ProbeIntervalSeconds, 0.1f, 1f)
+        && InRange(value.MinimumDepth, BossDefinitionValidator.MinimumAquaticRecoveryDepth, BossDefinitionValidator.MaximumAquaticRecoveryDepth)
+        && InRange(value.MinimumTargetHeightDifference, BossDefinitionValidator.MinimumAquaticRecoveryTargetHeightDifference, BossDefinitionValidator.MaximumAquaticRecoveryTargetHeightDifference)
+        && InRange(value.StallDurationSeconds, BossDefinitionValidator.MinimumAquaticRecoveryStallDuration, BossDefinitionValidator.MaximumAquaticRecoveryStallDuration)
+        && InRange(value.MinimumProgressDistance, BossDefinitionValidator.MinimumAquaticRecoveryProgressDistance, BossDefinitionValidator.MaximumAquaticRecoveryProgressDistance)
+        && InRange(value.SurfaceClearance, BossDefinitionValidator.MinimumAquaticRecoverySurfaceClearance, BossDefinitionValidator.MaximumAquaticRecoverySurfaceClearance)
+        && InRange(value.MaximumSpeed, BossDefinitionValidator.MinimumAquaticRecoverySpeed, BossDefinitionValidator.MaximumAquaticRecoverySpeed)
+        && InRange(value.Acceleration, BossDefinitionValidator.MinimumAquaticRecoveryAcceleration, BossDefinitionValidator.MaximumAquaticRecoveryAcceleration)
+        && InRange(value.MaximumDurationSeconds, BossDefinitionValidator.MinimumAquaticRecoveryDuration, BossDefinitionValidator.MaximumAquaticRecoveryDuration)
+        && InRange(value.RetryCooldownSeconds, BossDefinitionValidator.MinimumAquaticRecoveryRetryCooldown, BossDefinitionValidator.MaximumAquaticRecoveryRetryCooldown)
+        && InRange(value.MaximumLateralDistance, BossDefinitionValidator.MinimumAquaticRecoveryLateralDistance, BossDefinitionValidator.MaximumAquaticRecoveryLateralDistance)
+        && InRange(value.ProbeIntervalSeconds, BossDefinitionValidator.MinimumAquaticRecoveryProbeInterval, BossDefinitionValidator.MaximumAquaticRecoveryProbeInterval)
         && value.MinimumDepth > value.SurfaceClearance
         && value.StallDurationSeconds >= value.ProbeIntervalSeconds
         && value.MaximumDurationSeconds >= value.ProbeIntervalSeconds;

@@ -140,7 +140,7 @@ internal static class BossCheckpointJson
         BossSaveJsonObject root = AsObject(value);
         return new EncounterCheckpointSnapshot(
             DecodeState(Get(root, "state")),
-            List(Get(root, "claims"), 4096, item =>
+            List(Get(root, "claims"), EncounterStateMachine.MaximumExecutionClaims, item =>
             {
                 BossSaveJsonObject claim = AsObject(item);
                 return new EncounterExecutionClaimSnapshot(
@@ -176,7 +176,7 @@ internal static class BossCheckpointJson
         BossSaveJsonObject root = AsObject(value);
         BossSaveJsonObject flags = AsObject(Get(root, "flags"));
         // The flag budget of 64 is enforced before any flag value is decoded.
-        if (flags.Properties.Count > 64) throw new FormatException("Checkpoint flag budget exceeded.");
+        if (flags.Properties.Count > EncounterStateSnapshot.MaximumPersistentFlags) throw new FormatException("Checkpoint flag budget exceeded.");
         // The ordinal comparer keeps key matching case-sensitive, matching the ordinal sort used
         // when writing.
         Dictionary<string, bool> flagValues = flags.Properties.ToDictionary(pair => pair.Key, pair => Bool(pair.Value), StringComparer.Ordinal);
@@ -197,12 +197,12 @@ internal static class BossCheckpointJson
             Double(Get(root, "serverTime")),
             NullableString(Get(root, "activePhaseId")),
             Int32(Get(root, "activePhaseIndex")),
-            List(Get(root, "enteredPhases"), 32, item => String(item)),
-            List(Get(root, "exitedPhases"), 32, item => String(item)),
+            List(Get(root, "enteredPhases"), BossDefinitionValidator.MaximumPhases, item => String(item)),
+            List(Get(root, "exitedPhases"), BossDefinitionValidator.MaximumPhases, item => String(item)),
             NullableDouble(Get(root, "phaseEntered")),
             flagValues,
             ability is BossSaveJsonNull ? null : DecodeAbility(ability),
-            List(Get(root, "modifiers"), 64, DecodeModifier),
+            List(Get(root, "modifiers"), EncounterStateSnapshot.MaximumActiveModifiers, DecodeModifier),
             hook is BossSaveJsonNull ? null : DecodeHook(hook));
     }
 

@@ -103,7 +103,7 @@ namespace BelteTra.BossMaker.Runtime
                 if (!_definition.Enabled || !FinitePositive(_definition.StaggerThreshold) ||
                     !CheckpointCopies.IsTime(_definition.StaggerDurationSeconds) ||
                     !CheckpointCopies.IsTime(_definition.RecoveryDurationSeconds) ||
-                    _definition.StaggerDurationSeconds > 3600.0f || _definition.RecoveryDurationSeconds > 3600.0f)
+                    _definition.StaggerDurationSeconds > BossDefinitionValidator.MaximumAbilityDuration || _definition.RecoveryDurationSeconds > BossDefinitionValidator.MaximumAbilityDuration)
                 {
                     throw new ArgumentException("The committed definition has no supported hook checkpoint configuration.");
                 }

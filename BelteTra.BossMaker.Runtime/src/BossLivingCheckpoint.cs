@@ -45,7 +45,7 @@ namespace BelteTra.BossMaker.Runtime
                 throw new ArgumentException("Living checkpoint native item must be a bounded existing item of the exact template.");
             }
             // Allowed range is 1 to 10,000,000 for both values, with current never above maximum.
-            if (maximumHealth <= 0 || maximumHealth > 10000000 || currentHealth <= 0 || currentHealth > maximumHealth)
+            if (maximumHealth <= 0 || maximumHealth > BossDefinitionValidator.MaximumHealth || currentHealth <= 0 || currentHealth > maximumHealth)
             {
                 throw new ArgumentException("Living checkpoint requires bounded positive current and maximum health.");
             }
@@ -86,7 +86,7 @@ namespace BelteTra.BossMaker.Runtime
             // Null means no native timer; otherwise the value must lie in (0, 86400] seconds.
             if (vanillaBossRemainingSeconds.HasValue &&
                 (!CheckpointCopies.IsTime(vanillaBossRemainingSeconds.Value) ||
-                 vanillaBossRemainingSeconds.Value <= 0.0 || vanillaBossRemainingSeconds.Value > 86400.0))
+                 vanillaBossRemainingSeconds.Value <= 0.0 || vanillaBossRemainingSeconds.Value > BossDefinitionValidator.MaximumVanillaBossDuration))
             {
                 throw new ArgumentException("Living checkpoint native boss timer remainder is invalid.");
             }
@@ -152,7 +152,7 @@ namespace BelteTra.BossMaker.Runtime
                     // A phase ability key is "phase\nability", which is why a newline passes the
                     // control-character check only here.
                     string[] parts = value.Split('\n');
-                    if (parts.Length != 2 || !CheckpointCopies.IsToken(parts[0], 128) || !CheckpointCopies.IsToken(parts[1], 128))
+                    if (parts.Length != 2 || !CheckpointCopies.IsToken(parts[0], BossDefinitionValidator.MaximumPhaseIdLength) || !CheckpointCopies.IsToken(parts[1], BossDefinitionValidator.MaximumAbilityIdLength))
                         throw new ArgumentException("A completed phase ability must contain an exact phase and ability identity.");
                 }
             }

@@ -67,7 +67,7 @@ internal static class BossLivingCheckpointCodec
             var ownedValue = BossCheckpointJson.Get(root, "ownedMinions");
             checkpoint = new BossLivingCheckpoint(
                 BossSaveDocumentCodec.DecodeMarker(BossCheckpointJson.Get(root, "marker")),
-                BossCheckpointJson.String(BossCheckpointJson.Get(root, "nativeItem"), maximum: 1024 * 1024),
+                BossCheckpointJson.String(BossCheckpointJson.Get(root, "nativeItem"), maximum: BossLivingCheckpoint.MaximumNativeItemJsonLength),
                 BossCheckpointJson.Int32(BossCheckpointJson.Get(root, "health")),
                 BossCheckpointJson.Int32(BossCheckpointJson.Get(root, "maximumHealth")), position.Value,
                 new UnityEngine.Quaternion(rotation[0], rotation[1], rotation[2], rotation[3]),
@@ -113,7 +113,7 @@ internal static class BossLivingCheckpointCodec
         var root = BossCheckpointJson.AsObject(value);
         return new BossStatModifierCheckpoint(
             new CreatureStatBaselineCheckpoint(BossCheckpointJson.List(BossCheckpointJson.Get(root, "baseline"),
-                256, item =>
+                CreatureStatBaselineCheckpoint.MaximumEntries, item =>
                 {
                     var entry = BossCheckpointJson.AsObject(item);
                     return new CreatureStatBaselineEntry(
@@ -127,7 +127,7 @@ internal static class BossLivingCheckpointCodec
                         BossCheckpointJson.Single(BossCheckpointJson.Get(entry, "x")),
                         BossCheckpointJson.Single(BossCheckpointJson.Get(entry, "y")));
                 })),
-            BossCheckpointJson.List(BossCheckpointJson.Get(root, "modifiers"), 64,
+            BossCheckpointJson.List(BossCheckpointJson.Get(root, "modifiers"), EncounterStateSnapshot.MaximumActiveModifiers,
                 BossCheckpointJson.DecodeModifier));
     }
 
@@ -303,7 +303,7 @@ internal static class BossLivingCheckpointCodec
             DecodeCounters(BossCheckpointJson.Get(root, "phaseMinionDefeats")),
             DecodeCounters(BossCheckpointJson.Get(root, "encounterAbilityCompletions")),
             DecodeCounters(BossCheckpointJson.Get(root, "phaseAbilityCompletions")),
-            BossCheckpointJson.List(BossCheckpointJson.Get(root, "damageSamples"), 65536, item =>
+            BossCheckpointJson.List(BossCheckpointJson.Get(root, "damageSamples"), BossReactiveConditionRuntime.MaximumTimedSamples, item =>
             {
                 // Reading at most two elements bounds the work. The count check then rejects pairs
                 // with fewer than two.
@@ -355,7 +355,7 @@ internal static class BossLivingCheckpointCodec
     private static System.Collections.Generic.IReadOnlyList<ReactiveSignalSampleCheckpoint> DecodeSignalSamples(
         BossSaveJsonValue value)
     {
-        return BossCheckpointJson.List(value, 65536, item =>
+        return BossCheckpointJson.List(value, BossReactiveConditionRuntime.MaximumTimedSamples, item =>
         {
             // A signal sample is a two-element array of time and key. The key is limited to 1024
             // bytes.

@@ -90,7 +90,7 @@ internal static class BossNativeAchievementClock
         error = string.Empty;
         // Duration must be in (0, 86400], remaining in (0, duration], and Unity time finite and
         // non-negative.
-        if (!IsFinite(originalDurationSeconds) || originalDurationSeconds <= 0d || originalDurationSeconds > 86400d
+        if (!IsFinite(originalDurationSeconds) || originalDurationSeconds <= 0d || originalDurationSeconds > BossDefinitionValidator.MaximumVanillaBossDuration
             || !IsFinite(savedRemainingSeconds) || savedRemainingSeconds <= 0d || savedRemainingSeconds > originalDurationSeconds
             || !IsFinite(unityTime) || unityTime < 0f)
         {

@@ -208,7 +208,7 @@ namespace BelteTra.BossMaker.Runtime
                 Command = command;
                 Created = created;
                 // Pending local returns wait at most 3 seconds from creation.
-                Deadline = created + 3d;
+                Deadline = created + BossRodReturnPolicy.MaximumWaitSeconds;
             }
             internal BossRodReturnCommand Command { get; }
             internal double Created { get; }
@@ -1921,7 +1921,7 @@ namespace BelteTra.BossMaker.Runtime
                 // The 3-second deadline restarts at commit, so the guard's lifetime counts from
                 // the actual return request and not from preflight.
                 ticket.Created = now;
-                ticket.Deadline = now + 3d;
+                ticket.Deadline = now + BossRodReturnPolicy.MaximumWaitSeconds;
                 var command = new BossRodReturnCommand(ticket.Stamp, ticket.CatchObjectId,
                     ticket.CatchId, BossRuntimeServices.CurrentServerTime,
                     BossRuntimeServices.ServerClockTimeScale);

@@ -344,7 +344,7 @@ internal sealed class BossReactiveConditionRuntime
         BossHookLifecycleState requiredState,
         int depth = 0)
     {
-        if (condition is null || depth > 8)
+        if (condition is null || depth > BossDefinitionValidator.MaximumConditionNestingDepth)
             return false;
         switch (condition)
         {
@@ -382,7 +382,7 @@ internal sealed class BossReactiveConditionRuntime
     /// </summary>
     private BossConditionEvaluationState EvaluateCore(BossConditionDefinition condition, BossReactiveConditionFrame frame, double serverTime, int depth)
     {
-        if (condition is null || depth > 8)
+        if (condition is null || depth > BossDefinitionValidator.MaximumConditionNestingDepth)
             return BossConditionEvaluationState.Unavailable;
         switch (condition)
         {

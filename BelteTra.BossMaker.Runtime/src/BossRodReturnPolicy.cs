@@ -78,7 +78,7 @@ namespace BelteTra.BossMaker.Runtime
             // The scale must be 0 to 100 inclusive. The issued time must be finite and
             // non-negative.
             return !double.IsNaN(issued) && !double.IsInfinity(issued) && issued >= 0d &&
-                !double.IsNaN(scale) && !double.IsInfinity(scale) && scale >= 0d && scale <= 100d;
+                !double.IsNaN(scale) && !double.IsInfinity(scale) && scale >= 0d && scale <= BossPresentationClock.MaximumServerTimeScale;
         }
         internal static bool IsFresh(double serverNow, double issued, double scale)
         {

@@ -195,9 +195,9 @@ internal sealed partial class BossRuntimeServices
         observed.Add(key);
         string message = outcome.Message;
         // Messages longer than 1024 characters are truncated to that length.
-        if (message.Length > 1024)
+        if (message.Length > BossDefinitionValidator.MaximumResultMessageLength)
         {
-            message = message[..1024];
+            message = message[..BossDefinitionValidator.MaximumResultMessageLength];
         }
 
         var snapshot = new BossActionResultSnapshot(

@@ -102,7 +102,7 @@ internal sealed partial class BossRuntimeServices :
         }
         // The limit of 128 counts carried-forward unresolved records too. Exceeding it throws
         // instead of returning a truncated array.
-        if (saved.Items.Count > 128)
+        if (saved.Items.Count > BossSaveDocumentCodec.MaxLiveRecords)
             throw new InvalidOperationException(
                 "The living encounter save budget is exhausted; the previous native save is preserved.");
         return saved;

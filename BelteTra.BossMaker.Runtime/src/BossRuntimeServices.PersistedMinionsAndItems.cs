@@ -25,7 +25,7 @@ namespace BelteTra.BossMaker.Runtime
         /// </summary>
         internal static void ValidateRegisteredMinionGraph(IReadOnlyList<BossLivingCheckpoint> checkpoints)
         {
-            if (checkpoints == null || checkpoints.Count > 128)
+            if (checkpoints == null || checkpoints.Count > BossSaveDocumentCodec.MaxLiveRecords)
             {
                 throw new InvalidOperationException("The registered minion ownership graph exceeds the living encounter budget.");
             }
@@ -439,7 +439,7 @@ namespace BelteTra.BossMaker.Runtime
             BossSaveJsonArray liveRecords,
             BossSaveJsonObject orphanRecords)
         {
-            if (liveRecords == null || liveRecords.Items.Count > 128)
+            if (liveRecords == null || liveRecords.Items.Count > BossSaveDocumentCodec.MaxLiveRecords)
             {
                 throw new InvalidOperationException("The complete living save envelope exceeds its bounded capacity.");
             }

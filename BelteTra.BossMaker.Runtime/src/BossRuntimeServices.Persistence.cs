@@ -234,7 +234,7 @@ internal sealed partial class BossRuntimeServices
         if (visual != null) foreach (var path in PersistentVisualPaths(definition)) { var node = visual.Find(path); if (node != null) nodes.Properties.Add(path, new BossSaveJsonBoolean(node.gameObject.activeSelf)); }
         // Uses the same 256-node budget that reading enforces, so capture never writes data that
         // reading would reject.
-        if (nodes.Properties.Count > 256) throw new InvalidOperationException("The persistent visual-node budget is exhausted.");
+        if (nodes.Properties.Count > BossPersistentPresentationWire.MaximumVisualNodes) throw new InvalidOperationException("The persistent visual-node budget is exhausted.");
         var metadata = BossSaveDocumentCodec.EncodeMarker(marker);
         metadata.Properties["visualNodes"] = nodes;
         marker.OriginalMetadata = metadata;
@@ -253,7 +253,7 @@ internal sealed partial class BossRuntimeServices
         var values = new List<(string Path, bool Active)>();
         // When there is no visualNodes entry, the result is empty and no node is toggled.
         if (marker.OriginalMetadata is null || !marker.OriginalMetadata.Properties.TryGetValue("visualNodes", out var value)) return values;
-        if (value is not BossSaveJsonObject nodes || nodes.Properties.Count > 256) throw new InvalidOperationException("Persistent visual-node data is invalid.");
+        if (value is not BossSaveJsonObject nodes || nodes.Properties.Count > BossPersistentPresentationWire.MaximumVisualNodes) throw new InvalidOperationException("Persistent visual-node data is invalid.");
         var authored = new HashSet<string>(authoredPaths, StringComparer.Ordinal);
         foreach (var pair in nodes.Properties)
         {

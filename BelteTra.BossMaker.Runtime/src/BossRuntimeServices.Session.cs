@@ -333,7 +333,7 @@ internal sealed partial class BossRuntimeServices : IBossRegistrationRuntime, IB
             placement.Mode != BossPlacementMode.Surface || placement.FailurePolicy != BossPlacementFailurePolicy.SkipAction ||
             placement.LocalOffset.x != 0 || placement.LocalOffset.z != 0 || placement.LocalOffset.y > 0 ||
             !SurfaceBodyPlacementMath.IsFinite(placement.LocalOffset) || !SurfaceBodyPlacementMath.IsFinite(placement.ClearanceRadius) || placement.ClearanceRadius < 0 || !string.IsNullOrEmpty(placement.SocketPath) ||
-            placement.MaximumAttempts <= 0 || placement.MaximumAttempts > 32 || context.Rod == null || !_prepared.TryGetValue(bossId, out var prepared) || prepared.BodyClearance == null)
+            placement.MaximumAttempts <= 0 || placement.MaximumAttempts > BossDefinitionValidator.MaximumPlacementAttempts || context.Rod == null || !_prepared.TryGetValue(bossId, out var prepared) || prepared.BodyClearance == null)
             return false;
 
         var reference = context.Rod.transform;
@@ -443,7 +443,7 @@ internal static class SurfaceCatchSpawnPlanner
         if (!SurfaceBodyPlacementMath.IsSafePosition(hookPosition) || !SurfaceBodyPlacementMath.IsSafePosition(rodPosition) ||
             !SurfaceBodyPlacementMath.IsFinite(rodForward) || !SurfaceBodyPlacementMath.IsFinite(minimumDistance) ||
             !SurfaceBodyPlacementMath.IsFinite(maximumDistance) || minimumDistance < 0 || maximumDistance < minimumDistance ||
-            attempt < 0 || attempt >= 32)
+            attempt < 0 || attempt >= BossDefinitionValidator.MaximumPlacementAttempts)
         {
             error = "Surface catch planning received an invalid rod/catch pose or distance budget.";
             return false;

@@ -15,7 +15,7 @@ namespace BelteTra.BossMaker.Runtime
         {
             // Allows at most 64 values, and only the Int32 and Float32 kinds. The finite-number
             // check runs on the double form of each value.
-            if (values == null || values.Count > 64)
+            if (values == null || values.Count > BossSessionSettings.MaximumSettingsPerBoss)
                 throw new FormatException("Invalid saved settings count.");
             if (values.Any(v => !BossSessionSetting.IsValidId(v.SettingId) ||
                     (v.Kind != BossSessionSettingKind.Int32 &&
@@ -47,7 +47,7 @@ namespace BelteTra.BossMaker.Runtime
                 throw new FormatException("Unsupported saved settings schema.");
             IReadOnlyList<BossSessionSettingValue> result =
                 BossCheckpointJson.List(BossCheckpointJson.Get(obj, "values"),
-                    64, value =>
+                    BossSessionSettings.MaximumSettingsPerBoss, value =>
                     {
                         BossSaveJsonObject item = BossCheckpointJson.AsObject(value);
                         // Each entry must have exactly id, kind and value.

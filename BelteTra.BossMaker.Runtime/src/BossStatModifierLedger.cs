@@ -132,7 +132,7 @@ internal sealed class BossStatModifierLedger
         if (definition.Lifetime == BossModifierLifetime.Permanent)
             throw new ArgumentException("Permanent modifiers update the baseline and are not active layers.", nameof(definition));
         // At most 64 layers. Replacing an existing id is still allowed when the ledger is full.
-        if (_active.Count >= 64 && !_active.ContainsKey(modifierId))
+        if (_active.Count >= EncounterStateSnapshot.MaximumActiveModifiers && !_active.ContainsKey(modifierId))
             return false;
         // Only timeout layers get an expiry. For example, serverTime 100 with DurationSeconds 5
         // expires at 105.

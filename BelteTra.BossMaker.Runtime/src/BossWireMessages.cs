@@ -510,17 +510,17 @@ namespace BelteTra.BossMaker.Runtime
             WriteNullableDouble(writer, value.ActivePhaseEnteredServerTime);
             // The limit of 32 here must stay equal to the one in ReadSnapshot, and the same goes
             // for the 64 used for flags and modifiers.
-            WriteCount(writer, value.EnteredPhaseIds.Count, 32, "entered phases");
+            WriteCount(writer, value.EnteredPhaseIds.Count, BossDefinitionValidator.MaximumPhases, "entered phases");
             foreach (string phaseId in value.EnteredPhaseIds)
             {
                 writer.WriteString(phaseId);
             }
-            WriteCount(writer, value.ExitedPhaseIds.Count, 32, "exited phases");
+            WriteCount(writer, value.ExitedPhaseIds.Count, BossDefinitionValidator.MaximumPhases, "exited phases");
             foreach (string phaseId in value.ExitedPhaseIds)
             {
                 writer.WriteString(phaseId);
             }
-            WriteCount(writer, value.PersistentFlags.Count, 64, "persistent flags");
+            WriteCount(writer, value.PersistentFlags.Count, EncounterStateSnapshot.MaximumPersistentFlags, "persistent flags");
             // Flags are written in ordinal key order, so the same flag set always produces the
             // same bytes whatever the dictionary's enumeration order.
             foreach (KeyValuePair<string, bool> flag in value.PersistentFlags
@@ -534,7 +534,7 @@ namespace BelteTra.BossMaker.Runtime
             {
                 WriteAbility(writer, value.ActiveAbility);
             }
-            WriteCount(writer, value.ActiveModifiers.Count, 64, "active modifiers");
+            WriteCount(writer, value.ActiveModifiers.Count, EncounterStateSnapshot.MaximumActiveModifiers, "active modifiers");
             foreach (BossActiveModifierSnapshot modifier in value.ActiveModifiers)
             {
                 WriteModifier(writer, modifier);
@@ -564,17 +564,17 @@ namespace BelteTra.BossMaker.Runtime
             string phaseId = reader.ReadString();
             int phaseIndex = reader.ReadInt32();
             double? enteredAt = ReadNullableDouble(reader);
-            var entered = new string[ReadCount(reader, 32, "entered phases")];
+            var entered = new string[ReadCount(reader, BossDefinitionValidator.MaximumPhases, "entered phases")];
             for (int index = 0; index < entered.Length; index++)
             {
                 entered[index] = Required(reader.ReadString(), "phase ID");
             }
-            var exited = new string[ReadCount(reader, 32, "exited phases")];
+            var exited = new string[ReadCount(reader, BossDefinitionValidator.MaximumPhases, "exited phases")];
             for (int index = 0; index < exited.Length; index++)
             {
                 exited[index] = Required(reader.ReadString(), "exited phase ID");
             }
-            int flagCount = ReadCount(reader, 64, "persistent flags");
+            int flagCount = ReadCount(reader, EncounterStateSnapshot.MaximumPersistentFlags, "persistent flags");
             // Flag keys are compared ordinally. A repeated key makes Dictionary.Add throw, so
             // duplicate flags are rejected.
             var flags = new Dictionary<string, bool>(flagCount, StringComparer.Ordinal);
@@ -588,7 +588,7 @@ namespace BelteTra.BossMaker.Runtime
                 ? ReadAbility(reader)
                 : null;
             var modifiers = new BossActiveModifierSnapshot[
-                ReadCount(reader, 64, "active modifiers")];
+                ReadCount(reader, EncounterStateSnapshot.MaximumActiveModifiers, "active modifiers")];
             for (int index = 0; index < modifiers.Length; index++)
             {
                 modifiers[index] = ReadModifier(reader);

@@ -685,7 +685,7 @@ internal sealed class EncounterOwnershipRegistry : IDisposable
         }
         // The limit is checked after capture, so an oversize save throws instead of being cut
         // short.
-        if (checkpoints.Count > 512)
+        if (checkpoints.Count > OwnedMinionCheckpointCodec.MaximumRecords)
             throw new InvalidOperationException("The minion checkpoint capacity was exceeded.");
         return checkpoints;
     }

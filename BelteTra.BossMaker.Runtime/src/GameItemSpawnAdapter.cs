@@ -29,7 +29,7 @@ internal sealed class GameItemSpawnAdapter : IItemSpawnAdapter
             var network = instance.GetComponent<FishNet.Object.NetworkObject>();
             // An instance without a NetworkObject, with PrefabId 65535, or that is not spawnable
             // is destroyed, so no local-only copy is left behind.
-            if (network == null || network.PrefabId == 65535 || !network.GetIsSpawnable())
+            if (network == null || network.PrefabId == ushort.MaxValue || !network.GetIsSpawnable())
             {
                 UnityEngine.Object.Destroy(instance.gameObject);
                 instance = null;

@@ -50,7 +50,7 @@ internal sealed class OwnedMinionCheckpoint
             double.IsInfinity(remainingLifetimeSeconds.Value) || remainingLifetimeSeconds.Value <= 0d))
             throw new ArgumentException("A minion checkpoint remaining lifetime must be finite and positive.", nameof(remainingLifetimeSeconds));
         // The same bounds as a living boss checkpoint: 1 to 10,000,000, current never above maximum.
-        if (maximumHealth <= 0 || maximumHealth > 10000000 || currentHealth <= 0 || currentHealth > maximumHealth)
+        if (maximumHealth <= 0 || maximumHealth > BossDefinitionValidator.MaximumHealth || currentHealth <= 0 || currentHealth > maximumHealth)
             throw new ArgumentException("A minion checkpoint requires bounded positive current and maximum health.");
         if (!IsFinite(position) || !IsFinite(rootScale) ||
             !IsFinite(rotation.x) || !IsFinite(rotation.y) || !IsFinite(rotation.z) || !IsFinite(rotation.w))

@@ -21,7 +21,7 @@ internal static class OwnedMinionCheckpointCodec
     {
         // Taking one more than MaximumRecords lets an oversized input be caught without
         // enumerating all of it: 600 inputs become 513, which fails the check below.
-        var resources = values.Take(513)
+        var resources = values.Take(MaximumRecords + 1)
             .OrderBy(value => value.ResourceId, StringComparer.Ordinal).ToArray();
         // ResourceIds must be unique under ordinal comparison, so "a" and "A" count as different
         // identities.
@@ -119,7 +119,7 @@ internal static class OwnedMinionCheckpointCodec
             BossCheckpointJson.Integer(BossCheckpointJson.Get(item, "spawnedSequence")),
             BossCheckpointJson.NullableDouble(BossCheckpointJson.Get(item, "remainingLifetime")),
             DecodeRecipe(BossCheckpointJson.Get(item, "recipe")),
-            BossCheckpointJson.String(BossCheckpointJson.Get(item, "nativeItem"), 1048576),
+            BossCheckpointJson.String(BossCheckpointJson.Get(item, "nativeItem"), BossLivingCheckpoint.MaximumNativeItemJsonLength),
             BossCheckpointJson.Int32(BossCheckpointJson.Get(item, "health")),
             BossCheckpointJson.Int32(BossCheckpointJson.Get(item, "maximumHealth")),
             BossCheckpointJson.ReadVector(BossCheckpointJson.Get(item, "position")) ?? throw new FormatException("Minion position required."),
@@ -211,7 +211,7 @@ internal static class OwnedMinionCheckpointCodec
                 AngleDegrees = BossCheckpointJson.Single(BossCheckpointJson.Get(formationObject, "angle")),
                 YawOffsetDegrees = BossCheckpointJson.Single(BossCheckpointJson.Get(formationObject, "yaw")),
                 FaceCenter = BossCheckpointJson.Bool(BossCheckpointJson.Get(formationObject, "faceCenter")),
-                SocketPaths = BossCheckpointJson.List(BossCheckpointJson.Get(formationObject, "sockets"), 32, element => BossCheckpointJson.String(element, 1024))
+                SocketPaths = BossCheckpointJson.List(BossCheckpointJson.Get(formationObject, "sockets"), BossDefinitionValidator.MaximumFormationSockets, element => BossCheckpointJson.String(element, 1024))
             };
         }
         // Before it is returned, the result goes through CloneRecipe, the same copy step

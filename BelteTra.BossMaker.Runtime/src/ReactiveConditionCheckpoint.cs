@@ -33,9 +33,9 @@ internal sealed class ReactiveConditionCheckpoint
         PhaseMinionDefeats = CheckpointCopies.Counters(phaseMinionDefeats);
         EncounterAbilityCompletions = CheckpointCopies.Counters(encounterAbilityCompletions);
         PhaseAbilityCompletions = CheckpointCopies.Counters(phaseAbilityCompletions);
-        DamageSamples = CheckpointCopies.List(damageSamples, 65_536);
-        MinionDefeatSamples = CheckpointCopies.List(minionDefeatSamples, 65_536);
-        AbilityCompletionSamples = CheckpointCopies.List(abilityCompletionSamples, 65_536);
+        DamageSamples = CheckpointCopies.List(damageSamples, BossReactiveConditionRuntime.MaximumTimedSamples);
+        MinionDefeatSamples = CheckpointCopies.List(minionDefeatSamples, BossReactiveConditionRuntime.MaximumTimedSamples);
+        AbilityCompletionSamples = CheckpointCopies.List(abilityCompletionSamples, BossReactiveConditionRuntime.MaximumTimedSamples);
         // The three lost-through times default to null when a caller leaves them out.
         DamageLostThroughServerTime = damageLostThroughServerTime;
         MinionDefeatsLostThroughServerTime = minionDefeatsLostThroughServerTime;

@@ -79,7 +79,7 @@ namespace BelteTra.BossMaker.Runtime
             if (activeModifiers == null) throw new ArgumentNullException("activeModifiers");
             SortedDictionary<string, BossActiveModifierSnapshot> map = new SortedDictionary<string, BossActiveModifierSnapshot>(StringComparer.Ordinal);
             // At most 64 snapshots are allowed, unique by ModifierId and ordered by it.
-            foreach (BossActiveModifierSnapshot snapshot in activeModifiers) { if (snapshot == null || map.Count >= 64 || map.ContainsKey(snapshot.ModifierId)) throw new ArgumentException("Active modifier snapshots must be non-null, unique and bounded.", "activeModifiers"); map.Add(snapshot.ModifierId, snapshot); }
+            foreach (BossActiveModifierSnapshot snapshot in activeModifiers) { if (snapshot == null || map.Count >= EncounterStateSnapshot.MaximumActiveModifiers || map.ContainsKey(snapshot.ModifierId)) throw new ArgumentException("Active modifier snapshots must be non-null, unique and bounded.", "activeModifiers"); map.Add(snapshot.ModifierId, snapshot); }
             ActiveModifiers = new System.Collections.ObjectModel.ReadOnlyCollection<BossActiveModifierSnapshot>(map.Values.ToArray());
         }
         public CreatureStatBaselineCheckpoint Baseline { get; }

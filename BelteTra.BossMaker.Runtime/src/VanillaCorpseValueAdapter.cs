@@ -48,12 +48,12 @@ internal static class VanillaCorpseValuePlanner
         // The range 0.01 to 100 is inclusive. NaN fails neither bound comparison, so it has to be
         // rejected explicitly.
         if (float.IsNaN(requestedMultiplier) || float.IsInfinity(requestedMultiplier) ||
-            requestedMultiplier < 0.01f ||
-            requestedMultiplier > 100f)
+            requestedMultiplier < BossDefinitionValidator.MinimumMultiplier ||
+            requestedMultiplier > BossDefinitionValidator.MaximumMultiplier)
         {
             error = "Vanilla corpse value multiplier must be finite and between " +
-                    $"{0.01f} and " +
-                    $"{100f}.";
+                    $"{BossDefinitionValidator.MinimumMultiplier} and " +
+                    $"{BossDefinitionValidator.MaximumMultiplier}.";
             return false;
         }
         // This check runs before the applied-value check, so even a repeat of an already applied

@@ -201,7 +201,7 @@ namespace BelteTra.BossMaker
                     nameof(bossId));
             }
 
-            EncounterContractValidation.RequireSafeToken(actionId, nameof(actionId), 128);
+            EncounterContractValidation.RequireSafeToken(actionId, nameof(actionId), BossDefinitionValidator.MaximumActionIdLength);
             // C# allows any integer to be cast to an enum type, so undefined values have to be
             // rejected explicitly.
             if (!Enum.IsDefined(typeof(BossActionKind), actionKind))
@@ -247,11 +247,11 @@ namespace BelteTra.BossMaker
             // on their own. For example, 3 attempted with 2 affected passes, but 2 attempted with
             // 3 affected throws. Every count failure is reported against attemptedTargets.
             if (attemptedTargets < 0
-                || attemptedTargets > 1024
+                || attemptedTargets > BossDefinitionValidator.MaximumActionResultCount
                 || affectedTargets < 0
                 || affectedTargets > attemptedTargets
                 || spawnedEntities < 0
-                || spawnedEntities > 1024)
+                || spawnedEntities > BossDefinitionValidator.MaximumActionResultCount)
             {
                 throw new ArgumentOutOfRangeException(
                     nameof(attemptedTargets),
@@ -265,7 +265,7 @@ namespace BelteTra.BossMaker
                 EncounterContractValidation.RequireSafeToken(
                     phaseId,
                     nameof(phaseId),
-                    128);
+                    BossDefinitionValidator.MaximumPhaseIdLength);
             }
 
             if (abilityId != null)
@@ -273,10 +273,10 @@ namespace BelteTra.BossMaker
                 EncounterContractValidation.RequireSafeToken(
                     abilityId,
                     nameof(abilityId),
-                    128);
+                    BossDefinitionValidator.MaximumAbilityIdLength);
             }
 
-            if (message != null && message.Length > 1024)
+            if (message != null && message.Length > BossDefinitionValidator.MaximumResultMessageLength)
             {
                 throw new ArgumentOutOfRangeException(nameof(message));
             }
@@ -375,8 +375,8 @@ namespace BelteTra.BossMaker
             string abilityId = null,
             double? expiresAtServerTime = null)
         {
-            EncounterContractValidation.RequireSafeToken(modifierId, nameof(modifierId), 128);
-            EncounterContractValidation.RequireSafeToken(sourceActionId, nameof(sourceActionId), 128);
+            EncounterContractValidation.RequireSafeToken(modifierId, nameof(modifierId), BossDefinitionValidator.MaximumModifierIdLength);
+            EncounterContractValidation.RequireSafeToken(sourceActionId, nameof(sourceActionId), BossDefinitionValidator.MaximumActionIdLength);
             if (!Enum.IsDefined(typeof(BossModifierLifetime), lifetime)) { throw new ArgumentOutOfRangeException(nameof(lifetime)); }
             // These snapshots describe reversible layers only, so Permanent is rejected even
             // though it is a defined lifetime.
@@ -396,12 +396,12 @@ namespace BelteTra.BossMaker
 
             if (phaseId != null)
             {
-                EncounterContractValidation.RequireSafeToken(phaseId, nameof(phaseId), 128);
+                EncounterContractValidation.RequireSafeToken(phaseId, nameof(phaseId), BossDefinitionValidator.MaximumPhaseIdLength);
             }
 
             if (abilityId != null)
             {
-                EncounterContractValidation.RequireSafeToken(abilityId, nameof(abilityId), 128);
+                EncounterContractValidation.RequireSafeToken(abilityId, nameof(abilityId), BossDefinitionValidator.MaximumAbilityIdLength);
             }
 
             if (expiresAtServerTime.HasValue)
@@ -464,7 +464,7 @@ namespace BelteTra.BossMaker
         {
             // The NaN and infinity tests are needed because range comparisons with NaN are false.
             // The accepted range is 0.01 through 100 inclusive, and null passes.
-            if (value.HasValue && (float.IsNaN(value.Value) || float.IsInfinity(value.Value) || value.Value < 0.01f || value.Value > 100.0f))
+            if (value.HasValue && (float.IsNaN(value.Value) || float.IsInfinity(value.Value) || value.Value < BossDefinitionValidator.MinimumMultiplier || value.Value > BossDefinitionValidator.MaximumMultiplier))
             {
                 throw new ArgumentOutOfRangeException(parameterName);
             }

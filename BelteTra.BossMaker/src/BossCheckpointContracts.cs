@@ -24,7 +24,7 @@ namespace BelteTra.BossMaker
             {
                 throw new ArgumentOutOfRangeException(nameof(sequence));
             }
-            EncounterContractValidation.RequireSafeToken(operationKey, nameof(operationKey), 256);
+            EncounterContractValidation.RequireSafeToken(operationKey, nameof(operationKey), EncounterContractValidation.MaximumOperationKeyLength);
             Kind = kind;
             Sequence = sequence;
             OperationKey = operationKey;
@@ -70,7 +70,7 @@ namespace BelteTra.BossMaker
             {
                 // The budget is checked before the null check, so the 4097th entry throws even if
                 // it is null.
-                if (copy.Count >= 4096)
+                if (copy.Count >= EncounterStateMachine.MaximumExecutionClaims)
                 {
                     throw new ArgumentException(
                         "The checkpoint execution-claim budget is exceeded.",

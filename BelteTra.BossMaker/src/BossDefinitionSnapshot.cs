@@ -528,7 +528,7 @@ namespace BelteTra.BossMaker
             // adds one, so nine levels (0 through 8) are allowed and a condition at depth 9
             // throws. Add returns false when the same instance is already on the current path,
             // which means the graph loops back on itself.
-            if (depth > 8 || !recursionStack.Add(source))
+            if (depth > BossDefinitionValidator.MaximumConditionNestingDepth || !recursionStack.Add(source))
                 throw new ArgumentException("Condition graph is cyclic or exceeds the supported nesting depth.", nameof(source));
 
             // The finally removes this node once its subtree is done, so the set only ever holds
@@ -662,7 +662,7 @@ namespace BelteTra.BossMaker
         /// </summary>
         private static BossRewardDefinition CloneReward(BossRewardDefinition source, int depth)
         {
-            if (source == null || depth > 8)
+            if (source == null || depth > BossDefinitionValidator.MaximumRewardNestingDepth)
                 return source;
 
             switch (source)

@@ -329,7 +329,7 @@ namespace BelteTra.BossMaker
 
             if (definition.Visual != null)
             {
-                if (definition.Visual.AssetIdentity != null && definition.Visual.AssetIdentity.Length > 1024)
+                if (definition.Visual.AssetIdentity != null && definition.Visual.AssetIdentity.Length > MaximumAssetIdentityLength)
                 {
                     errors.Add($"Visual AssetIdentity cannot exceed {MaximumAssetIdentityLength} characters.");
                 }
@@ -2174,7 +2174,7 @@ namespace BelteTra.BossMaker
                     break;
                 case ToggleVisualNodeAction toggle:
                     if (string.IsNullOrWhiteSpace(toggle.RelativeTransformPath) ||
-                        toggle.RelativeTransformPath.Length > 1024 ||
+                        toggle.RelativeTransformPath.Length > MaximumRelativePathLength ||
                         toggle.RelativeTransformPath.StartsWith("/", StringComparison.Ordinal) ||
                         toggle.RelativeTransformPath.Contains(".."))
                     {

@@ -128,9 +128,9 @@ namespace BelteTra.BossMaker
             // as passed to RequireSafeToken.
             if (!BossDefinitionValidator.IsValidBossId(bossId))
                 throw new ArgumentException("Invalid boss ID.", nameof(bossId));
-            EncounterContractValidation.RequireSafeToken(triggerId, nameof(triggerId), 128);
+            EncounterContractValidation.RequireSafeToken(triggerId, nameof(triggerId), BossDefinitionValidator.MaximumCatchTriggerIdLength);
             EncounterContractValidation.RequireSafeToken(catchId, nameof(catchId), 256);
-            EncounterContractValidation.RequireSafeToken(caughtTemplate, nameof(caughtTemplate), 256);
+            EncounterContractValidation.RequireSafeToken(caughtTemplate, nameof(caughtTemplate), BossDefinitionValidator.MaximumTemplateNameLength);
             // Enum.IsDefined rejects integers cast to the enum that match no declared member. This
             // keeps the result code closed.
             if (!Enum.IsDefined(typeof(BossCatchTriggerResultCode), resultCode))

@@ -47,14 +47,14 @@ namespace BelteTra.BossMaker
             EncounterContractValidation.RequireSafeToken(
                 groupId,
                 nameof(groupId),
-                128
+                BossDefinitionValidator.MaximumMinionGroupIdLength
             );
             if (phaseId != null)
             {
                 EncounterContractValidation.RequireSafeToken(
                     phaseId,
                     nameof(phaseId),
-                    128
+                    BossDefinitionValidator.MaximumPhaseIdLength
                 );
             }
 
@@ -63,7 +63,7 @@ namespace BelteTra.BossMaker
                 EncounterContractValidation.RequireSafeToken(
                     abilityId,
                     nameof(abilityId),
-                    128
+                    BossDefinitionValidator.MaximumAbilityIdLength
                 );
             }
 

@@ -51,7 +51,7 @@ namespace BelteTra.BossMaker
                     {
                         throw new InvalidOperationException("Boss session settings are sealed by the network manifest.");
                     }
-                    if (settings.Count == 0 || settings.Count > MaximumBosses)
+                    if (settings.Count == 0 || settings.Count > MaximumSettingsPerBoss)
                     {
                         throw new ArgumentException("Each boss requires 1-64 session settings.", nameof(settings));
                     }

@@ -39,9 +39,9 @@ namespace BelteTra.BossMaker
                 // At most 64 definitions are allowed: the 65th non-null entry throws. This check
                 // runs before validation, so an oversized input fails on the count even if later
                 // entries are also invalid.
-                if (entries.Count >= 64)
+                if (entries.Count >= BossContentManifest.MaximumDefinitions)
                 {
-                    throw new ArgumentException(string.Format("A content manifest may contain at most {0} definitions.", 64), "definitions");
+                    throw new ArgumentException(string.Format("A content manifest may contain at most {0} definitions.", BossContentManifest.MaximumDefinitions), "definitions");
                 }
 
                 // Validation runs before the duplicate check, so an invalid definition is reported
@@ -108,9 +108,9 @@ namespace BelteTra.BossMaker
         {
             if (definitions == null) throw new ArgumentNullException("definitions");
             var entries = definitions.Select(BuildDefinition).OrderBy(value => value.BossId, StringComparer.Ordinal).ToArray();
-            if (entries.Length > 64)
+            if (entries.Length > BossContentManifest.MaximumDefinitions)
             {
-                error = string.Format("A content manifest may contain at most {0} definitions.", 64);
+                error = string.Format("A content manifest may contain at most {0} definitions.", BossContentManifest.MaximumDefinitions);
                 return false;
             }
             return BossManifestWireBudget.TryValidateDefinitionSection(entries, out error);
@@ -477,7 +477,7 @@ namespace BelteTra.BossMaker
         {
             // The root condition is at depth 0, so nine levels (depths 0 to 8) are accepted and a
             // tenth throws. The limit applies to every path through All, Any and Not nodes.
-            if (depth > 8)
+            if (depth > BossDefinitionValidator.MaximumConditionNestingDepth)
             {
                 throw new ArgumentException("Condition nesting exceeds the canonical manifest limit.", "condition");
             }
@@ -598,7 +598,7 @@ namespace BelteTra.BossMaker
         {
             // Same limit as for conditions: top-level rewards start at depth 0 and nesting through
             // Multiple or Weighted rewards may reach depth 8.
-            if (depth > 8)
+            if (depth > BossDefinitionValidator.MaximumRewardNestingDepth)
             {
                 throw new ArgumentException("Reward nesting exceeds the canonical manifest limit.", "reward");
             }

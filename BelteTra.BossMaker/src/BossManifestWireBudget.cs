@@ -34,10 +34,10 @@ namespace BelteTra.BossMaker
 
                 // Checked before any field is encoded, so an oversized field list is rejected
                 // without walking it.
-                if (entry.Fields.Count > 8192)
+                if (entry.Fields.Count > BossContentManifest.MaximumFieldsPerDefinition)
                 {
                     error = "Definition '" + entry.BossId + "' produces " + entry.Fields.Count +
-                            " manifest fields; the wire limit is " + 8192 + ".";
+                            " manifest fields; the wire limit is " + BossContentManifest.MaximumFieldsPerDefinition + ".";
                     return false;
                 }
 
@@ -129,10 +129,10 @@ namespace BelteTra.BossMaker
 
                 // Checked on a long total after each whole entry, so the error reports the running
                 // total at the first entry that crosses 65,536 bytes.
-                if (bytes > 65536)
+                if (bytes > BossContentManifest.MaximumDefinitionSectionWireBytes)
                 {
                     error = "The compact definition section requires " + bytes + " wire bytes; the reserved " +
-                            "definition-section wire budget is " + 65536 + ".";
+                            "definition-section wire budget is " + BossContentManifest.MaximumDefinitionSectionWireBytes + ".";
                     return false;
                 }
             }
@@ -203,11 +203,11 @@ namespace BelteTra.BossMaker
                 return false;
             }
 
-            if (utf8Bytes > 4096)
+            if (utf8Bytes > BossContentManifest.MaximumWireStringBytes)
             {
                 bytes = 0;
                 error = "The " + description + " uses " + utf8Bytes + " UTF-8 bytes; the wire string limit is " +
-                        4096 + ".";
+                        BossContentManifest.MaximumWireStringBytes + ".";
                 return false;
             }
 

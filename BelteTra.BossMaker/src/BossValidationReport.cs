@@ -54,7 +54,7 @@ namespace BelteTra.BossMaker
                     throw new ArgumentException(
                         "Validation issues cannot contain null entries.", nameof(issues));
                 }
-                if (copy.Count >= 512)
+                if (copy.Count >= BossDefinitionValidator.MaximumValidationIssues)
                 {
                     throw new ArgumentException(
                         "A validation report may contain at most 512 issues.",

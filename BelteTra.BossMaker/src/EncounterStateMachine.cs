@@ -382,7 +382,7 @@ namespace BelteTra.BossMaker
                     Snapshot);
             }
 
-            if (!EncounterContractValidation.IsSafeToken(phaseId, 128) ||
+            if (!EncounterContractValidation.IsSafeToken(phaseId, BossDefinitionValidator.MaximumPhaseIdLength) ||
                 phaseIndex < 0)
             {
                 return EncounterOperationResult.Failed(
@@ -435,7 +435,7 @@ namespace BelteTra.BossMaker
 
                 // At most 32 phases can ever be entered, counting every phase in the history, not
                 // only the active ones.
-                if (_snapshot.EnteredPhaseIds.Count >= 32)
+                if (_snapshot.EnteredPhaseIds.Count >= BossDefinitionValidator.MaximumPhases)
                 {
                     return Failure(
                         EncounterOperationCode.InvalidPhase,
@@ -498,7 +498,7 @@ namespace BelteTra.BossMaker
 
             if (!EncounterContractValidation.IsSafeToken(
                     phaseId,
-                    128))
+                    BossDefinitionValidator.MaximumPhaseIdLength))
             {
                 return EncounterOperationResult.Failed(
                     EncounterOperationCode.InvalidPhase,
@@ -640,7 +640,7 @@ namespace BelteTra.BossMaker
                 // The cap of 64 counts distinct flag ids. Overwriting an existing flag is allowed
                 // at the cap.
                 if (!_snapshot.PersistentFlags.ContainsKey(flagId) &&
-                    _snapshot.PersistentFlags.Count >= 64)
+                    _snapshot.PersistentFlags.Count >= EncounterStateSnapshot.MaximumPersistentFlags)
                 {
                     return Failure(
                         EncounterOperationCode.InvalidRequest,
@@ -829,7 +829,7 @@ namespace BelteTra.BossMaker
                 // The cap of 64 applies only to new ids. Replacing an existing id is allowed at
                 // the cap.
                 if (replacementIndex < 0 &&
-                    _snapshot.ActiveModifiers.Count >= 64)
+                    _snapshot.ActiveModifiers.Count >= EncounterStateSnapshot.MaximumActiveModifiers)
                 {
                     return Failure(
                         EncounterOperationCode.ExecutionBudgetExceeded,
@@ -879,7 +879,7 @@ namespace BelteTra.BossMaker
         {
             if (!EncounterContractValidation.IsSafeToken(
                     modifierId,
-                    128))
+                    BossDefinitionValidator.MaximumModifierIdLength))
             {
                 return EncounterOperationResult.Failed(
                     EncounterOperationCode.InvalidModifier,
@@ -1198,7 +1198,7 @@ namespace BelteTra.BossMaker
             // vector that is present must be finite.
             if (!EncounterContractValidation.IsSafeToken(
                     abilityId,
-                    128) ||
+                    BossDefinitionValidator.MaximumAbilityIdLength) ||
                 !EncounterContractValidation.IsFinite(telegraphServerTime) ||
                 !EncounterContractValidation.IsFinite(resolveServerTime) ||
                 !EncounterContractValidation.IsFinite(resolveEndServerTime) ||
@@ -1421,7 +1421,7 @@ namespace BelteTra.BossMaker
 
             if (!EncounterContractValidation.IsSafeToken(
                     operationKey,
-                    256))
+                    EncounterContractValidation.MaximumOperationKeyLength))
             {
                 return ClaimFailure(
                     EncounterOperationCode.InvalidIdempotencyKey,

@@ -44,7 +44,7 @@ namespace BelteTra.BossMaker
                 case BossAbilityGeometryKind.Ring:
                     // InnerRadius may be 0. OuterRadius must be strictly greater than it and at
                     // most 1000, so inner 2 with outer 2 is rejected.
-                    if (innerRadius < 0f || outerRadius <= innerRadius || outerRadius > 1000f)
+                    if (innerRadius < 0f || outerRadius <= innerRadius || outerRadius > BossDefinitionValidator.MaximumGeometryExtent)
                     {
                         throw new ArgumentOutOfRangeException(nameof(outerRadius), "Ring radii must be ordered and bounded.");
                     }
@@ -154,7 +154,7 @@ namespace BelteTra.BossMaker
         /// </summary>
         private static void RequirePositiveExtent(float value, string parameterName)
         {
-            if (value <= 0f || value > 1000f)
+            if (value <= 0f || value > BossDefinitionValidator.MaximumGeometryExtent)
             {
                 throw new ArgumentOutOfRangeException(parameterName);
             }
@@ -207,7 +207,7 @@ namespace BelteTra.BossMaker
             Vector3? direction = null,
             Vector3? targetPosition = null)
         {
-            EncounterContractValidation.RequireSafeToken(abilityId, nameof(abilityId), 128);
+            EncounterContractValidation.RequireSafeToken(abilityId, nameof(abilityId), BossDefinitionValidator.MaximumAbilityIdLength);
             if (sequence <= 0)
             {
                 throw new ArgumentOutOfRangeException(nameof(sequence));
@@ -497,17 +497,17 @@ namespace BelteTra.BossMaker
             var ordinal = new HashSet<string>(StringComparer.Ordinal);
             foreach (var phaseId in source)
             {
-                EncounterContractValidation.RequireSafeToken(phaseId, nameof(source), 128);
+                EncounterContractValidation.RequireSafeToken(phaseId, nameof(source), BossDefinitionValidator.MaximumPhaseIdLength);
                 if (!ordinal.Add(phaseId))
                 {
                     throw new ArgumentException("Entered phase IDs must be unique.", nameof(source));
                 }
 
                 copy.Add(phaseId);
-                if (copy.Count > 32)
+                if (copy.Count > BossDefinitionValidator.MaximumPhases)
                 {
                     throw new ArgumentException(
-                        string.Format("An encounter may retain at most {0} phases.", 32),
+                        string.Format("An encounter may retain at most {0} phases.", BossDefinitionValidator.MaximumPhases),
                         nameof(source));
                 }
             }
@@ -676,7 +676,7 @@ namespace BelteTra.BossMaker
                 return;
             }
 
-            EncounterContractValidation.RequireSafeToken(activePhaseId, nameof(activePhaseId), 128);
+            EncounterContractValidation.RequireSafeToken(activePhaseId, nameof(activePhaseId), BossDefinitionValidator.MaximumPhaseIdLength);
             if (activePhaseIndex < 0)
             {
                 throw new ArgumentOutOfRangeException(nameof(activePhaseIndex));
