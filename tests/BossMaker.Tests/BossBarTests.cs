@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BossMaker.Tests;
 
-/// <summary>J26: the game's own boss bar for promoted bosses, the fallback bar for the others.</summary>
+/// <summary>The game's own boss bar for promoted bosses, the fallback bar for the others.</summary>
 public sealed class BossBarTests : HostTest
 {
     private static void Register(string id, bool showBossBar, BossVanillaMode mode, float? durationSeconds) =>

@@ -10,7 +10,7 @@ namespace BossMaker.Tests;
 
 /// <summary>
 /// The fight jobs on a spawned boss: health phases, the phase gate, abilities, telegraphs,
-/// minions and stat modifiers (J20-J25).
+/// minions and stat modifiers.
 /// </summary>
 public sealed class FightTests : HostTest
 {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BossMaker.Tests;
 
-/// <summary>J27: a fishing mod reports hooks through BossHookBridge; enough safe tension staggers the boss.</summary>
+/// <summary>A fishing mod reports hooks through BossHookBridge; enough safe tension staggers the boss.</summary>
 public sealed class HookStaggerTests : HostTest
 {
     private long _sequence;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BossMaker.Tests;
 
-/// <summary>J28: engagement assist, dash, aquatic recovery and introduction grace move the boss on the server.</summary>
+/// <summary>Engagement assist, dash, aquatic recovery and introduction grace move the boss on the server.</summary>
 public sealed class MovementTests : HostTest
 {
     private static BossRegistrationHandle Register(string id, string template, BossEncounterDefinition encounter,

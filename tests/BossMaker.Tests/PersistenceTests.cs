@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BossMaker.Tests;
 
-/// <summary>Living encounters and boss trophies kept in the world save across a restart (J34, J35).</summary>
+/// <summary>Living encounters and boss trophies kept in the world save across a restart.</summary>
 public sealed class PersistenceTests : HostTest
 {
     private readonly List<string> _restored = new List<string>();

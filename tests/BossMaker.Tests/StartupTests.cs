@@ -12,7 +12,7 @@ using Xunit;
 
 namespace BossMaker.Tests;
 
-/// <summary>Settings migration, the build gate and the diagnostics at the plug-in's start (J2-J4).</summary>
+/// <summary>Settings migration, the build gate and the diagnostics at the plug-in's start.</summary>
 public sealed class StartupTests : HostTest
 {
     private const string PluginId = "com.brarotra.beltetra.bossmakerapi";

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BossMaker.Tests;
 
-/// <summary>The session stopping and the plug-in unloading (J36).</summary>
+/// <summary>The session stopping and the plug-in unloading.</summary>
 public sealed class TeardownTests : HostTest
 {
     private static readonly BossDefinition EscortedShark = new BossDefinition

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BossMaker.Tests;
 
-/// <summary>J29: a promoted boss runs on the game's own boss type, timer and single boss slot.</summary>
+/// <summary>A promoted boss runs on the game's own boss type, timer and single boss slot.</summary>
 public sealed class VanillaLifecycleTests : HostTest
 {
     private static BossRegistrationHandle Register(string id, string template, BossVanillaMode mode, float? durationSeconds) =>
