@@ -237,7 +237,7 @@ namespace BelteTra.BossMaker.Runtime
                 // PhaseEnter abilities never get a slot here, and OnSpawn ones never
                 // get one in ActivatePhase.
                 if (ability.Trigger != BossAbilityTrigger.PhaseEnter)
-                    _slots.Add(new AbilitySlot(ability, index, true,
+                    _slots.Add(new AbilitySlot(ability, _slots.Count, true,
                         serverTime + Math.Max(0, ability.InitialDelaySeconds)));
             }
         }
@@ -256,13 +256,14 @@ namespace BelteTra.BossMaker.Runtime
             // Global slots keep their schedules across phases. Phase slots are rebuilt from
             // scratch.
             _slots.RemoveAll(slot => !slot.IsGlobal);
+            int globalCount = _slots.Count;
             for (int index = 0; index < abilities.Count; index++)
             {
                 BossAbilityDefinition ability = abilities[index] ??
                                                 throw new ArgumentException(
                                                     "Ability collections cannot contain null.", nameof(abilities));
                 if (ability.Trigger != BossAbilityTrigger.OnSpawn)
-                    _slots.Add(new AbilitySlot(ability, index, false,
+                    _slots.Add(new AbilitySlot(ability, _slots.Count - globalCount, false,
                         serverTime + Math.Max(0, ability.InitialDelaySeconds)));
             }
         }
